@@ -1,0 +1,17 @@
+using UnityEngine;
+
+using Shared;
+
+
+/// <summary>
+/// Stub that removes its whole GameObject on start.
+/// </summary>
+public class PS4AppManager : MonoBehaviour
+{
+    // Use this for initialization
+    void Start()
+    {
+        // we're not used anymore, so destroy ourselves
+        Destroy(gameObject);
+    }
+}

@@ -1,0 +1,14 @@
+using UnityEngine;
+
+
+/// <summary>
+/// Stub that removes its whole GameObject on start.
+/// </summary>
+public class PSNPToolkitManager : MonoBehaviour
+{
+    void Start()
+    {
+        // we're not used anymore, so destroy ourselves
+        Destroy(gameObject);
+    }
+}

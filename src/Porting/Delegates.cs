@@ -1,0 +1,7 @@
+namespace Porting
+{
+    //--------------------------------
+    //Leaderboards
+    //--------------------------------
+    public delegate void LeaderboardRequestDelegate(LeaderboardInfo info);
+}

@@ -1,0 +1,5 @@
+namespace Shared.Audio
+{
+    //Delegates
+    public delegate void SFXItemDelegate(SFXItem item);
+}

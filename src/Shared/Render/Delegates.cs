@@ -1,0 +1,5 @@
+namespace Shared.Render
+{
+    //Fading
+    public delegate void FadeFinishedDelegate(FadeEffect fadeEffect);
+}

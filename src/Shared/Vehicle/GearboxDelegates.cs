@@ -1,0 +1,5 @@
+namespace Shared.Vehicle
+{
+    //Changing gear state
+    public delegate void GearboxDelegate(Gearbox gearbox);
+}

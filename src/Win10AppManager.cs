@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty stub with no members.
+/// </summary>
+public class Win10AppManager : MonoBehaviour
+{
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty stub with no members.
+/// </summary>
+public class XboxLiveWin10UserManager : MonoBehaviour
+{
+
+}
