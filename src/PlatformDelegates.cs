@@ -1,7 +1,6 @@
 //--------------------------------
 //Generic for user managers
 //--------------------------------
-public delegate void GenericUserManagerDelegate(bool success, GenericUserManager userMgr);
 
 //--------------------------------
 //File operations

@@ -7,10 +7,6 @@ using Shared;
 using Rewired;
 using Steamworks;
 
-public delegate void SteamAppDelegate(SteamAppManager sender);
-
-public delegate void SteamControllerDisconnectedDelegate(SteamAppManager sender, int controllerId);
-
 /// <summary>
 /// Persistent singleton that tracks the Steam overlay state and reports joystick disconnects once
 /// Steam is up.

@@ -74,7 +74,7 @@ namespace Porting
 
         public virtual bool Deserialize(IBasicDeserializer deserializer)
         {
-            return deserializer.Deserialize("unlocked", out unlocked);
+            return deserializer.Deserialize("unlocked", ref unlocked);
         }
     }
 }

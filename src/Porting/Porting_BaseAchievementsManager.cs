@@ -168,7 +168,7 @@ namespace Porting
             bool result = true;
 
             int numAchievements = 0;
-            result = deserializer.Deserialize("numAchievements", out numAchievements);
+            result = deserializer.Deserialize("numAchievements", ref numAchievements);
             // On a count mismatch no entries are loaded, the local state stays as created, yet the
             // result still reflects only reading the count.
             if (numAchievements == achievements.Length)

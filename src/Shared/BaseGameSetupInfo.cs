@@ -16,9 +16,14 @@ namespace Shared
 		public BaseUserInfo userInfo;
 
 		/// <summary>
-		/// Null until instance is assigned; this class never assigns it.
+		/// The setup info made last.
 		/// </summary>
 		public static BaseGameSetupInfo BaseInst { get { return instance; } }
+
+		public BaseGameSetupInfo()
+		{
+			instance = this;
+		}
 
 		public bool commandLineArgumetnsConsumed = false;
 

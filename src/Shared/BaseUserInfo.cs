@@ -28,9 +28,9 @@ namespace Shared
 			set { player = value; }
 		}
 
-		public BaseOptionsInfo optionsInfo;
+		public BaseOptionsInfo optionsInfo = new BaseOptionsInfo();
 
-		protected BaseUserStats userStats;
+		protected BaseUserStats userStats = new BaseUserStats();
 		public BaseUserStats BaseUserStats { get { return userStats; } }
 
 		protected BaseAchievementsManager achievementsManager;

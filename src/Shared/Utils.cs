@@ -10,6 +10,7 @@ namespace Shared
     public class Utils
     {
         public const float Epsilon = 0.00001f;
+        public const float RadsPerSecondToRPM = 60.0f / (2.0f * Mathf.PI);
 
         private static KeyCode[] allKeyCodes;
         

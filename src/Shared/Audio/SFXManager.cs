@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Constants;
 using UnityEngine;
 using UnityEngine.Audio;
 

@@ -55,11 +55,11 @@ namespace Shared.Inputs
 		public bool[] ButtonPressedLastTick { get { return buttonPressedLastTick; } }
 		
 		/// <summary>
-		/// Sized by GamepadButtonType.Max, so every button enum value below Max must be usable as
+		/// Sized by GamepadButtonType.Count, so every button enum value below Count must be usable as
 		/// an index.
 		/// </summary>
-		private bool[] buttonPressed = new bool[(int)GamepadButtonType.Max];
-		private bool[] buttonPressedLastTick = new bool[(int)GamepadButtonType.Max];
+		private bool[] buttonPressed = new bool[(int)GamepadButtonType.Count];
+		private bool[] buttonPressedLastTick = new bool[(int)GamepadButtonType.Count];
 
 		/// <summary>
 		/// Defaults to true, so the directional pad overrides the left stick unless a caller turns
@@ -90,7 +90,7 @@ namespace Shared.Inputs
             Array.Copy(buttonPressed, buttonPressedLastTick, buttonPressed.Length);
 
             //Reset the pressed states
-            for (int i = 0; i < (int)GamepadButtonType.Max; i++)
+            for (int i = 0; i < (int)GamepadButtonType.Count; i++)
                 buttonPressed[i] = false;
 
             leftStickHorizontal = 0;
@@ -176,7 +176,7 @@ namespace Shared.Inputs
             rightTrigger = player.GetAxis(5);
 
             //Update buttons
-            for (int i = 0; i < (int)GamepadButtonType.Max; i++)
+            for (int i = 0; i < (int)GamepadButtonType.Count; i++)
                 buttonPressed[i] = GetButtonPressed(player, (GamepadButtonType)i);
 
             PostUpdate();

@@ -190,7 +190,7 @@ namespace Shared.Menus
 		{
 			Sprite result = null;
 
-			if(inputType != InputType.KeyboardMouse)
+			if(inputType != InputType.Keyboard)
 			{
 				result = xboxOneIcons.GetSprite(buttonType);
 			}

@@ -66,7 +66,7 @@ namespace Shared.Menus
                 }
 
 
-                if (inputType != InputType.KeyboardMouse || showButtonWithKeyboard)
+                if (inputType != InputType.Keyboard || showButtonWithKeyboard)
                 {
                     buttonSprite.gameObject.SetActive(true);
                     Sprite sprite = UUIButtonIconSprites.Instance.GetSpriteForButtonType(keyButtonType, inputType);

@@ -4,11 +4,6 @@ using UnityEngine;
 
 namespace Shared.MultiThread
 {
-	public delegate void TaskWorkDelegate(object argumentObj);
-
-	// If exception is null, there was no error executing the task
-	public delegate void TaskFinishedDelegate(object argumentObj, System.Exception exception);
-
 	/// <summary>
 	/// Singleton pool of worker threads that pull tasks from a shared FIFO list. Callbacks run on
 	/// worker threads, so they must not use the Unity API.
@@ -206,15 +201,12 @@ namespace Shared.MultiThread
 			if (threads == null)
 				return;
 			
-			for (int i = 0; i < threads.Length; ++i)
+			// Each worker leaves its loop once threads is null, after the task it is running.
+			lock (lockerObj)
 			{
-				// Thread.Abort can interrupt a task midway, and its finish callback is then
-				// skipped.
-				threads[i].thread.Abort();
-				threads[i] = null;
+				threads = null;
+				Monitor.PulseAll(lockerObj);
 			}
-
-			threads = null;
 		}
 
 		private static void WorkThread(object obj)
@@ -227,12 +219,12 @@ namespace Shared.MultiThread
 			Task task = new Task();
 
 			bool doWork;
-			while (true)
+			while (manager.threads != null)
 			{
 				lock (lockerObj)
 				{
 					// Release lock and reacquire on pulse
-					while (manager.pendingTasks.Count == 0)
+					while (manager.pendingTasks.Count == 0 && manager.threads != null)
 					{
 						// Wait sits in a loop to cope with wakeups when no task is queued.
 						Monitor.Wait(lockerObj);

@@ -197,7 +197,7 @@ namespace Shared.Networking
             int localPlayerIndex = -1;
             for (int i = 0; i < this.players.Count; ++i)
             {
-                if (this.players[i].Type == NetworkPlayer.PlayerType.Local)
+                if (this.players[i].Type == NetworkPlayerType.Local)
                 {
                     localPlayerIndex = i;
                     break;
@@ -223,7 +223,7 @@ namespace Shared.Networking
             NetworkPlayer player = null;
             for (int i = 0; i < this.players.Count && player == null; ++i)
             {
-                if (this.players[i].Type == NetworkPlayer.PlayerType.Local)
+                if (this.players[i].Type == NetworkPlayerType.Local)
                 {
                     player = this.players[i];
                 }

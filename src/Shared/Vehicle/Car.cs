@@ -67,7 +67,7 @@ namespace Shared.Vehicle
         #region public_fields
         // NOTE: If you change any of these parameters and you're using an already created car, you probably want to call the UpdateAfterUpgrades function.
         // Generic stuff
-        protected Inputs.InputType inputType = Inputs.InputType.HumanPlayer;
+        protected Inputs.InputType inputType = Inputs.InputType.Keyboard;
 
         public float rollingAngleToUseRealCenterOfMassDegs = 45f;
 

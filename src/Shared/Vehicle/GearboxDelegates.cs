@@ -1,5 +1,3 @@
 namespace Shared.Vehicle
 {
-    //Changing gear state
-    public delegate void GearboxDelegate(Gearbox gearbox);
 }
