@@ -44,7 +44,7 @@ namespace Shared.Maths
 
         public Vector2 GetPoint(float t)
         {
-            return Vector2.Lerp(start, end, t);
+            return start + t * (end - start);
         }
 
         /// <summary>
