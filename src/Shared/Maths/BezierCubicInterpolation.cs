@@ -179,9 +179,8 @@ namespace Shared.Maths
 				var lengthToTPairs = new List<KeyValuePair<float, float>>(divider);
 				lengthToTPairs.Add(new KeyValuePair<float, float>(0f, 0f));
 				T lastP = p0;
-				// The table stops at t = (divider - 1) / divider, and length covers only up to
-				// there. Every target stays below it because the last output is fixed at 1.
-				for(int i = 1; i < divider; ++i)
+				// The table runs up to t = 1, so length covers the whole curve.
+				for(int i = 1; i <= divider; ++i)
 				{
 					float t = i / (float) divider;
 					T p = Get(t);

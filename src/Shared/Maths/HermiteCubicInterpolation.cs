@@ -143,9 +143,8 @@ namespace Shared.Maths
 
             //compute approx length
             Vector3 prevP = p0;
-            // The last chord up to t = 1 is never added, so the estimated length and the table
-            // stop short of the curve end.
-            for (int i = 1; i < nDivs; ++i)
+            // The table runs up to t = 1, so distance covers the whole curve.
+            for (int i = 1; i <= nDivs; ++i)
             {
                 float t = i / (float)nDivs;
                 Vector3 p = Get(t);
