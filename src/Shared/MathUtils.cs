@@ -103,7 +103,7 @@ namespace Shared
             public static void CalculateOrthoNormalAxiiFwd( Vector3 fwd, out Vector3 right, out Vector3 up )
             {
                 // take left cross product and set the remaining axis
-                if ( Mathf.Abs( 1.0f - fwd.x ) > Mathf.Epsilon )
+                if ( Mathf.Abs( 1.0f - Mathf.Abs( fwd.x ) ) > Mathf.Epsilon )
                     right = new Vector3( 1f, 0, 0 );
                 else
                     right = new Vector3( 0, 0, 1f );
@@ -347,9 +347,9 @@ namespace Shared
 
                 if ( radius > Mathf.Epsilon )
                 {
-                    // This 3D inverse reads x as the sine and z as the cosine of yaw, which is not
-                    // the same axis convention as PolarToEuclideanCoords. Round trips between the
-                    // two do not return the same yaw.
+                    // The names are swapped (PolarToEuclideanCoords puts cos yaw in x and sin yaw
+                    // in z), but so are the Atan2 arguments: yaw = atan2(z, x), and round trips
+                    // return the same yaw.
                     float sinYaw = p.x / radius;
                     float sinPitch = p.y / radius;
                     float cosYaw = p.z / radius;
