@@ -27,4 +27,21 @@ public class LoggingTests
         Assert.Contains("[Sound] (Error) flush " + id, log);
         Assert.DoesNotContain("dropped " + id, log);
     }
+
+    [Fact]
+    public void QuittingTheGameShutsTheLogFileDown()
+    {
+        StartTests.StartGame(1f / 60f);
+        UnityEngine.PlayerLoop.Quit();
+        string id = Guid.NewGuid().ToString("N");
+        Logger.LogError(LogChannels.IO, "after quit " + id);
+        try
+        {
+            Assert.DoesNotContain(id, ReadLog());
+        }
+        finally
+        {
+            Logger.CreateLogFile();
+        }
+    }
 }

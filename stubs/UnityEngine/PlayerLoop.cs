@@ -56,7 +56,10 @@ namespace UnityEngine
         /// <summary>The host quits: OnApplicationQuit, PlayerPrefs saved, then every object destroyed.</summary>
         public static void Quit()
         {
-            ForEachActive(c => Send(c, "OnApplicationQuit"));
+            foreach (GameObject go in gameObjects.ToArray())
+                foreach (Component c in go.components.ToArray())
+                    if (!c.destroyed && c.awoken && (!(c is Behaviour b) || b.enabled) && go.activeInHierarchy)
+                        Send(c, "OnApplicationQuit");
             PlayerPrefs.Save();
             DestroyAll();
         }
