@@ -64,10 +64,13 @@ namespace UnityEngine
 
         public bool isPlaying { get { return isPlayingValue; } }
 
-        /// <summary>Plays from the current time (kept by Pause, 0 after Stop or the end).</summary>
+        /// <summary>
+        /// Plays from the current time (kept by Pause, 0 after Stop or the end); a disabled source
+        /// or one on an inactive object does not play.
+        /// </summary>
         public void Play()
         {
-            if (clip == null)
+            if (clip == null || !isActiveAndEnabled)
                 return;
             if (timeValue >= clip.length)
                 timeValue = 0f;
@@ -88,7 +91,8 @@ namespace UnityEngine
             timeValue = 0f;
         }
 
-        private void OnDisable() { Pause(); }
+        /// <summary>Disabling the source or deactivating its object stops it.</summary>
+        private void OnDisable() { Stop(); }
 
         /// <summary>Advances every playing source by one frame.</summary>
         internal static void Advance(float deltaTime)
