@@ -204,6 +204,7 @@ namespace Shared.Audio
             state = State.PlayingMusic;
             audioSources[0].Stop();
             PlayMainTheme(menuMusic);
+            musicMaxVol = audioSources[0].volume;
         }
 
         public void PlayGameTheme(int chapter)
