@@ -176,6 +176,7 @@ namespace UnityEngine
         public void SetColor(string propertyName, Color value) { values[propertyName] = value; }
         public Texture GetTexture(string propertyName) { return values.TryGetValue(propertyName, out object v) ? v as Texture : null; }
         public float GetFloat(string propertyName) { return values.TryGetValue(propertyName, out object v) && v is float f ? f : 0f; }
+        public Vector4 GetVector(string propertyName) { return values.TryGetValue(propertyName, out object v) && v is Vector4 f ? f : new Vector4(); }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
@@ -300,20 +301,61 @@ namespace UnityEngine
         public Bounds localBounds;
     }
 
-    public static class Graphics
+    /// <summary>One copy asked of Graphics.Blit: nothing is copied, the request is kept.</summary>
+    public struct BlitRecord
     {
-        /// <summary>Nothing is drawn.</summary>
-        public static void Blit(Texture source, RenderTexture dest) { }
-
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1) { }
+        public Texture source;
+        public RenderTexture destination;
+        public Material material;
     }
 
-    /// <summary>Immediate-mode drawing: nothing is drawn.</summary>
+    /// <summary>
+    /// What the scripts asked to draw, kept for the host to read as nothing is drawn: Count is the
+    /// running total, Since(count) what came after it. Only the latest entries are kept.
+    /// </summary>
+    public sealed class DrawLog<T>
+    {
+        private const int Keep = 4096;
+        private readonly List<T> entries = new List<T>();
+        private int dropped;
+
+        public int Count { get { return dropped + entries.Count; } }
+
+        public List<T> Since(int count) { return entries.GetRange(Math.Max(0, count - dropped), Count - Math.Max(count, dropped)); }
+
+        internal void Add(T entry)
+        {
+            entries.Add(entry);
+            if (entries.Count > 2 * Keep)
+            {
+                entries.RemoveRange(0, Keep);
+                dropped += Keep;
+            }
+        }
+    }
+
+    public static class Graphics
+    {
+        /// <summary>The host's view: the blits asked for (nothing is copied).</summary>
+        public static readonly DrawLog<BlitRecord> Blits = new DrawLog<BlitRecord>();
+
+        public static void Blit(Texture source, RenderTexture dest) { Blit(source, dest, null); }
+
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1)
+        {
+            Blits.Add(new BlitRecord { source = source, destination = dest, material = mat });
+        }
+    }
+
+    /// <summary>Immediate-mode drawing: nothing is drawn; the vertices given are logged.</summary>
     public static class GL
     {
         public const int TRIANGLES = 4;
         public const int TRIANGLE_STRIP = 5;
         public const int LINES = 1;
+
+        /// <summary>The host's view: the vertices given, in order.</summary>
+        public static readonly DrawLog<Vector3> Vertices = new DrawLog<Vector3>();
 
         public static void PushMatrix() { }
         public static void PopMatrix() { }
@@ -321,7 +363,7 @@ namespace UnityEngine
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Color(Color c) { }
-        public static void Vertex(Vector3 v) { }
+        public static void Vertex(Vector3 v) { Vertices.Add(v); }
     }
 
     public class GUIStyleState
@@ -339,12 +381,15 @@ namespace UnityEngine
         public GUIStyle label = new GUIStyle();
     }
 
-    /// <summary>Immediate-mode GUI: nothing is drawn.</summary>
+    /// <summary>Immediate-mode GUI: nothing is drawn; the label texts are logged.</summary>
     public static class GUI
     {
         public static GUISkin skin = new GUISkin();
 
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        /// <summary>The host's view: the label texts, in order.</summary>
+        public static readonly DrawLog<string> Labels = new DrawLog<string>();
+
+        public static void Label(Rect position, string text, GUIStyle style) { Labels.Add(text); }
     }
 
     /// <summary>Editor gizmos: nothing is drawn.</summary>
