@@ -38,15 +38,19 @@ public class MenuTests
             PlayerLoop.Frame(Dt);
     }
 
-    private static void Press(KeyCode key, int frames)
+    /// <summary>Held for one frame, released the next.</summary>
+    private static void Press(KeyCode key)
     {
         Input.SetState(key, true);
-        Frames(frames);
+        Frames(1);
         Input.SetState(key, false);
         Frames(1);
     }
 
-    /// <summary>The menu scene: event system, sound manager, the manager with its screens (hidden), each screen with buttons that slide in and a title that fades in.</summary>
+    /// <summary>
+    /// The menu scene: event system, sound manager, the manager with its screens (hidden), each
+    /// screen with buttons that slide in, the first one with a title that fades in.
+    /// </summary>
     private class MenuScene
     {
         public TestMenuManager manager;
@@ -134,22 +138,22 @@ public class MenuTests
         Assert.Equal(1f, scene.title.GetComponent<TMPro.TextMeshProUGUI>().color.a);
         Assert.Same(scene.buttons[0], scene.Selected);
 
-        Press(KeyCode.DownArrow, 1);
+        Press(KeyCode.DownArrow);
         Assert.Equal(1, scene.main.FocusedWidget);
         Assert.Same(scene.buttons[1], scene.Selected);
         Assert.Equal(1, scene.HoverSoundsPlaying);
 
         Frames(16);
-        Press(KeyCode.UpArrow, 1);
+        Press(KeyCode.UpArrow);
         Frames(16);
-        Press(KeyCode.UpArrow, 1);
+        Press(KeyCode.UpArrow);
         Assert.Equal(2, scene.main.FocusedWidget);
         Frames(16);
-        Press(KeyCode.DownArrow, 1);
+        Press(KeyCode.DownArrow);
         Assert.Same(scene.buttons[0], scene.Selected);
 
         Frames(16);
-        Press(KeyCode.Return, 1);
+        Press(KeyCode.Return);
         Frames(16);
         Assert.Equal(1, scene.clicks);
         Assert.Equal(ScreenFadeState.FadingOut, scene.main.FadingState);
@@ -371,7 +375,10 @@ public class MenuTests
         BaseGameSetupInfo.BaseInst.DefaultInputType = InputType.Controller1;
         PlayerLoop.Frame(Dt);
         Assert.Equal("pad_a", labelIcon.sprite.name);
-        key.UpdateKeySprite();
+        Assert.Equal("key_return", keyIcon.sprite.name);
+        // The key button follows on its next enable, as when its screen shows again.
+        key.gameObject.SetActive(false);
+        key.gameObject.SetActive(true);
         Assert.Equal("pad_a", keyIcon.sprite.name);
         // 30x12 into the 40x40 slot: the width limits, 4/3.
         Assert.Equal(40f, Size(labelIcon).x, 3);
