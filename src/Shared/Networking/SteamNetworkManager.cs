@@ -288,6 +288,8 @@ namespace Shared.Networking
 
                 state = State.Active;
                 AddLocalPlayer();
+                // Members already in the lobby raise no LobbyChatUpdate_t for the one who joins.
+                RefreshPlayersInLobby();
             }
             else
             {

@@ -1,0 +1,326 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Porting;
+using Rewired;
+using Shared;
+using Shared.Inputs;
+using Shared.Networking;
+using Steamworks;
+using UnityEngine;
+using Xunit;
+
+public class SteamTests
+{
+    [Fact]
+    public void LobbyCreatedListedJoinedAndMessagesDelivered()
+    {
+        using (GameRun game = new GameRun())
+        {
+            SteamNetworkManager network = Assert.IsType<SteamNetworkManager>(NetworkManager.Instance);
+            Assert.True(network.Initialized);
+            Lobby lobby = network.CreateLobby(Lobby.LobbyType.Public, 4);
+            bool? created = null;
+            lobby.LobbyCreationFinished += ok => created = ok;
+            Assert.Equal(Lobby.State.PendingCreation, lobby.LobbyState);
+            GameRun.Frames(2);
+            Assert.True(created);
+            Assert.Equal(Lobby.State.Active, lobby.LobbyState);
+
+            int listed = 0;
+            network.AvailableLobbyListUpdated += () => listed++;
+            Assert.True(network.RefreshAvailableLobbies(Lobby.LobbyType.Public));
+            GameRun.Frames(2);
+            Assert.Equal(1, listed);
+            Assert.Equal("Player's RacingGame Lobby", Assert.Single(network.AvailableLobbies).Name);
+
+            CSteamID lobbyId = ((SteamLobby)lobby).SteamLobbyId;
+            CSteamID rival = SteamHost.CreateUser("Rival");
+            int changes = 0;
+            lobby.LobbyMembersChanged += l => changes++;
+            Assert.True(SteamHost.JoinLobby(lobbyId, rival));
+            GameRun.Frames(2);
+            Assert.Equal(1, changes);
+            Assert.Equal(2, lobby.Players.Count);
+            NetworkPlayer remote = lobby.Players.Find(p => p.Type == NetworkPlayerType.Remote);
+            Assert.Equal("Rival", remote.Name);
+
+            Assert.True(lobby.SetLobbyData("track", 3));
+            int track = 0;
+            Assert.True(lobby.GetLobbyData("track", ref track));
+            Assert.Equal(3, track);
+            Assert.True(lobby.GetLocalPlayer().SetPlayerData("car", "red"));
+            string car = "";
+            Assert.True(network.GetLocalPlayer(lobby).GetPlayerData("car", ref car));
+            Assert.Equal("red", car);
+            SteamHost.SetLobbyMemberData(lobbyId, rival, "car", "blue");
+            Assert.True(remote.GetPlayerData("car", ref car));
+            Assert.Equal("blue", car);
+
+            var received = new List<string>();
+            network.P2PMessageReceived += (from, msg, size) => received.Add(from.Name + ":" + Encoding.UTF8.GetString(msg, 0, (int)size));
+            Assert.True(network.RequestP2PConnection(remote));
+            Assert.Equal(new byte[] { 42 }, SteamHost.ReceiveP2PPacket(rival));
+            Assert.True(network.SendP2PMessage(remote, Encoding.UTF8.GetBytes("go"), 2));
+            Assert.Equal("go", Encoding.UTF8.GetString(SteamHost.ReceiveP2PPacket(rival)));
+            SteamHost.SendP2PPacket(rival, Encoding.UTF8.GetBytes("ready"));
+            GameRun.Frames(1);
+            Assert.Equal(new[] { "Rival:ready" }, received);
+
+            CSteamID friend = SteamHost.CreateUser("Friend");
+            CSteamID other = SteamHost.CreateLobby(friend, ELobbyType.k_ELobbyTypePrivate, 4);
+            SteamHost.SetLobbyData(other, "name", "Friend's lobby");
+            int invites = 0;
+            network.GameInviteReceived += () => invites++;
+            SteamHost.InviteToLobby(friend, other);
+            GameRun.Frames(1);
+            Assert.Equal(1, invites);
+            Assert.Equal("Friend's lobby", network.LastInvite.Lobby.Name);
+            Assert.True(network.AcceptLastInvite());
+            GameRun.Frames(2);
+            Assert.Equal(Lobby.State.Active, network.Lobby.LobbyState);
+            NetworkPlayer owner = network.Lobby.Players.Find(p => p.Type == NetworkPlayerType.Remote);
+            Assert.Equal("Friend", owner.Name);
+            NetworkPlayer asking = null;
+            network.P2PConnectionRequest += p => asking = p;
+            SteamHost.SendP2PPacket(friend, Encoding.UTF8.GetBytes("hello"));
+            GameRun.Frames(1);
+            Assert.Same(owner, asking);
+            Assert.True(network.AcceptP2PConnection(owner));
+            GameRun.Frames(1);
+            Assert.Equal(new[] { "Rival:ready", "Friend:hello" }, received);
+
+            network.LeaveCurrentLobby();
+            Assert.Null(network.Lobby);
+        }
+    }
+
+    [Fact]
+    public void SteamStartsWithTheGameAndFollowsOverlayControllersAndUser()
+    {
+        using (GameRun game = new GameRun())
+        {
+            SteamAppManager app = SteamAppManager.Instance;
+            Assert.True(app.SteamInitialized);
+
+            int overlayEvents = 0;
+            app.SteamOverlayActivatedEvent += a => overlayEvents++;
+            SteamFriends.ActivateGameOverlayInviteDialog(CSteamID.Nil);
+            GameRun.Frames(1);
+            Assert.True(app.OverlayActive);
+            SteamHost.CloseOverlay();
+            GameRun.Frames(1);
+            Assert.False(app.OverlayActive);
+            Assert.Equal(2, overlayEvents);
+
+            Player player = new Player(0);
+            Joystick pad = new Joystick(0);
+            player.controllers.AddJoystick(pad);
+            BaseGameSetupInfo.BaseInst.userInfo.RewiredPlayer = player;
+            var disconnected = new List<string>();
+            app.UserControllerDisconnectedEvent += a => disconnected.Add("user");
+            app.ControllerDisconnectedEvent += (a, id) => disconnected.Add("pad " + id);
+            ReInput.DisconnectJoystick(new Joystick(3));
+            ReInput.DisconnectJoystick(pad);
+            Assert.Equal(new[] { "pad 3", "user", "pad 0" }, disconnected);
+
+            bool? signedIn = null;
+            Assert.True(GenericUserManager.Instance.UserSignIn(InputType.Keyboard, (ok, sender) => signedIn = ok && sender == GenericUserManager.Instance));
+            Assert.True(signedIn);
+            Assert.Equal(InputType.Keyboard, GenericUserManager.Instance.DefaultInputType);
+
+            string oldName = Environment.GetEnvironmentVariable("STEAM_PERSONA_NAME");
+            Environment.SetEnvironmentVariable("STEAM_PERSONA_NAME", "Racer X");
+            try
+            {
+                BaseGameSetupInfo.BaseInst.userInfo.AcquireUserName();
+                Assert.Equal("Racer X", BaseGameSetupInfo.BaseInst.userInfo.PlayerName);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("STEAM_PERSONA_NAME", oldName);
+            }
+        }
+    }
+
+    private sealed class RaceStats : BaseUserStats
+    {
+        public int wins;
+        public override void Serialize(Shared.Serialization.IBasicSerializer serializer, string attribName)
+        {
+            serializer.StartObject(attribName);
+            serializer.Serialize("wins", wins);
+            serializer.EndObject(attribName);
+        }
+        public override bool Deserialize(Shared.Serialization.IBasicDeserializer deserializer)
+        {
+            return deserializer.Deserialize("wins", ref wins);
+        }
+    }
+
+    private sealed class WinsAchievement : BaseAchievement
+    {
+        private readonly string steamName;
+        private readonly int wins;
+        public WinsAchievement(BaseAchievementsManager manager, string steamName, int wins) : base(manager) { this.steamName = steamName; this.wins = wins; }
+        public override int AchievementType { get { return wins; } }
+        public override string AchievementName { get { return steamName; } }
+        public override string AchievementDesc { get { return ""; } }
+        public override int PSNAchievementId { get { return 0; } }
+        public override string SteamAchievementName { get { return steamName; } }
+        public override bool MustUnlock(BaseUserStats stats) { return ((RaceStats)stats).wins >= wins; }
+    }
+
+    private sealed class RaceAchievements : BaseAchievementsManager
+    {
+        public override void CreateAchievements()
+        {
+            achievements = new BaseAchievement[] { new WinsAchievement(this, "WIN_100", 100), new WinsAchievement(this, "WIN_3", 3), new WinsAchievement(this, "WIN_10", 10) };
+        }
+        public BaseAchievement this[int i] { get { return achievements[i]; } }
+    }
+
+    /// <summary>The game's own user info: its stats and its achievements.</summary>
+    private sealed class RaceUserInfo : BaseUserInfo
+    {
+        public RaceUserInfo() { userStats = new RaceStats(); achievementsManager = new RaceAchievements(); }
+        public RaceStats Stats { get { return (RaceStats)userStats; } }
+        public RaceAchievements Achievements { get { return (RaceAchievements)achievementsManager; } }
+    }
+
+    [Fact]
+    public void AchievementsFollowSteamAndLoadedStatsAfterProfileLoad()
+    {
+        using (GameRun game = new GameRun())
+        {
+            RaceUserInfo saved = new RaceUserInfo();
+            saved.Stats.wins = 5;
+            bool written = false;
+            BaseUserInfo.Save(saved, (u, r) => written = true);
+            GameRun.Until(() => written);
+
+            game.Start();
+            // A previous session unlocked WIN_100 in Steam.
+            SteamUserStats.RequestCurrentStats();
+            GameRun.Frames(1);
+            Assert.True(SteamUserStats.SetAchievement("WIN_100"));
+
+            RaceUserInfo user = new RaceUserInfo();
+            BaseGameSetupInfo.BaseInst.userInfo = user;
+            Shared.IO.SaveResult? loaded = null;
+            BaseUserInfo.Load(user, (u, r) => loaded = r);
+            GameRun.Until(() => loaded != null);
+            GameRun.Frames(1);
+            Assert.Equal(Shared.IO.SaveResult.Ok, loaded);
+            Assert.Equal(5, user.Stats.wins);
+
+            bool inSteam;
+            Assert.True(user.Achievements[0].Unlocked);
+            Assert.True(user.Achievements[1].Unlocked);
+            Assert.True(SteamUserStats.GetAchievement("WIN_3", out inSteam) && inSteam);
+            Assert.False(user.Achievements[2].Unlocked);
+            Assert.True(SteamUserStats.GetAchievement("WIN_10", out inSteam) && !inSteam);
+        }
+    }
+
+    private static SteamLobby CreateLobby(NetworkManager network)
+    {
+        Lobby lobby = network.CreateLobby(Lobby.LobbyType.Public, 4);
+        GameRun.Frames(2);
+        Assert.Equal(Lobby.State.Active, lobby.LobbyState);
+        return (SteamLobby)lobby;
+    }
+
+    [Fact]
+    public void PendingLobbyTimesOutWhenSteamDoesNotAnswer()
+    {
+        using (GameRun game = new GameRun())
+        {
+            NetworkManager network = NetworkManager.Instance;
+            CSteamID owner = SteamHost.CreateUser("Owner");
+            CSteamID other = SteamHost.CreateLobby(owner, ELobbyType.k_ELobbyTypePublic, 4);
+            SteamManager.Instance.enabled = false;   // Steam stops answering
+
+            var results = new List<string>();
+            Lobby creating = network.CreateLobby(Lobby.LobbyType.Public, 4);
+            creating.LobbyCreationFinished += ok => results.Add("created " + ok);
+            GameRun.Frames(60 * 29);
+            Assert.Equal(Lobby.State.PendingCreation, creating.LobbyState);
+            GameRun.Frames(60 * 2);
+            Assert.Equal(new[] { "created False" }, results);
+            Assert.False(creating.IsValid);
+            Assert.StartsWith("Error creating lobby: timeout", network.LastError);
+
+            Lobby joining = network.JoinLobby(new SteamLobbyInfo("", other));
+            joining.EnterLobbyEvent += ok => results.Add("entered " + ok);
+            Assert.Equal(Lobby.State.PendingJoining, joining.LobbyState);
+            GameRun.Frames(60 * 31);
+            Assert.Equal(new[] { "created False", "entered False" }, results);
+            Assert.Equal(Lobby.State.Invalid, joining.LobbyState);
+        }
+    }
+
+    [Fact]
+    public void JoinRefusedOrLeftLobbyIsInvalid()
+    {
+        using (GameRun game = new GameRun())
+        {
+            NetworkManager network = NetworkManager.Instance;
+            CSteamID owner = SteamHost.CreateUser("Owner");
+            CSteamID closed = SteamHost.CreateLobby(owner, ELobbyType.k_ELobbyTypePrivate, 4);
+            bool? entered = null;
+            Lobby refused = network.JoinLobby(new SteamLobbyInfo("", closed));
+            refused.EnterLobbyEvent += ok => entered = ok;
+            GameRun.Frames(2);
+            Assert.False(entered);
+            Assert.Equal(Lobby.State.Invalid, refused.LobbyState);
+            Assert.Contains("NotAllowed", network.LastError);
+
+            SteamLobby lobby = CreateLobby(network);
+            CSteamID lobbyId = lobby.SteamLobbyId;
+            SteamHost.JoinLobby(lobbyId, owner);
+            GameRun.Frames(1);
+            network.LeaveCurrentLobby();
+            Assert.Null(network.Lobby);
+            Assert.Equal(Lobby.State.Invalid, lobby.LobbyState);
+            Assert.Empty(lobby.Players);
+            // The one left behind owns the lobby now.
+            Assert.True(SteamHost.SetLobbyData(lobbyId, "k", "v"));
+        }
+    }
+
+    [Fact]
+    public void P2PRequestsHeardFromLobbyMembersOnly()
+    {
+        using (GameRun game = new GameRun())
+        {
+            NetworkManager network = NetworkManager.Instance;
+            SteamLobby lobby = CreateLobby(network);
+            CSteamID member = SteamHost.CreateUser("Member");
+            CSteamID stranger = SteamHost.CreateUser("Stranger");
+            SteamHost.JoinLobby(lobby.SteamLobbyId, member);
+            GameRun.Frames(1);
+
+            var events = new List<string>();
+            network.P2PConnectionRequest += p => events.Add("request " + p.Name);
+            network.P2PMessageReceived += (from, msg, size) => events.Add("message " + from.Name + " " + size);
+            SteamHost.SendP2PPacket(stranger, new byte[] { 1, 2 });
+            SteamHost.SendP2PPacket(member, new byte[] { 42 });   // the connection request packet
+            SteamHost.SendP2PPacket(member, new byte[] { 1, 2, 3 });
+            GameRun.Frames(2);
+            Assert.Equal(new[] { "request Member" }, events);
+
+            Assert.True(network.AcceptP2PConnection(lobby.FindPlayerById(member)));
+            GameRun.Frames(1);
+            Assert.Equal(new[] { "request Member", "message Member 3" }, events);
+
+            lobby.AutoAcceptP2PConnections = true;
+            CSteamID late = SteamHost.CreateUser("Late");
+            SteamHost.JoinLobby(lobby.SteamLobbyId, late);
+            GameRun.Frames(1);
+            SteamHost.SendP2PPacket(late, new byte[] { 7 });
+            GameRun.Frames(2);
+            Assert.Equal(new[] { "request Member", "message Member 3", "message Late 1" }, events);
+        }
+    }
+}
