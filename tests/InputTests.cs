@@ -35,7 +35,7 @@ public class InputTests
         Assert.True(keyboard.aJustReleased && pad.bJustReleased);
 
         GamepadVibrationController rumble = GamepadVibrationController.Create();
-        Player player = new Player(0);
+        Player player = new Player();
         Joystick joystick = new Joystick(0);
         player.controllers.AddJoystick(joystick);
         rumble.StartVibration(player, 0.6f, 0.5f);
@@ -98,8 +98,8 @@ public class InputTests
     {
         PlayerLoop.Reset();
         GamepadVibrationController rumble = GamepadVibrationController.Create();
-        Player player = new Player(0);
-        Joystick motors = new Joystick(0, "Pad", 2), none = new Joystick(1, "Wheel", 0);
+        Player player = new Player();
+        Joystick motors = new Joystick(0, 2), none = new Joystick(1, 0);
         player.controllers.AddJoystick(motors);
         player.controllers.AddJoystick(none);
         rumble.StartVibration(player, 0.8f, 3f);

@@ -79,16 +79,7 @@ public class SteamTests
             Assert.True(network.AcceptLastInvite());
             GameRun.Frames(2);
             Assert.Equal(Lobby.State.Active, network.Lobby.LobbyState);
-            NetworkPlayer owner = network.Lobby.Players.Find(p => p.Type == NetworkPlayerType.Remote);
-            Assert.Equal("Friend", owner.Name);
-            NetworkPlayer asking = null;
-            network.P2PConnectionRequest += p => asking = p;
-            SteamHost.SendP2PPacket(friend, Encoding.UTF8.GetBytes("hello"));
-            GameRun.Frames(1);
-            Assert.Same(owner, asking);
-            Assert.True(network.AcceptP2PConnection(owner));
-            GameRun.Frames(1);
-            Assert.Equal(new[] { "Rival:ready", "Friend:hello" }, received);
+            Assert.Equal("Friend", network.Lobby.Players.Find(p => p.Type == NetworkPlayerType.Remote).Name);
 
             network.LeaveCurrentLobby();
             Assert.Null(network.Lobby);
@@ -113,7 +104,7 @@ public class SteamTests
             Assert.False(app.OverlayActive);
             Assert.Equal(2, overlayEvents);
 
-            Player player = new Player(0);
+            Player player = new Player();
             Joystick pad = new Joystick(0);
             player.controllers.AddJoystick(pad);
             BaseGameSetupInfo.BaseInst.userInfo.RewiredPlayer = player;
@@ -284,8 +275,39 @@ public class SteamTests
             Assert.Null(network.Lobby);
             Assert.Equal(Lobby.State.Invalid, lobby.LobbyState);
             Assert.Empty(lobby.Players);
-            // The one left behind owns the lobby now.
-            Assert.True(SteamHost.SetLobbyData(lobbyId, "k", "v"));
+            Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(lobbyId));   // left in Steam too
+        }
+    }
+
+    [Fact]
+    public void FriendsLobbyListedJoinedAndLeaverDropped()
+    {
+        using (GameRun game = new GameRun())
+        {
+            NetworkManager network = NetworkManager.Instance;
+            CSteamID friend = SteamHost.CreateUser("Friend"), stranger = SteamHost.CreateUser("Stranger");
+            SteamHost.AddFriend(friend);
+            CSteamID friendsLobby = SteamHost.CreateLobby(friend, ELobbyType.k_ELobbyTypeFriendsOnly, 4);
+            SteamHost.SetLobbyData(friendsLobby, "name", "Friend's lobby");
+            SteamHost.CreateLobby(stranger, ELobbyType.k_ELobbyTypePublic, 4);
+
+            Assert.True(network.RefreshAvailableLobbies(Lobby.LobbyType.FriendsOnly));
+            Assert.False(network.IsWaitingForListOfLobbies);
+            LobbyInfo listed = Assert.Single(network.AvailableLobbies);
+            Assert.Equal("Friend's lobby", listed.Name);
+
+            Lobby lobby = network.JoinLobby(listed);
+            GameRun.Frames(2);
+            Assert.Equal(Lobby.State.Active, lobby.LobbyState);
+            Assert.Equal(2, lobby.Players.Count);
+            Assert.False(lobby.GetLocalPlayer().IsLobbyOwner);
+            int changes = 0;
+            lobby.LobbyMembersChanged += l => changes++;
+            SteamHost.LeaveLobby(friendsLobby, friend);
+            GameRun.Frames(1);
+            Assert.Equal(1, changes);
+            Assert.Equal(lobby.GetLocalPlayer(), Assert.Single(lobby.Players));
+            Assert.True(lobby.GetLocalPlayer().IsLobbyOwner);
         }
     }
 

@@ -3,14 +3,13 @@ using UnityEngine;
 using Steamworks;
 
 /// <summary>
-/// Keeps the Steam API running for the game: Awake starts it (one instance; a second one destroys
-/// its own object), Update pumps SteamAPI.RunCallbacks, OnDestroy or OnApplicationQuit stops it.
+/// Keeps Steam running for the game: Awake starts it (one instance; a second destroys its own
+/// object), Update pumps SteamAPI.RunCallbacks, OnDestroy or OnApplicationQuit stops it.
 /// </summary>
 public class SteamManager : MonoBehaviour
 {
     private static SteamManager s_instance;
     private static bool s_shutDown;
-
     private bool initialized;
 
     /// <summary>The live instance, made on a new GameObject when there is none.</summary>
@@ -24,13 +23,11 @@ public class SteamManager : MonoBehaviour
         }
     }
 
-    /// <summary>True while a live instance has started the API.</summary>
     public static bool Initialized
     {
         get { return s_instance != null && s_instance.initialized; }
     }
 
-    /// <summary>True once the instance has stopped the API (until a new instance starts it).</summary>
     public static bool IsShutDown
     {
         get { return s_shutDown; }
@@ -38,24 +35,21 @@ public class SteamManager : MonoBehaviour
 
     private void Awake()
     {
-        if (s_instance != null && s_instance != this)
+        if (s_instance != null)
         {
             Destroy(gameObject);
             return;
         }
         s_instance = this;
         DontDestroyOnLoad(gameObject);
-
         initialized = SteamAPI.Init();
-        if (initialized)
-            s_shutDown = false;
+        s_shutDown = false;
     }
 
     private void Update()
     {
-        if (!initialized)
-            return;
-        SteamAPI.RunCallbacks();
+        if (initialized)
+            SteamAPI.RunCallbacks();
     }
 
     private void OnApplicationQuit()
@@ -80,7 +74,7 @@ public class SteamManager : MonoBehaviour
         s_shutDown = true;
     }
 
-    /// <summary>For SteamHost.Reset: forget the instance and the shut-down flag.</summary>
+    /// <summary>For SteamHost.Reset: no instance, not shut down.</summary>
     internal static void ResetStatics()
     {
         if (s_instance != null)

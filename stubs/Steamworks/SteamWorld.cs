@@ -1,118 +1,62 @@
 // Stand-in for the Steamworks.NET wrapper and the Steam client: an in-process fake, no Steam here. This file: the state of the fake Steam (users, lobbies, packets, achievements).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 
 namespace Steamworks
 {
-    /// <summary>A user played by the host side (SteamHost): it has no callbacks of its own.</summary>
-    internal sealed class SimUser
-    {
-        internal CSteamID Id;
-        internal string Name;
-        internal bool Friend;
-        internal bool Online = true;
-        /// <summary>Packets the local user sent to this user, oldest first.</summary>
-        internal readonly List<P2PPacket> Inbox = new List<P2PPacket>();
-    }
-
     internal sealed class LobbyRecord
     {
         internal CSteamID Id;
+        internal CSteamID Owner;
         internal ELobbyType Type;
         internal int MaxMembers;
-        internal CSteamID Owner;
         internal readonly List<CSteamID> Members = new List<CSteamID>();
         internal readonly Dictionary<string, string> Data = new Dictionary<string, string>();
-        internal readonly Dictionary<ulong, Dictionary<string, string>> MemberData = new Dictionary<ulong, Dictionary<string, string>>();
-        /// <summary>Users invited to this lobby (they may join even a private lobby).</summary>
-        internal readonly HashSet<ulong> Invited = new HashSet<ulong>();
+        internal readonly Dictionary<CSteamID, Dictionary<string, string>> MemberData = new Dictionary<CSteamID, Dictionary<string, string>>();
+        /// <summary>Users invited to this lobby: they may enter it whatever its type.</summary>
+        internal readonly HashSet<CSteamID> Invited = new HashSet<CSteamID>();
     }
 
     internal struct P2PPacket
     {
-        internal CSteamID Sender;
+        internal CSteamID From;
+        internal CSteamID To;
         internal int Channel;
         internal byte[] Data;
     }
 
     /// <summary>
-    /// Everything the fake Steam knows. All access goes through Gate. Events for the local user are
-    /// queued on CallbackQueue and reach it at the next SteamAPI.RunCallbacks.
+    /// Everything the fake Steam knows: the local user (the game), the simulated users the host
+    /// side (SteamHost) plays, lobbies, packets and achievements. Used from the main thread, like
+    /// Steam by the game. Events for the local user reach it at the next SteamAPI.RunCallbacks.
     /// </summary>
     internal static class SteamWorld
     {
-        internal static readonly object Gate = new object();
+        internal static bool Initialized;
+        internal static readonly CSteamID LocalUser = UserId(1);
 
-        /// <summary>True between SteamAPI.Init and SteamAPI.Shutdown.</summary>
-        internal static volatile bool Initialized;
-
-        private static CSteamID localUser = CSteamID.Nil;
-
-        internal static readonly Dictionary<ulong, SimUser> Users = new Dictionary<ulong, SimUser>();
-        /// <summary>Friends of the local user, in the order they were added.</summary>
+        /// <summary>Simulated users and their persona names.</summary>
+        internal static readonly Dictionary<CSteamID, string> Users = new Dictionary<CSteamID, string>();
         internal static readonly List<CSteamID> Friends = new List<CSteamID>();
-        /// <summary>Open lobbies, in creation order.</summary>
         internal static readonly List<LobbyRecord> Lobbies = new List<LobbyRecord>();
         /// <summary>The answer to the last RequestLobbyList.</summary>
         internal static readonly List<CSteamID> LobbyList = new List<CSteamID>();
-
-        /// <summary>Packets for the local user, oldest first (loopback ones included).</summary>
-        internal static readonly List<P2PPacket> LocalInbox = new List<P2PPacket>();
-        /// <summary>Users the local user has a session with: accepted, or sent to first.</summary>
-        internal static readonly HashSet<ulong> OpenSessions = new HashSet<ulong>();
+        /// <summary>Packets not yet read, to the local user or to simulated users, oldest first.</summary>
+        internal static readonly List<P2PPacket> Packets = new List<P2PPacket>();
+        /// <summary>Users the local user has a session with: accepted, or sent to.</summary>
+        internal static readonly HashSet<CSteamID> Sessions = new HashSet<CSteamID>();
         /// <summary>Users whose P2PSessionRequest_t was raised and not yet accepted.</summary>
-        internal static readonly HashSet<ulong> RequestedSessions = new HashSet<ulong>();
-        /// <summary>Targets a P2PSessionConnectFail_t was raised for (once until they are reachable again).</summary>
-        internal static readonly HashSet<ulong> FailedTargets = new HashSet<ulong>();
-
+        internal static readonly HashSet<CSteamID> Requested = new HashSet<CSteamID>();
         internal static bool OverlayOpen;
-
         internal static bool StatsReceived;
         internal static readonly Dictionary<string, bool> Achievements = new Dictionary<string, bool>();
-        /// <summary>Achievements unlocked since the last StoreStats.</summary>
-        internal static readonly List<string> UnstoredAchievements = new List<string>();
-
-        /// <summary>Bytes of finished FileReadAsync calls, until FileReadAsyncComplete takes them.</summary>
-        internal static readonly Dictionary<ulong, byte[]> AsyncReads = new Dictionary<ulong, byte[]>();
-
-        private const uint FirstSimAccount = 1001;
-        private static uint nextSimAccount = FirstSimAccount;
-        private static uint nextLobbyAccount = 1;
-
-        /// <summary>
-        /// The local user: env STEAM_USER_ID (a 64-bit number) or, by default, account 1 of an
-        /// individual account. Fixed for the process once read.
-        /// </summary>
-        internal static CSteamID LocalUser
-        {
-            get
-            {
-                lock (Gate)
-                {
-                    if (!localUser.IsValid())
-                    {
-                        ulong value;
-                        string text = Environment.GetEnvironmentVariable("STEAM_USER_ID");
-                        if (!string.IsNullOrEmpty(text) && ulong.TryParse(text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out value) && value != 0UL)
-                            localUser = new CSteamID(value);
-                        else
-                            localUser = CSteamID.Compose(1, 1, 1);
-                    }
-                    return localUser;
-                }
-            }
-        }
+        private static uint lastUser = 1000, lastLobby;
 
         /// <summary>Env STEAM_PERSONA_NAME, or "Player".</summary>
         internal static string PersonaName
         {
-            get
-            {
-                string name = Environment.GetEnvironmentVariable("STEAM_PERSONA_NAME");
-                return string.IsNullOrEmpty(name) ? "Player" : name;
-            }
+            get { return Setting("STEAM_PERSONA_NAME") ?? "Player"; }
         }
 
         /// <summary>Env STEAM_APP_ID, or 1.</summary>
@@ -120,79 +64,40 @@ namespace Steamworks
         {
             get
             {
-                uint value;
-                string text = Environment.GetEnvironmentVariable("STEAM_APP_ID");
-                if (!string.IsNullOrEmpty(text) && uint.TryParse(text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out value) && value != 0u)
-                    return new AppId_t(value);
-                return new AppId_t(1u);
+                uint id;
+                return new AppId_t(uint.TryParse(Setting("STEAM_APP_ID"), out id) && id != 0 ? id : 1u);
             }
         }
 
-        internal static CGameID GameId
-        {
-            get { return new CGameID(AppId); }
-        }
-
-        /// <summary>Env STEAM_CLOUD_DIR, or "steam_cloud" under the current directory.</summary>
+        /// <summary>Env STEAM_CLOUD_DIR, or "steam_cloud" under the working folder.</summary>
         internal static string CloudDir
         {
-            get
-            {
-                string dir = Environment.GetEnvironmentVariable("STEAM_CLOUD_DIR");
-                if (string.IsNullOrEmpty(dir))
-                    dir = Path.Combine(Directory.GetCurrentDirectory(), "steam_cloud");
-                return dir;
-            }
+            get { return Setting("STEAM_CLOUD_DIR") ?? Path.Combine(Directory.GetCurrentDirectory(), "steam_cloud"); }
         }
 
-        internal static bool IsLocal(CSteamID id)
+        private static string Setting(string name)
         {
-            return id.IsValid() && id == LocalUser;
+            string value = Environment.GetEnvironmentVariable(name);
+            return string.IsNullOrEmpty(value) ? null : value;
         }
 
-        internal static SimUser FindUser(CSteamID id)
+        /// <summary>Universe 1, individual account, desktop instance.</summary>
+        private static CSteamID UserId(uint account)
         {
-            SimUser user;
-            return Users.TryGetValue(id.m_SteamID, out user) ? user : null;
+            return new CSteamID((1UL << 56) | (1UL << 52) | (1UL << 32) | account);
         }
 
-        internal static LobbyRecord FindLobby(CSteamID id)
+        internal static CSteamID NewUser(string name)
         {
-            if (!id.IsValid())
-                return null;
-            for (int i = 0; i < Lobbies.Count; ++i)
-            {
-                if (Lobbies[i].Id == id)
-                    return Lobbies[i];
-            }
-            return null;
+            CSteamID id = UserId(++lastUser);
+            Users[id] = name ?? "";
+            return id;
         }
 
-        internal static bool LocalIsMember(LobbyRecord lobby)
-        {
-            return lobby != null && lobby.Members.Contains(LocalUser);
-        }
-
-        internal static SimUser NewUser(string name)
-        {
-            CSteamID id;
-            do
-            {
-                id = CSteamID.Compose(1, 1, nextSimAccount++);
-            }
-            while (id == LocalUser || Users.ContainsKey(id.m_SteamID));
-            SimUser user = new SimUser();
-            user.Id = id;
-            user.Name = name ?? "";
-            Users.Add(id.m_SteamID, user);
-            return user;
-        }
-
-        /// <summary>Makes a lobby with owner as its only member.</summary>
         internal static LobbyRecord NewLobby(CSteamID owner, ELobbyType type, int maxMembers)
         {
             LobbyRecord lobby = new LobbyRecord();
-            lobby.Id = CSteamID.Compose(8, 0, nextLobbyAccount++);
+            lobby.Id = new CSteamID((1UL << 56) | (8UL << 52) | ++lastLobby);
             lobby.Type = type;
             lobby.MaxMembers = maxMembers;
             lobby.Owner = owner;
@@ -201,202 +106,127 @@ namespace Steamworks
             return lobby;
         }
 
-        /// <summary>The lobby a simulated user shows in its game info: the latest public or friends-only one it is in.</summary>
-        internal static CSteamID ShownLobbyOf(CSteamID user)
+        internal static LobbyRecord FindLobby(CSteamID id)
         {
-            for (int i = Lobbies.Count - 1; i >= 0; --i)
-            {
-                LobbyRecord lobby = Lobbies[i];
-                if ((lobby.Type == ELobbyType.k_ELobbyTypePublic || lobby.Type == ELobbyType.k_ELobbyTypeFriendsOnly)
-                    && lobby.Members.Contains(user))
-                    return lobby.Id;
-            }
-            return CSteamID.Nil;
+            return Lobbies.Find(l => l.Id == id);
         }
 
-        internal static bool IsInAnyLobby(CSteamID user)
+        /// <summary>The lobby if the local user is in it, else null: only members see members.</summary>
+        internal static LobbyRecord Joined(CSteamID id)
         {
-            for (int i = 0; i < Lobbies.Count; ++i)
-            {
-                if (Lobbies[i].Members.Contains(user))
-                    return true;
-            }
-            return false;
+            LobbyRecord lobby = FindLobby(id);
+            return lobby != null && lobby.Members.Contains(LocalUser) ? lobby : null;
         }
 
-        /// <summary>
-        /// Whether user may enter lobby: public and invisible lobbies admit anyone, friends-only
-        /// ones a friend of a member or an invited user, private ones only invited users.
-        /// </summary>
-        internal static EChatRoomEnterResponse CheckEntry(LobbyRecord lobby, CSteamID user)
+        /// <summary>Whether the local user may enter (see ELobbyType; an invite opens any lobby).</summary>
+        internal static EChatRoomEnterResponse CheckEntry(LobbyRecord lobby)
         {
             if (lobby == null)
                 return EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
-            if (lobby.Members.Contains(user))
+            if (lobby.Members.Contains(LocalUser))
                 return EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
             if (lobby.Members.Count >= lobby.MaxMembers)
                 return EChatRoomEnterResponse.k_EChatRoomEnterResponseFull;
-            bool invited = lobby.Invited.Contains(user.m_SteamID);
-            switch (lobby.Type)
-            {
-                case ELobbyType.k_ELobbyTypePublic:
-                case ELobbyType.k_ELobbyTypeInvisible:
-                    return EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
-                case ELobbyType.k_ELobbyTypeFriendsOnly:
-                    if (invited || HasFriendAmong(user, lobby.Members))
-                        return EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
-                    return EChatRoomEnterResponse.k_EChatRoomEnterResponseNotAllowed;
-                default:
-                    return invited ? EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess : EChatRoomEnterResponse.k_EChatRoomEnterResponseNotAllowed;
-            }
+            bool allowed = lobby.Invited.Contains(LocalUser) || lobby.Type == ELobbyType.k_ELobbyTypePublic
+                || lobby.Type == ELobbyType.k_ELobbyTypeInvisible
+                || (lobby.Type == ELobbyType.k_ELobbyTypeFriendsOnly && lobby.Members.Exists(Friends.Contains));
+            return allowed ? EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess : EChatRoomEnterResponse.k_EChatRoomEnterResponseNotAllowed;
         }
 
-        /// <summary>Friendship here is only between the local user and simulated users.</summary>
-        private static bool HasFriendAmong(CSteamID user, List<CSteamID> members)
-        {
-            for (int i = 0; i < members.Count; ++i)
-            {
-                CSteamID other = members[i];
-                if (IsLocal(user) && Friends.Contains(other))
-                    return true;
-                if (IsLocal(other) && Friends.Contains(user))
-                    return true;
-            }
-            return false;
-        }
-
-        /// <summary>Adds user to lobby and tells the local user, if it is a member and not the one entering.</summary>
+        /// <summary>The local user hears of others entering a lobby it is in.</summary>
         internal static void AddMember(LobbyRecord lobby, CSteamID user)
         {
-            if (lobby.Members.Contains(user))
-                return;
             lobby.Members.Add(user);
-            lobby.Invited.Remove(user.m_SteamID);
-            if (!IsLocal(user) && LocalIsMember(lobby))
+            if (user != LocalUser)
                 PostChatUpdate(lobby, user, EChatMemberStateChange.k_EChatMemberStateChangeEntered);
         }
 
-        /// <summary>
-        /// Removes user and its member data; the first remaining member becomes owner if the owner
-        /// left; an empty lobby is closed. The local user hears of it if it is still a member.
-        /// </summary>
-        internal static void RemoveMember(LobbyRecord lobby, CSteamID user, EChatMemberStateChange change)
+        /// <summary>Its member data goes; the next member owns the lobby if the owner left; an empty lobby closes.</summary>
+        internal static void RemoveMember(LobbyRecord lobby, CSteamID user)
         {
             if (!lobby.Members.Remove(user))
                 return;
-            lobby.MemberData.Remove(user.m_SteamID);
+            lobby.MemberData.Remove(user);
             if (lobby.Members.Count == 0)
-            {
                 Lobbies.Remove(lobby);
-                return;
-            }
-            if (lobby.Owner == user)
+            else if (lobby.Owner == user)
                 lobby.Owner = lobby.Members[0];
-            if (LocalIsMember(lobby))
-                PostChatUpdate(lobby, user, change);
+            PostChatUpdate(lobby, user, EChatMemberStateChange.k_EChatMemberStateChangeLeft);
         }
 
         private static void PostChatUpdate(LobbyRecord lobby, CSteamID user, EChatMemberStateChange change)
         {
+            if (!lobby.Members.Contains(LocalUser))
+                return;
             LobbyChatUpdate_t update = new LobbyChatUpdate_t();
             update.m_ulSteamIDLobby = lobby.Id.m_SteamID;
             update.m_ulSteamIDUserChanged = user.m_SteamID;
-            update.m_ulSteamIDMakingChange = user.m_SteamID;
             update.m_rgfChatMemberStateChange = (uint)change;
             CallbackQueue.Post(update);
         }
 
-        /// <summary>Stores member's value for key in lobby.</summary>
         internal static void SetMemberValue(LobbyRecord lobby, CSteamID member, string key, string value)
         {
             Dictionary<string, string> data;
-            if (!lobby.MemberData.TryGetValue(member.m_SteamID, out data))
-            {
-                data = new Dictionary<string, string>();
-                lobby.MemberData.Add(member.m_SteamID, data);
-            }
+            if (!lobby.MemberData.TryGetValue(member, out data))
+                lobby.MemberData[member] = data = new Dictionary<string, string>();
             data[key] = value ?? "";
+            PostDataUpdate(lobby);
         }
 
-        /// <summary>Tells the local user (if a member) that lobby data, or member's data, changed.</summary>
-        internal static void PostDataUpdate(LobbyRecord lobby, CSteamID member)
+        /// <summary>Tells the local user, if a member, that the lobby's data changed.</summary>
+        internal static void PostDataUpdate(LobbyRecord lobby)
         {
-            if (!LocalIsMember(lobby))
+            if (!lobby.Members.Contains(LocalUser))
                 return;
             LobbyDataUpdate_t update = new LobbyDataUpdate_t();
             update.m_ulSteamIDLobby = lobby.Id.m_SteamID;
-            update.m_ulSteamIDMember = member.m_SteamID;
             update.m_bSuccess = 1;
             CallbackQueue.Post(update);
         }
 
-        /// <summary>
-        /// Whether packets to target can arrive: the local user, and simulated users who are online.
-        /// </summary>
-        internal static bool IsReachable(CSteamID target)
-        {
-            if (IsLocal(target))
-                return true;
-            SimUser user = FindUser(target);
-            return user != null && user.Online;
-        }
-
-        /// <summary>Queues a packet for the local user and raises P2PSessionRequest_t if the sender has no session yet.</summary>
-        internal static void DeliverToLocal(CSteamID sender, byte[] data, int channel)
+        /// <summary>Queues a packet; the first one to the local user from a user it has no session with raises P2PSessionRequest_t.</summary>
+        internal static void Deliver(CSteamID from, CSteamID to, byte[] data, int channel)
         {
             P2PPacket packet = new P2PPacket();
-            packet.Sender = sender;
+            packet.From = from;
+            packet.To = to;
             packet.Channel = channel;
             packet.Data = data;
-            LocalInbox.Add(packet);
-            ulong key = sender.m_SteamID;
-            if (!OpenSessions.Contains(key) && !RequestedSessions.Contains(key))
+            Packets.Add(packet);
+            if (to == LocalUser && !Sessions.Contains(from) && Requested.Add(from))
             {
-                RequestedSessions.Add(key);
                 P2PSessionRequest_t request = new P2PSessionRequest_t();
-                request.m_steamIDRemote = sender;
+                request.m_steamIDRemote = from;
                 CallbackQueue.Post(request);
             }
         }
 
-        /// <summary>The local user goes offline: it leaves its lobbies and loses its sessions and packets.</summary>
+        /// <summary>Steam shuts down: the local user leaves its lobbies and loses its sessions and packets.</summary>
         internal static void LocalGoesOffline()
         {
-            CSteamID me = LocalUser;
-            for (int i = Lobbies.Count - 1; i >= 0; --i)
-            {
-                if (i < Lobbies.Count)
-                    RemoveMember(Lobbies[i], me, EChatMemberStateChange.k_EChatMemberStateChangeDisconnected);
-            }
-            LocalInbox.Clear();
-            OpenSessions.Clear();
-            RequestedSessions.Clear();
-            FailedTargets.Clear();
+            foreach (LobbyRecord lobby in Lobbies.ToArray())
+                RemoveMember(lobby, LocalUser);
+            Packets.RemoveAll(p => p.To == LocalUser);
+            Sessions.Clear();
+            Requested.Clear();
             LobbyList.Clear();
-            AsyncReads.Clear();
             StatsReceived = false;
             OverlayOpen = false;
+            Initialized = false;
         }
 
-        /// <summary>Back to the state of a fresh process (the local user's id is kept).</summary>
+        /// <summary>Back to the state of a fresh process.</summary>
         internal static void Clear()
         {
-            Initialized = false;
+            LocalGoesOffline();
             Users.Clear();
             Friends.Clear();
             Lobbies.Clear();
-            LobbyList.Clear();
-            LocalInbox.Clear();
-            OpenSessions.Clear();
-            RequestedSessions.Clear();
-            FailedTargets.Clear();
-            StatsReceived = false;
+            Packets.Clear();
             Achievements.Clear();
-            UnstoredAchievements.Clear();
-            AsyncReads.Clear();
-            OverlayOpen = false;
-            nextSimAccount = FirstSimAccount;
-            nextLobbyAccount = 1;
+            lastUser = 1000;
+            lastLobby = 0;
         }
     }
 }
