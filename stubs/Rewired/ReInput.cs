@@ -3,7 +3,7 @@ using System;
 
 namespace Rewired
 {
-    public enum ControllerType { Keyboard = 0, Mouse = 1, Joystick = 2, Custom = 3 }
+    public enum ControllerType { Joystick = 2 }
 
     /// <summary>Which controller connected or disconnected.</summary>
     public class ControllerStatusChangedEventArgs : EventArgs

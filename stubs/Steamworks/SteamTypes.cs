@@ -46,9 +46,9 @@ namespace Steamworks
 
     public enum EResult { k_EResultOK = 1, k_EResultInvalidParam = 8 }
 
-    /// <summary>Public lobbies are listed and open to all, invisible ones open but unlisted,
-    /// friends-only ones open to friends of a member, private ones to invited users only.</summary>
-    public enum ELobbyType { k_ELobbyTypePrivate = 0, k_ELobbyTypeFriendsOnly = 1, k_ELobbyTypePublic = 2, k_ELobbyTypeInvisible = 3 }
+    /// <summary>Public lobbies are listed and open to all, friends-only ones open to friends of a
+    /// member, private ones to invited users only.</summary>
+    public enum ELobbyType { k_ELobbyTypePrivate = 0, k_ELobbyTypeFriendsOnly = 1, k_ELobbyTypePublic = 2 }
 
     public enum EChatRoomEnterResponse
     {
@@ -62,13 +62,13 @@ namespace Steamworks
     public enum EChatMemberStateChange { k_EChatMemberStateChangeEntered = 0x1, k_EChatMemberStateChangeLeft = 0x2 }
 
     [Flags]
-    public enum EFriendFlags { k_EFriendFlagNone = 0, k_EFriendFlagImmediate = 0x4 }
+    public enum EFriendFlags { k_EFriendFlagImmediate = 0x4 }
 
     /// <summary>Every mode delivers in order and without loss here.</summary>
     public enum EP2PSend { k_EP2PSendUnreliable = 0, k_EP2PSendReliable = 2 }
 
     /// <summary>Timeout: the target is no user this process knows.</summary>
-    public enum EP2PSessionError { k_EP2PSessionErrorNone = 0, k_EP2PSessionErrorTimeout = 4 }
+    public enum EP2PSessionError { k_EP2PSessionErrorTimeout = 4 }
 
     /// <summary>Result of SteamMatchmaking.CreateLobby.</summary>
     public struct LobbyCreated_t { public EResult m_eResult; public ulong m_ulSteamIDLobby; }
@@ -80,7 +80,7 @@ namespace Steamworks
     public struct LobbyDataUpdate_t { public ulong m_ulSteamIDLobby; public byte m_bSuccess; }
 
     /// <summary>Someone entered or left a lobby the local user is in (EChatMemberStateChange flags).</summary>
-    public struct LobbyChatUpdate_t { public ulong m_ulSteamIDLobby; public ulong m_ulSteamIDUserChanged; public uint m_rgfChatMemberStateChange; }
+    public struct LobbyChatUpdate_t { public ulong m_ulSteamIDLobby; public uint m_rgfChatMemberStateChange; }
 
     /// <summary>Result of SteamMatchmaking.RequestLobbyList.</summary>
     public struct LobbyMatchList_t { public uint m_nLobbiesMatching; }

@@ -128,7 +128,6 @@ namespace Steamworks
             if (lobby.Members.Count >= lobby.MaxMembers)
                 return EChatRoomEnterResponse.k_EChatRoomEnterResponseFull;
             bool allowed = lobby.Invited.Contains(LocalUser) || lobby.Type == ELobbyType.k_ELobbyTypePublic
-                || lobby.Type == ELobbyType.k_ELobbyTypeInvisible
                 || (lobby.Type == ELobbyType.k_ELobbyTypeFriendsOnly && lobby.Members.Exists(Friends.Contains));
             return allowed ? EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess : EChatRoomEnterResponse.k_EChatRoomEnterResponseNotAllowed;
         }
@@ -138,7 +137,7 @@ namespace Steamworks
         {
             lobby.Members.Add(user);
             if (user != LocalUser)
-                PostChatUpdate(lobby, user, EChatMemberStateChange.k_EChatMemberStateChangeEntered);
+                PostChatUpdate(lobby, EChatMemberStateChange.k_EChatMemberStateChangeEntered);
         }
 
         /// <summary>Its member data goes; the next member owns the lobby if the owner left; an empty lobby closes.</summary>
@@ -151,16 +150,15 @@ namespace Steamworks
                 Lobbies.Remove(lobby);
             else if (lobby.Owner == user)
                 lobby.Owner = lobby.Members[0];
-            PostChatUpdate(lobby, user, EChatMemberStateChange.k_EChatMemberStateChangeLeft);
+            PostChatUpdate(lobby, EChatMemberStateChange.k_EChatMemberStateChangeLeft);
         }
 
-        private static void PostChatUpdate(LobbyRecord lobby, CSteamID user, EChatMemberStateChange change)
+        private static void PostChatUpdate(LobbyRecord lobby, EChatMemberStateChange change)
         {
             if (!lobby.Members.Contains(LocalUser))
                 return;
             LobbyChatUpdate_t update = new LobbyChatUpdate_t();
             update.m_ulSteamIDLobby = lobby.Id.m_SteamID;
-            update.m_ulSteamIDUserChanged = user.m_SteamID;
             update.m_rgfChatMemberStateChange = (uint)change;
             CallbackQueue.Post(update);
         }
