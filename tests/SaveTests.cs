@@ -11,7 +11,7 @@ public class SaveTests
     [Fact]
     public void ProfileSavedInRunningGameIsLoadedByTheNextRun()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             BaseUserInfo user = BaseGameSetupInfo.BaseInst.userInfo;
             user.optionsInfo.MusicVolume = 0.25f;
@@ -19,7 +19,7 @@ public class SaveTests
             user.optionsInfo.Language = "FRENCH";
             SaveResult? saved = null;
             BaseUserInfo.Save(user, (u, r) => saved = r);
-            GameRun.Until(() => saved != null);
+            SteamGameRun.Until(() => saved != null);
             Assert.Equal(SaveResult.Ok, saved);
             byte[] written = File.ReadAllBytes(BaseUserInfo.GetPath());
             Assert.Equal(written, File.ReadAllBytes(game.CloudFile("userinfo.bin")));
@@ -33,7 +33,7 @@ public class SaveTests
             Assert.Equal("FRENCH", LocalizationManager.Instance.Language);
             SaveResult? loaded = null;
             BaseUserInfo.Load(user, (u, r) => loaded = r);
-            GameRun.Until(() => loaded != null);
+            SteamGameRun.Until(() => loaded != null);
             Assert.Equal(SaveResult.Ok, loaded);
         }
     }
@@ -41,12 +41,12 @@ public class SaveTests
     [Fact]
     public void MissingProfileKeepsDefaults()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             BaseUserInfo user = BaseGameSetupInfo.BaseInst.userInfo;
             SaveResult? loaded = null;
             BaseUserInfo.Load(user, (u, r) => loaded = r);
-            GameRun.Until(() => loaded != null);
+            SteamGameRun.Until(() => loaded != null);
             Assert.Equal(SaveResult.ErrorFileDoesNotExist, loaded);
             Assert.Equal(1f, user.optionsInfo.MusicVolume);
             Assert.Equal(1f, user.optionsInfo.SFXVolume);
@@ -57,23 +57,23 @@ public class SaveTests
     [Fact]
     public void LoadPrefersTheCloudCopyThenTheDisk()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             string path = Path.Combine(game.Root, "slot.bin");
             SaveSystem saves = SaveSystem.Instance;
             bool saved = false;
             saves.SaveToFile(path, new byte[] { 1 }, true, 0, false);
             saves.SaveToFile(path, new byte[] { 2, 2 }, false, 0, false, false, (job, r) => saved = true);
-            GameRun.Until(() => saved);
+            SteamGameRun.Until(() => saved);
             Assert.Equal(new byte[] { 2, 2 }, File.ReadAllBytes(path));
 
             var results = new List<string>();
             LoadSystemDelegate collect = (job, r) => results.Add(r + " " + string.Join(",", job.contents ?? new byte[0]));
             saves.LoadFromFile(path, null, 0, false, collect);
-            GameRun.Until(() => results.Count == 1);
+            SteamGameRun.Until(() => results.Count == 1);
             File.Delete(game.CloudFile("slot.bin"));
             saves.LoadFromFile(path, null, 0, false, collect);
-            GameRun.Until(() => results.Count == 2);
+            SteamGameRun.Until(() => results.Count == 2);
             Assert.Equal(new[] { "Ok 1", "Ok 2,2" }, results);
         }
     }
@@ -81,7 +81,7 @@ public class SaveTests
     [Fact]
     public void SavesAndLoadsRunOneAtATimeInOrderWithTheirResults()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             SaveSystem saves = SaveSystem.Instance;
             var log = new List<string>();
@@ -90,18 +90,18 @@ public class SaveTests
             File.WriteAllBytes(empty, new byte[0]);
             saves.SaveToFile(good, new byte[] { 5 }, false, 0, false, false, (job, r) => log.Add("saved " + Path.GetFileName(job.filename) + " " + r));
             saves.SaveToFile(Path.Combine(game.Root, "no", "b.bin"), new byte[] { 6 }, false, 0, false, false, (job, r) => log.Add("saved b.bin " + r));
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             Assert.Equal(SaveSystem.State.ShowingIcon, saves.SaveState);
             Assert.False(File.Exists(good));
-            GameRun.Until(() => log.Count == 5);
+            SteamGameRun.Until(() => log.Count == 5);
             Assert.Equal(new[] { "icon True", "saved a.bin Ok", "icon True", "saved b.bin ErrorUnknown", "icon False" }, log);
 
             var loads = new List<string>();
             foreach (string file in new[] { good, empty, Path.Combine(game.Root, "none.bin") })
                 saves.LoadFromFile(file, null, 0, false, (job, r) => loads.Add(Path.GetFileName(job.filename) + " " + r));
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             Assert.Empty(loads);
-            GameRun.Until(() => loads.Count == 3);
+            SteamGameRun.Until(() => loads.Count == 3);
             Assert.Equal(new[] { "a.bin Ok", "empty.bin ErrorFileDoesNotExist", "none.bin ErrorFileDoesNotExist" }, loads);
         }
     }

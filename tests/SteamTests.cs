@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
+using System.Threading;
 using Porting;
 using Rewired;
 using Shared;
@@ -8,6 +10,7 @@ using Shared.Inputs;
 using Shared.Networking;
 using Steamworks;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 public class SteamTests
@@ -15,7 +18,7 @@ public class SteamTests
     [Fact]
     public void LobbyCreatedListedJoinedAndMessagesDelivered()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             SteamNetworkManager network = Assert.IsType<SteamNetworkManager>(NetworkManager.Instance);
             Assert.True(network.Initialized);
@@ -23,14 +26,14 @@ public class SteamTests
             bool? created = null;
             lobby.LobbyCreationFinished += ok => created = ok;
             Assert.Equal(Lobby.State.PendingCreation, lobby.LobbyState);
-            GameRun.Frames(2);
+            SteamGameRun.Frames(2);
             Assert.True(created);
             Assert.Equal(Lobby.State.Active, lobby.LobbyState);
 
             int listed = 0;
             network.AvailableLobbyListUpdated += () => listed++;
             Assert.True(network.RefreshAvailableLobbies(Lobby.LobbyType.Public));
-            GameRun.Frames(2);
+            SteamGameRun.Frames(2);
             Assert.Equal(1, listed);
             Assert.Equal("Player's RacingGame Lobby", Assert.Single(network.AvailableLobbies).Name);
 
@@ -39,7 +42,7 @@ public class SteamTests
             int changes = 0;
             lobby.LobbyMembersChanged += l => changes++;
             Assert.True(SteamHost.JoinLobby(lobbyId, rival));
-            GameRun.Frames(2);
+            SteamGameRun.Frames(2);
             Assert.Equal(1, changes);
             Assert.Equal(2, lobby.Players.Count);
             NetworkPlayer remote = lobby.Players.Find(p => p.Type == NetworkPlayerType.Remote);
@@ -64,7 +67,7 @@ public class SteamTests
             Assert.True(network.SendP2PMessage(remote, Encoding.UTF8.GetBytes("go"), 2));
             Assert.Equal("go", Encoding.UTF8.GetString(SteamHost.ReceiveP2PPacket(rival)));
             SteamHost.SendP2PPacket(rival, Encoding.UTF8.GetBytes("ready"));
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             Assert.Equal(new[] { "Rival:ready" }, received);
 
             CSteamID friend = SteamHost.CreateUser("Friend");
@@ -73,11 +76,11 @@ public class SteamTests
             int invites = 0;
             network.GameInviteReceived += () => invites++;
             SteamHost.InviteToLobby(friend, other);
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             Assert.Equal(1, invites);
             Assert.Equal("Friend's lobby", network.LastInvite.Lobby.Name);
             Assert.True(network.AcceptLastInvite());
-            GameRun.Frames(2);
+            SteamGameRun.Frames(2);
             Assert.Equal(Lobby.State.Active, network.Lobby.LobbyState);
             Assert.Equal("Friend", network.Lobby.Players.Find(p => p.Type == NetworkPlayerType.Remote).Name);
 
@@ -89,7 +92,7 @@ public class SteamTests
     [Fact]
     public void SteamStartsWithTheGameAndFollowsOverlayControllersAndUser()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             SteamAppManager app = SteamAppManager.Instance;
             Assert.True(app.SteamInitialized);
@@ -97,10 +100,10 @@ public class SteamTests
             int overlayEvents = 0;
             app.SteamOverlayActivatedEvent += a => overlayEvents++;
             SteamFriends.ActivateGameOverlayInviteDialog(CSteamID.Nil);
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             Assert.True(app.OverlayActive);
             SteamHost.CloseOverlay();
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             Assert.False(app.OverlayActive);
             Assert.Equal(2, overlayEvents);
 
@@ -182,26 +185,26 @@ public class SteamTests
     [Fact]
     public void AchievementsFollowSteamAndLoadedStatsAfterProfileLoad()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             RaceUserInfo saved = new RaceUserInfo();
             saved.Stats.wins = 5;
             bool written = false;
             BaseUserInfo.Save(saved, (u, r) => written = true);
-            GameRun.Until(() => written);
+            SteamGameRun.Until(() => written);
 
             game.Start();
             // A previous session unlocked WIN_100 in Steam.
             SteamUserStats.RequestCurrentStats();
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             Assert.True(SteamUserStats.SetAchievement("WIN_100"));
 
             RaceUserInfo user = new RaceUserInfo();
             BaseGameSetupInfo.BaseInst.userInfo = user;
             Shared.IO.SaveResult? loaded = null;
             BaseUserInfo.Load(user, (u, r) => loaded = r);
-            GameRun.Until(() => loaded != null);
-            GameRun.Frames(1);
+            SteamGameRun.Until(() => loaded != null);
+            SteamGameRun.Frames(1);
             Assert.Equal(Shared.IO.SaveResult.Ok, loaded);
             Assert.Equal(5, user.Stats.wins);
 
@@ -217,7 +220,7 @@ public class SteamTests
     private static SteamLobby CreateLobby(NetworkManager network)
     {
         Lobby lobby = network.CreateLobby(Lobby.LobbyType.Public, 4);
-        GameRun.Frames(2);
+        SteamGameRun.Frames(2);
         Assert.Equal(Lobby.State.Active, lobby.LobbyState);
         return (SteamLobby)lobby;
     }
@@ -225,7 +228,7 @@ public class SteamTests
     [Fact]
     public void PendingLobbyTimesOutWhenSteamDoesNotAnswer()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             NetworkManager network = NetworkManager.Instance;
             CSteamID owner = SteamHost.CreateUser("Owner");
@@ -235,9 +238,9 @@ public class SteamTests
             var results = new List<string>();
             Lobby creating = network.CreateLobby(Lobby.LobbyType.Public, 4);
             creating.LobbyCreationFinished += ok => results.Add("created " + ok);
-            GameRun.Frames(60 * 29);
+            SteamGameRun.Frames(60 * 29);
             Assert.Equal(Lobby.State.PendingCreation, creating.LobbyState);
-            GameRun.Frames(60 * 2);
+            SteamGameRun.Frames(60 * 2);
             Assert.Equal(new[] { "created False" }, results);
             Assert.False(creating.IsValid);
             Assert.StartsWith("Error creating lobby: timeout", network.LastError);
@@ -245,7 +248,7 @@ public class SteamTests
             Lobby joining = network.JoinLobby(new SteamLobbyInfo("", other));
             joining.EnterLobbyEvent += ok => results.Add("entered " + ok);
             Assert.Equal(Lobby.State.PendingJoining, joining.LobbyState);
-            GameRun.Frames(60 * 31);
+            SteamGameRun.Frames(60 * 31);
             Assert.Equal(new[] { "created False", "entered False" }, results);
             Assert.Equal(Lobby.State.Invalid, joining.LobbyState);
         }
@@ -254,7 +257,7 @@ public class SteamTests
     [Fact]
     public void JoinRefusedOrLeftLobbyIsInvalid()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             NetworkManager network = NetworkManager.Instance;
             CSteamID owner = SteamHost.CreateUser("Owner");
@@ -262,7 +265,7 @@ public class SteamTests
             bool? entered = null;
             Lobby refused = network.JoinLobby(new SteamLobbyInfo("", closed));
             refused.EnterLobbyEvent += ok => entered = ok;
-            GameRun.Frames(2);
+            SteamGameRun.Frames(2);
             Assert.False(entered);
             Assert.Equal(Lobby.State.Invalid, refused.LobbyState);
             Assert.Contains("NotAllowed", network.LastError);
@@ -270,7 +273,7 @@ public class SteamTests
             SteamLobby lobby = CreateLobby(network);
             CSteamID lobbyId = lobby.SteamLobbyId;
             SteamHost.JoinLobby(lobbyId, owner);
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             network.LeaveCurrentLobby();
             Assert.Null(network.Lobby);
             Assert.Equal(Lobby.State.Invalid, lobby.LobbyState);
@@ -282,7 +285,7 @@ public class SteamTests
     [Fact]
     public void FriendsLobbyListedJoinedAndLeaverDropped()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             NetworkManager network = NetworkManager.Instance;
             CSteamID friend = SteamHost.CreateUser("Friend"), stranger = SteamHost.CreateUser("Stranger");
@@ -297,14 +300,14 @@ public class SteamTests
             Assert.Equal("Friend's lobby", listed.Name);
 
             Lobby lobby = network.JoinLobby(listed);
-            GameRun.Frames(2);
+            SteamGameRun.Frames(2);
             Assert.Equal(Lobby.State.Active, lobby.LobbyState);
             Assert.Equal(2, lobby.Players.Count);
             Assert.False(lobby.GetLocalPlayer().IsLobbyOwner);
             int changes = 0;
             lobby.LobbyMembersChanged += l => changes++;
             SteamHost.LeaveLobby(friendsLobby, friend);
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             Assert.Equal(1, changes);
             Assert.Equal(lobby.GetLocalPlayer(), Assert.Single(lobby.Players));
             Assert.True(lobby.GetLocalPlayer().IsLobbyOwner);
@@ -314,14 +317,14 @@ public class SteamTests
     [Fact]
     public void P2PRequestsHeardFromLobbyMembersOnly()
     {
-        using (GameRun game = new GameRun())
+        using (SteamGameRun game = new SteamGameRun())
         {
             NetworkManager network = NetworkManager.Instance;
             SteamLobby lobby = CreateLobby(network);
             CSteamID member = SteamHost.CreateUser("Member");
             CSteamID stranger = SteamHost.CreateUser("Stranger");
             SteamHost.JoinLobby(lobby.SteamLobbyId, member);
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
 
             var events = new List<string>();
             network.P2PConnectionRequest += p => events.Add("request " + p.Name);
@@ -329,20 +332,81 @@ public class SteamTests
             SteamHost.SendP2PPacket(stranger, new byte[] { 1, 2 });
             SteamHost.SendP2PPacket(member, new byte[] { 42 });   // the connection request packet
             SteamHost.SendP2PPacket(member, new byte[] { 1, 2, 3 });
-            GameRun.Frames(2);
+            SteamGameRun.Frames(2);
             Assert.Equal(new[] { "request Member" }, events);
 
             Assert.True(network.AcceptP2PConnection(lobby.FindPlayerById(member)));
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             Assert.Equal(new[] { "request Member", "message Member 3" }, events);
 
             lobby.AutoAcceptP2PConnections = true;
             CSteamID late = SteamHost.CreateUser("Late");
             SteamHost.JoinLobby(lobby.SteamLobbyId, late);
-            GameRun.Frames(1);
+            SteamGameRun.Frames(1);
             SteamHost.SendP2PPacket(late, new byte[] { 7 });
-            GameRun.Frames(2);
+            SteamGameRun.Frames(2);
             Assert.Equal(new[] { "request Member", "message Member 3", "message Late 1" }, events);
         }
+    }
+}
+
+/// <summary>
+/// Runs the game as example/Program.cs does (the first scene's GameObject with GameStarter, then
+/// the player loop), with the profile folder (XDG_CONFIG_HOME) and the Steam cloud folder
+/// (STEAM_CLOUD_DIR) in a fresh temp folder that Dispose deletes.
+/// </summary>
+internal sealed class SteamGameRun : IDisposable
+{
+    public readonly string Root;
+    private readonly string oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly string oldCloud = Environment.GetEnvironmentVariable("STEAM_CLOUD_DIR");
+
+    public SteamGameRun()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "gamerun-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("STEAM_CLOUD_DIR", Path.Combine(Root, "cloud"));
+        Start();
+    }
+
+    public string CloudFile(string name) { return Path.Combine(Root, "cloud", name); }
+
+    /// <summary>A new run of the game: empty scene, Steam as in a new process, until the profile is loaded and the initial screen asked for.</summary>
+    public void Start()
+    {
+        PlayerLoop.Reset();
+        SteamHost.Reset();
+        new GameObject("Game Starter").AddComponent<GameStarter>().localizationFile =
+            new TextAsset(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Localization.csv")));
+        Until(() => SceneManager.GetActiveScene().name == "loading");
+    }
+
+    public static void Frames(int count)
+    {
+        for (int i = 0; i < count; i++)
+            PlayerLoop.Frame(1f / 60f);
+    }
+
+    /// <summary>Frames until done (disk reads and writes finish on worker threads); fails after 5 s.</summary>
+    public static void Until(Func<bool> done)
+    {
+        DateTime end = DateTime.UtcNow.AddSeconds(5);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end)
+                throw new TimeoutException("The game never got there.");
+            PlayerLoop.Frame(1f / 60f);
+            Thread.Sleep(1);
+        }
+    }
+
+    public void Dispose()
+    {
+        PlayerLoop.Reset();
+        SteamHost.Reset();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig);
+        Environment.SetEnvironmentVariable("STEAM_CLOUD_DIR", oldCloud);
+        Directory.Delete(Root, true);
     }
 }
