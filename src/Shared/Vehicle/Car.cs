@@ -459,6 +459,17 @@ namespace Shared.Vehicle
             DoUpdate(dt);
         }
 
+        void FixedUpdate()
+        {
+            float dt = Time.fixedDeltaTime;
+
+            DoFixedUpdate(dt);
+            foreach (Wheel w in wheels)
+            {
+                w.wheelCol.DoFixedUpdate(dt);
+            }
+        }
+
         protected virtual void OnDestroy()
         {
             DoOnDestroy();
@@ -694,6 +705,12 @@ namespace Shared.Vehicle
             }
             
             rb = GetComponent<Rigidbody>();
+
+            if (inputController == null && BaseCarInputController.IsLocalPlayer(inputType))
+            {
+                inputController = new LocalCarInputController(this);
+                inputController.RegisterCallbacks(true);
+            }
 
             groundLayersMask = LayerMask.GetMask("Ground", "Default");
             groundLayer = LayerMask.NameToLayer("Ground");
@@ -2114,6 +2131,7 @@ namespace Shared.Vehicle
 
             // Multithreading-safe code
             UpdateWheelRotations(dt);
+            UpdateWheelsSkidmarks(dt);
             UpdateCenterOfMass();
             UpdateInputs();
             UpdateModifiers();
