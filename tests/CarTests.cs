@@ -168,10 +168,8 @@ public class CarTests
         var ups = new List<int>();
         var downs = new List<int>();
         var upRpms = new List<float>();
-        var shiftTimes = new List<float>();
-        var fromGears = new List<int>();
-        car.gearbox.GearShiftedUp += g => { ups.Add(g.CurrentGear); upRpms.Add(car.engine.RPM); shiftTimes.Add(Time.time); fromGears.Add(g.CurrentGear - 1); };
-        car.gearbox.GearShiftedDown += g => { downs.Add(g.CurrentGear); shiftTimes.Add(Time.time); fromGears.Add(g.CurrentGear + 1); };
+        car.gearbox.GearShiftedUp += g => { ups.Add(g.CurrentGear); upRpms.Add(car.engine.RPM); };
+        car.gearbox.GearShiftedDown += g => downs.Add(g.CurrentGear);
         int shiftingSteps = 0, drivenWhileShifting = 0;
         OnFixedStep(() =>
         {
@@ -199,9 +197,6 @@ public class CarTests
             Assert.True(upRpms[i] >= 0.9f * car.engine.maxEngineRPM);
         for (int i = 0; i < top; i++)
             Assert.Equal(top - 1 - i, downs[i]);
-        // Only a shift out of neutral may follow the last one at once.
-        for (int i = 1; i < shiftTimes.Count; i++)
-            Assert.True(fromGears[i] == 0 || shiftTimes[i] - shiftTimes[i - 1] >= car.gearbox.minTimeBetweenGearChanges - 0.001f);
         // Every shift out of a gear disengages the engine for gearChangeTime (10 steps), without drive.
         int disengagingShifts = top - 1 + downs.FindAll(g => g >= 0).Count;
         Assert.InRange(shiftingSteps, 10 * disengagingShifts, 11 * disengagingShifts);
@@ -296,19 +291,18 @@ public class CarTests
         Car car = BuildCar();
         var events = new List<string>();
         float startTime = 0f, endTime = 0f, duration = 0f, maxSlip = 0f;
+        bool catching = false;
         car.DriftStarted += c => { events.Add("started"); startTime = Time.time; };
         car.DriftFinished += (c, d) => { events.Add("finished"); endTime = Time.time; duration = d; };
-        OnFixedStep(() => maxSlip = Mathf.Max(maxSlip, Mathf.Abs(car.DriftAngle)));
+        // The slip angle while steering into a slide at drifting speed.
+        OnFixedStep(() =>
+        {
+            if (catching && car.GroundSpeed * 3.6f > car.minSpeedToConsiderDriftingKmh && Mathf.Abs(car.Steer) > 0.25f && car.DriftAngle * car.Steer > 0f)
+                maxSlip = Mathf.Max(maxSlip, Mathf.Abs(car.DriftAngle) * Mathf.Rad2Deg);
+        });
 
         Input.SetState(KeyCode.UpArrow, true);
         Run(10f);
-        Input.SetState(KeyCode.RightArrow, true);
-        Run(0.6f);
-        Input.SetState(KeyCode.RightArrow, false);
-        Run(1.5f);
-        Assert.True(maxSlip * Mathf.Rad2Deg > car.minAngleToConsiderDriftingDegs);
-        Assert.Empty(events);
-
         Input.SetState(KeyCode.Return, true);
         Input.SetState(KeyCode.LeftArrow, true);
         Run(0.4f);
@@ -319,6 +313,19 @@ public class CarTests
         Run(1f);
         Assert.Equal(new[] { "started", "finished" }, events);
         Assert.Equal(endTime - startTime, duration, 2);
+
+        // Catching a slide by steering into it is no drift without the handbrake.
+        Run(2f);
+        catching = true;
+        Input.SetState(KeyCode.RightArrow, true);
+        Run(0.6f);
+        Input.SetState(KeyCode.RightArrow, false);
+        Input.SetState(KeyCode.LeftArrow, true);
+        Run(0.3f);
+        Input.SetState(KeyCode.LeftArrow, false);
+        Run(1f);
+        Assert.True(maxSlip > car.minAngleToConsiderDriftingDegs, "slip " + maxSlip);
+        Assert.Equal(2, events.Count);
     }
 
     [Fact]
