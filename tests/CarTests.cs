@@ -8,6 +8,7 @@ using Xunit;
 public class CarTests
 {
     private const float WheelRadius = 0.35f;
+
     /// <summary>
     /// The scene a race level holds: flat ground on the Ground layer, the skid-mark manager, the
     /// wheels renderer, and a car as its prefab would be (body with Rigidbody, Car and a box
@@ -61,12 +62,14 @@ public class CarTests
         GameObject tyre = new GameObject(name + " Tyre");
         tyre.transform.parent = go.transform;
         tyre.transform.localPosition = Vector3.zero;
-        Mesh mesh = new Mesh();
-        mesh.vertices = new Vector3[8];
+        // A box of a tyre's size: eight corners, twelve triangles.
+        var corners = new Vector3[8];
         for (int i = 0; i < 8; i++)
-            mesh.vertices[i] = new Vector3((i & 1) == 0 ? -0.12f : 0.12f, (i & 2) == 0 ? -WheelRadius : WheelRadius, (i & 4) == 0 ? -WheelRadius : WheelRadius);
+            corners[i] = new Vector3((i & 1) == 0 ? -0.12f : 0.12f, (i & 2) == 0 ? -WheelRadius : WheelRadius, (i & 4) == 0 ? -WheelRadius : WheelRadius);
+        Mesh mesh = new Mesh();
+        mesh.vertices = corners;
         mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
-        mesh.normals = mesh.vertices;
+        mesh.normals = corners;
         mesh.uv = new Vector2[8];
         mesh.colors = new Color[8];
         mesh.RecalculateBounds();
