@@ -195,12 +195,17 @@ namespace UnityEngine
     public class Mesh : Object
     {
         private Vector3[] verts = new Vector3[0];
+        private Vector3[] normalsArray;
+        private Vector4[] tangentsArray;
+        private Color[] colorsArray;
+        private Vector2[] uvArray;
 
+        /// <summary>Arrays never set read back empty, as in Unity.</summary>
         public Vector3[] vertices { get { return verts; } set { verts = value ?? new Vector3[0]; } }
-        public Vector3[] normals;
-        public Vector4[] tangents;
-        public Color[] colors;
-        public Vector2[] uv;
+        public Vector3[] normals { get { return normalsArray ?? new Vector3[0]; } set { normalsArray = value; } }
+        public Vector4[] tangents { get { return tangentsArray ?? new Vector4[0]; } set { tangentsArray = value; } }
+        public Color[] colors { get { return colorsArray ?? new Color[0]; } set { colorsArray = value; } }
+        public Vector2[] uv { get { return uvArray ?? new Vector2[0]; } set { uvArray = value; } }
         public int[] triangles = new int[0];
         public Matrix4x4[] bindposes;
         public BoneWeight[] boneWeights;
@@ -241,7 +246,14 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        public Mesh mesh;
+        private Mesh meshValue;
+
+        /// <summary>A filter without a mesh makes a new one on first use, as in Unity.</summary>
+        public Mesh mesh
+        {
+            get { return meshValue ?? (meshValue = new Mesh()); }
+            set { meshValue = value; }
+        }
     }
 
     public class Renderer : Component
