@@ -342,13 +342,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in coroutines.ToArray())
-                if (co.owner == owner && co.Root == routine)
-                    StopCoroutine(co);
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine co in coroutines.ToArray())
@@ -379,7 +372,6 @@ namespace UnityEngine
     {
         internal static double timeD;
         internal static double fixedTimeD;
-        private static double unscaledTimeD;
         internal static double realtimeD;
         private static float frameDelta;
         private static float frameUnscaledDelta;
@@ -391,8 +383,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float time { get; private set; }
-        public static float fixedTime { get { return (float)fixedTimeD; } }
-        public static float unscaledTime { get { return (float)unscaledTimeD; } }
         public static float realtimeSinceStartup { get { return (float)realtimeD; } }
         public static int frameCount { get; private set; }
 
@@ -400,7 +390,6 @@ namespace UnityEngine
         {
             frameCount++;
             realtimeD += realDelta;
-            unscaledTimeD += realDelta;
             frameUnscaledDelta = realDelta;
             frameDelta = Math.Min(realDelta, maximumDeltaTime) * timeScale;
             timeD += frameDelta;
@@ -424,7 +413,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            timeD = fixedTimeD = unscaledTimeD = realtimeD = 0;
+            timeD = fixedTimeD = realtimeD = 0;
             frameDelta = frameUnscaledDelta = 0f;
             deltaTime = unscaledDeltaTime = time = 0f;
             frameCount = 0;
@@ -450,8 +439,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     /// <summary>A running coroutine: a stack of iterators and what the top one waits for.</summary>
     public sealed class Coroutine : YieldInstruction
     {
@@ -467,10 +454,7 @@ namespace UnityEngine
         {
             this.owner = owner;
             stack.Push(routine);
-            Root = routine;
         }
-
-        internal IEnumerator Root { get; }
 
         internal bool Ready()
         {
