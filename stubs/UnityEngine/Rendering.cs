@@ -179,7 +179,6 @@ namespace UnityEngine
         public Vector4 GetVector(string propertyName) { return values.TryGetValue(propertyName, out object v) && v is Vector4 f ? f : new Vector4(); }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
 
         /// <summary>Nothing is drawn; true as a pass was found.</summary>
         public bool SetPass(int pass) { return true; }
