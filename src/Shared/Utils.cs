@@ -10,7 +10,7 @@ namespace Shared
     public class Utils
     {
         public const float Epsilon = 0.00001f;
-        public const float RadsPerSecondToRPM = 60.0f / (2.0f * Mathf.PI);
+        public const float RadsPerSecondToRPM = Vehicle.WheelSim.RadToRPMFactor;
 
         private static KeyCode[] allKeyCodes;
         

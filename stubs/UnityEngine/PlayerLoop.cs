@@ -56,10 +56,7 @@ namespace UnityEngine
         /// <summary>The host quits: OnApplicationQuit, PlayerPrefs saved, then every object destroyed.</summary>
         public static void Quit()
         {
-            foreach (GameObject go in gameObjects.ToArray())
-                foreach (Component c in go.components.ToArray())
-                    if (!c.destroyed && c.awoken && (!(c is Behaviour b) || b.enabled) && go.activeInHierarchy)
-                        Send(c, "OnApplicationQuit");
+            ForEachActive(c => Send(c, "OnApplicationQuit"), false);
             PlayerPrefs.Save();
             DestroyAll();
         }
@@ -92,22 +89,25 @@ namespace UnityEngine
                     yield return go;
         }
 
-        /// <summary>Components of active objects, enabled behaviours only, in creation order.</summary>
-        private static void ForEachActive(Action<Component> action)
+        /// <summary>
+        /// Components of active objects, enabled behaviours only, in creation order; by default
+        /// only those whose Start has run.
+        /// </summary>
+        private static void ForEachActive(Action<Component> action, bool startedOnly = true)
         {
             foreach (GameObject go in gameObjects.ToArray())
             {
                 if (go.destroyed || !go.activeInHierarchy)
                     continue;
                 foreach (Component c in go.components.ToArray())
-                    if (IsRunning(c))
+                    if (IsRunning(c, startedOnly))
                         action(c);
             }
         }
 
-        private static bool IsRunning(Component c)
+        private static bool IsRunning(Component c, bool startedOnly = true)
         {
-            return !c.destroyed && c.awoken && c.started && (!(c is Behaviour b) || b.enabled) && c.gameObject.activeInHierarchy;
+            return !c.destroyed && c.awoken && (c.started || !startedOnly) && (!(c is Behaviour b) || b.enabled) && c.gameObject.activeInHierarchy;
         }
 
         private static void RunStarts()
@@ -374,7 +374,6 @@ namespace UnityEngine
         internal static double fixedTimeD;
         internal static double realtimeD;
         private static float frameDelta;
-        private static float frameUnscaledDelta;
 
         public static float timeScale = 1f;
         public static float fixedDeltaTime = 0.02f;
@@ -390,10 +389,9 @@ namespace UnityEngine
         {
             frameCount++;
             realtimeD += realDelta;
-            frameUnscaledDelta = realDelta;
             frameDelta = Math.Min(realDelta, maximumDeltaTime) * timeScale;
             timeD += frameDelta;
-            unscaledDeltaTime = frameUnscaledDelta;
+            unscaledDeltaTime = realDelta;
             time = (float)timeD;
             deltaTime = frameDelta;
         }
@@ -414,7 +412,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             timeD = fixedTimeD = realtimeD = 0;
-            frameDelta = frameUnscaledDelta = 0f;
+            frameDelta = 0f;
             deltaTime = unscaledDeltaTime = time = 0f;
             frameCount = 0;
             timeScale = 1f;

@@ -55,8 +55,8 @@ namespace Shared.Inputs
 		public bool[] ButtonPressedLastTick { get { return buttonPressedLastTick; } }
 		
 		/// <summary>
-		/// Sized by GamepadButtonType.Count, so every button enum value below Count must be usable as
-		/// an index.
+		/// Sized by GamepadButtonType.Count, so every button enum value below Count must be usable
+		/// as an index.
 		/// </summary>
 		private bool[] buttonPressed = new bool[(int)GamepadButtonType.Count];
 		private bool[] buttonPressedLastTick = new bool[(int)GamepadButtonType.Count];
