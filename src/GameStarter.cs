@@ -1,7 +1,6 @@
 using System.Collections;
 using Shared;
 using Shared.Audio;
-using Shared.Inputs;
 using Shared.IO;
 using Shared.Menus;
 using Shared.MultiThread;
@@ -11,7 +10,7 @@ using UnityEngine;
 
 /// <summary>
 /// Sits on the first scene's GameObject and starts the game: the setup and user info, the save
-/// system, the sound effects and the singletons, then the profile load and the initial screen.
+/// system and the singletons, then the profile load, the audio managers and the initial screen.
 /// </summary>
 public class GameStarter : MonoBehaviour
 {
@@ -26,20 +25,24 @@ public class GameStarter : MonoBehaviour
         setupInfo.userInfo = new BaseUserInfo();
 
         new GameObject("Save System").AddComponent<SaveSystem>();
-        new GameObject("SFX Manager").AddComponent<SFXManager>();
 
         SteamAppManager.Create();
         GenericUserManager.Create().UserSignIn(setupInfo.DefaultInputType, null);
         NetworkManager.Create();
-        MusicManager.Create();
         LocalizationManager.Create(localizationFile);
         FadeEffect.Create();
         MultithreadTaskManager.Create();
-        GamepadVibrationController.Create();
 
         // SaveSystem.Instance is set in the save system's Start, on the next frame.
         yield return null;
 
-        BaseUserInfo.Load(setupInfo.userInfo, (user, result) => setupInfo.GoToInitialScreen());
+        // The audio managers read the saved volumes once, so they come after the load; they are
+        // kept here, as the scene is left before their own Start.
+        BaseUserInfo.Load(setupInfo.userInfo, (user, result) =>
+        {
+            DontDestroyOnLoad(new GameObject("SFX Manager").AddComponent<SFXManager>().gameObject);
+            DontDestroyOnLoad(MusicManager.Create().gameObject);
+            setupInfo.GoToInitialScreen();
+        });
     }
 }

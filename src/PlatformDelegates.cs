@@ -1,8 +1,4 @@
 //--------------------------------
-//Generic for user managers
-//--------------------------------
-
-//--------------------------------
 //File operations
 //--------------------------------
 public delegate void LoadOpFinishedDelegate(bool success, byte[] fileContents, int length);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using Shared;
+using Shared.Audio;
 using Shared.IO;
 using Shared.Menus;
 using Shared.Serialization;
@@ -31,10 +32,12 @@ public class SaveTests
             Assert.Equal(0.25f, user.optionsInfo.MusicVolume);
             Assert.Equal(0.5f, user.optionsInfo.SFXVolume);
             Assert.Equal("FRENCH", LocalizationManager.Instance.Language);
+            Assert.Equal(0.25f, MusicManager.Instance.Volume);
             SaveResult? loaded = null;
             BaseUserInfo.Load(user, (u, r) => loaded = r);
             SteamGameRun.Until(() => loaded != null);
             Assert.Equal(SaveResult.Ok, loaded);
+            Assert.Equal(0.5f, ObjectTracker.GetObject<SFXManager>().volume);
         }
     }
 

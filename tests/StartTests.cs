@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Shared;
 using Shared.Audio;
-using Shared.Inputs;
 using Shared.IO;
 using Shared.Menus;
 using Shared.MultiThread;
@@ -37,16 +36,16 @@ public class StartTests
         Assert.True(GenericUserManager.Instance);
         Assert.Equal(setup.DefaultInputType, GenericUserManager.Instance.DefaultInputType);
         Assert.True(NetworkManager.Instance);
-        Assert.True(MusicManager.Instance);
         Assert.True(LocalizationManager.Instance);
         Assert.Equal(setup.userInfo.optionsInfo.Language, LocalizationManager.Instance.Language);
         Assert.True(FadeEffect.Instance);
         Assert.True(MultithreadTaskManager.Instance);
-        Assert.True(GamepadVibrationController.Instance);
 
         PlayerLoop.Run(0.5f, 1f / 60f);
         Assert.True(SaveSystem.Instance);
         Assert.Equal("loading", SceneManager.GetActiveScene().name);
+        Assert.True(MusicManager.Instance);
+        Assert.True(ObjectTracker.GetObject<SFXManager>());
         Assert.Equal(GameConstants.MenusScene, setup.levelToLoad);
         Assert.True(setup.goToInitialScreen);
         PlayerLoop.Quit();

@@ -8,8 +8,7 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic,
-        Linear,
-        Custom
+        Linear
     }
 
     /// <summary>A clip of silence: only its length and identity matter here.</summary>

@@ -639,17 +639,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Full projective transform of a point (divides by the resulting w).</summary>
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            float invW = 1f / w;
-            return new Vector3(x * invW, y * invW, z * invW);
-        }
-
         /// <summary>Affine transform of a point (ignores the bottom row).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p)
         {

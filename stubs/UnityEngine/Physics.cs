@@ -13,8 +13,7 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     /// <summary>
@@ -236,7 +235,6 @@ namespace UnityEngine
         public Vector3 direction;
         public float distance;
         public int layerMask;
-        public int maxHits;
 
         public RaycastCommand(Vector3 from, Vector3 direction, float distance, int layerMask, int maxHits)
         {
@@ -244,7 +242,6 @@ namespace UnityEngine
             this.direction = direction;
             this.distance = distance;
             this.layerMask = layerMask;
-            this.maxHits = maxHits;
         }
     }
 

@@ -9,18 +9,13 @@ namespace UnityEngine
     public enum CameraClearFlags
     {
         Skybox = 1,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        Depth = 3
     }
 
     [Flags]
     public enum DepthTextureMode
     {
-        None = 0,
-        Depth = 1,
-        DepthNormals = 2,
-        MotionVectors = 4
+        Depth = 1
     }
 
     public enum TextureFormat
@@ -33,14 +28,12 @@ namespace UnityEngine
     public enum FilterMode
     {
         Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
-        Clamp
+        Clamp = 1
     }
 
     public class Camera : Behaviour
@@ -494,16 +487,12 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On
     }
 
     public enum ReflectionProbeUsage
     {
         Off,
-        BlendProbes,
-        BlendProbesAndSkybox,
-        Simple
+        BlendProbes
     }
 }

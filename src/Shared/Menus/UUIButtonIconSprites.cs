@@ -183,7 +183,7 @@ namespace Shared.Menus
 		}
 
 		/// <summary>
-		/// Every input type other than KeyboardMouse reads xboxOneIcons. The other device sets are
+		/// Every input type other than Keyboard reads xboxOneIcons. The other device sets are
 		/// not consulted here.
 		/// </summary>
 		public Sprite GetSpriteForButtonType(GamepadButtonType buttonType, InputType inputType)

@@ -35,7 +35,6 @@ namespace UnityEngine.Events
         private UnityAction listeners;
 
         public void AddListener(UnityAction call) { listeners += call; }
-        public void RemoveListener(UnityAction call) { listeners -= call; }
         public void Invoke() { listeners?.Invoke(); }
     }
 
@@ -44,7 +43,6 @@ namespace UnityEngine.Events
         private UnityAction<T0> listeners;
 
         public void AddListener(UnityAction<T0> call) { listeners += call; }
-        public void RemoveListener(UnityAction<T0> call) { listeners -= call; }
         public void Invoke(T0 arg0) { listeners?.Invoke(arg0); }
     }
 }
