@@ -41,7 +41,6 @@ namespace Steamworks
         public static readonly SteamAPICall_t Invalid = new SteamAPICall_t(0UL);
         public ulong m_SteamAPICall;
         public SteamAPICall_t(ulong value) { m_SteamAPICall = value; }
-        public override string ToString() { return m_SteamAPICall.ToString(); }
     }
 
     public enum EResult { k_EResultOK = 1, k_EResultInvalidParam = 8 }
