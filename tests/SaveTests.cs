@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Shared;
@@ -107,5 +108,32 @@ public class SaveTests
             SteamGameRun.Until(() => loads.Count == 3);
             Assert.Equal(new[] { "a.bin Ok", "empty.bin ErrorFileDoesNotExist", "none.bin ErrorFileDoesNotExist" }, loads);
         }
+    }
+
+    [Fact]
+    public void FailedSaveKeepsTheOldFileWhichAStreamReadInChunksLoadsWhole()
+    {
+        using (SteamGameRun game = new SteamGameRun())
+        {
+            string path = Path.Combine(game.Root, "profile.bin");
+            BaseUserInfo user = new BaseUserInfo();
+            user.optionsInfo.MusicVolume = 0.25f;
+            Assert.True(new BinarySerializer().SaveToFile(user, path));
+            byte[] good = File.ReadAllBytes(path);
+            user.optionsInfo.MusicVolume = 0.75f;
+            Assert.False(new BinarySerializer(16).SaveToFile(user, path));
+            Assert.Equal(good, File.ReadAllBytes(path));
+
+            BaseUserInfo copy = new BaseUserInfo();
+            Assert.True(BinaryDeserializer.LoadFromStream(copy, new ChunkedStream(good)));
+            Assert.Equal(0.25f, copy.optionsInfo.MusicVolume);
+        }
+    }
+
+    /// <summary>Hands out at most 8 bytes per Read, as a pipe or socket may.</summary>
+    private sealed class ChunkedStream : MemoryStream
+    {
+        public ChunkedStream(byte[] bytes) : base(bytes) { }
+        public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 8)); }
     }
 }

@@ -119,10 +119,11 @@ namespace Shared.Serialization
 			
 			try
 			{
-				// Reads once, at most 102400 bytes. Anything a single Read call does not return is
-				// not parsed.
-				byte[] txt = new byte[1024 * 100];
-				int size = stream.Read(txt, 0, txt.Length);
+				// Reads the stream to its end, however many bytes each Read call returns.
+				MemoryStream contents = new MemoryStream();
+				stream.CopyTo(contents);
+				byte[] txt = contents.ToArray();
+				int size = txt.Length;
 				
 				BinaryDeserializer deserializer = new BinaryDeserializer(txt, 0, size);
 				

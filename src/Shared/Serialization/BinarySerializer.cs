@@ -33,13 +33,14 @@ namespace Shared.Serialization
             FileStream outStream = null;
             try
             {
-                outStream = new FileStream(path, FileMode.Create, FileAccess.Write);
                 // The buffer is created fresh for each save, so data from an earlier save never
                 // leaks into this one. Only the first index bytes are ever written out.
                 buffer = new byte[bufferSize];
                 index = 0;
                 string objType = obj.GetType().ToString();
                 obj.Serialize(this, objType);
+                // Opened only once serializing has succeeded, so a failed save keeps the old file.
+                outStream = new FileStream(path, FileMode.Create, FileAccess.Write);
                 // Only the bytes written so far are stored. With index 37, the file is 37 bytes
                 // long whatever bufferSize is.
                 outStream.Write(buffer, 0, index);
