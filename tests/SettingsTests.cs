@@ -29,4 +29,36 @@ public class SettingsTests
         Assert.Equal("French", loaded.optionsInfo.Language);
         Assert.Equal("FRENCH", LocalizationManager.Instance.Language);
     }
+
+    [Fact]
+    public void NegativeLongAndLargeULongComeBackFromPlayerPrefs()
+    {
+        var saved = new Totals { moneyChange = -1500, steamId = 76561197960287930UL };
+        Assert.True(new PlayerPrefsSerializer().SaveToDisk(saved));
+
+        var loaded = new Totals();
+        Assert.True(PlayerPrefsDeserializer.LoadFromDisk(loaded));
+        Assert.Equal(-1500L, loaded.moneyChange);
+        Assert.Equal(76561197960287930UL, loaded.steamId);
+    }
+
+    private sealed class Totals : ISerializable
+    {
+        public long moneyChange;
+        public ulong steamId;
+
+        public void Serialize(IBasicSerializer serializer, string attribName)
+        {
+            serializer.StartObject(attribName);
+            serializer.Serialize("moneyChange", moneyChange);
+            SerializerHelper.Serialize(serializer, "steamId", steamId);
+            serializer.EndObject(attribName);
+        }
+
+        public bool Deserialize(IBasicDeserializer deserializer)
+        {
+            bool ok = deserializer.Deserialize("moneyChange", ref moneyChange);
+            return DeserializerHelper.Deserialize(deserializer, "steamId", ref steamId) && ok;
+        }
+    }
 }

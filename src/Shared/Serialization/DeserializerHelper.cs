@@ -17,9 +17,9 @@ namespace Shared.Serialization
         {
             // the ULong type can't be serialized nativaly by the engine,
             // so we write it as two UInts and we compose it back here.
-            uint lowBits = (uint)(val % uint.MaxValue);
+            uint lowBits = (uint)(val & uint.MaxValue);
             ulong temp = val >> (sizeof(uint) * 8);
-            uint highBits = (uint)(temp % uint.MaxValue);
+            uint highBits = (uint)temp;
             bool success = deserializer.Deserialize(name + "_high", ref highBits);
             // Success is placed after the && so the low half is always read even when the high
             // half failed. The result is true only if both keys were read.

@@ -133,9 +133,8 @@ namespace Shared.Serialization
                 int high = (int)(val / int.MaxValue);
                 low = PlayerPrefs.GetInt(fullName + "_low", low);
                 high = PlayerPrefs.GetInt(fullName + "_high", high);
-                // The low half is widened through uint, so a negative stored int adds its unsigned
-                // value. A low of -1 adds 4294967295.
-                val = (uint)low + high * (long)int.MaxValue;
+                // Both parts keep the sign of the saved value, so a low of -1 adds -1.
+                val = low + high * (long)int.MaxValue;
                 return true;
             }
             else

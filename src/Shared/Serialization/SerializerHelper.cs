@@ -12,11 +12,11 @@ namespace Shared.Serialization
 	{
 		public static void Serialize(IBasicSerializer serializer, string name, ulong val)
 		{
-			// low is the remainder modulo 0xffffffff and high comes from the upper 32 bits. Both
-			// go through the serializer's uint overload, with "_high" written before "_low". For
-			// val 10 this writes high 0 and low 10.
-			uint low = (uint)(val % 0xffffffff);
-			uint high = (uint)((val >> 32) % 0xffffffff);
+			// low is the lower 32 bits and high the upper 32 bits, as DeserializerHelper rebuilds
+			// them. Both go through the serializer's uint overload, with "_high" written before
+			// "_low". For val 10 this writes high 0 and low 10.
+			uint low = (uint)(val & 0xffffffff);
+			uint high = (uint)(val >> 32);
 
 			serializer.Serialize(name + "_high", high);
 			serializer.Serialize(name + "_low", low);
