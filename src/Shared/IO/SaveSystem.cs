@@ -441,10 +441,9 @@ namespace Shared.IO
             }
             catch(Exception)
             {
-                // Result is set before Finished is read by Update only through separate
-                // assignments, so ordering across threads is not guaranteed.
-                job.Finished = true;
+                // Result is set before Finished, so Update never reports the failed write as Ok.
                 job.Result = SaveResult.ErrorUnknown;
+                job.Finished = true;
                 return;
             }
             finally
@@ -515,8 +514,8 @@ namespace Shared.IO
                 if(job.file != null)
                     job.file.Close();
                 job.file = null;
-                job.Finished = true;
                 job.Result = bytesread > 0 ? SaveResult.Ok : SaveResult.ErrorFileDoesNotExist;
+                job.Finished = true;
             }
         }
 
