@@ -178,6 +178,7 @@ namespace Shared
 				if(!success)
 				{
 					Logger.LogWarning("Error deserializing user info!");
+					result = SaveResult.ErrorUnknown;
 				}
 			}
 
@@ -196,7 +197,7 @@ namespace Shared
 
 			if(loadCallback != null)
 			{
-				// Gets the file result, so Ok can arrive even when deserializing failed.
+				// Gets the file result, or ErrorUnknown when the file was read but not deserialized.
 				loadCallback(this, result);
 			}
 
