@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -223,6 +224,32 @@ public class SteamTests
         SteamGameRun.Frames(2);
         Assert.Equal(Lobby.State.Active, lobby.LobbyState);
         return (SteamLobby)lobby;
+    }
+
+    [Fact]
+    public void FloatLobbyAndPlayerDataReadTheSameInAnotherCulture()
+    {
+        using (SteamGameRun game = new SteamGameRun())
+        {
+            SteamLobby lobby = CreateLobby(NetworkManager.Instance);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // the writer's decimal separator is ','
+                Assert.True(lobby.SetLobbyData("speed", 1.5f));
+                Assert.True(lobby.GetLocalPlayer().SetPlayerData("lap", 61.25f));
+                CultureInfo.CurrentCulture = new CultureInfo("en-US");   // the reader's is '.'
+                float speed = 0f, lap = 0f;
+                Assert.True(lobby.GetLobbyData("speed", ref speed));
+                Assert.True(lobby.GetLocalPlayer().GetPlayerData("lap", ref lap));
+                Assert.Equal(1.5f, speed);
+                Assert.Equal(61.25f, lap);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace Shared.Networking
@@ -252,9 +253,9 @@ namespace Shared.Networking
 
         public virtual bool SetLobbyData(string key, float data)
         {
-            // The float is formatted with the current culture; the float overload of GetLobbyData
-            // also parses with the current culture, so both ends must use the same culture.
-            string msg = data.ToString();
+            // The float is formatted with the invariant culture, as the float overload of
+            // GetLobbyData parses it, so players in any locale read the same value.
+            string msg = data.ToString(CultureInfo.InvariantCulture);
             return this.SetLobbyData(key, msg);
         }
 
@@ -280,7 +281,7 @@ namespace Shared.Networking
             bool ok = this.GetLobbyData(key, ref dataStr);
             if (ok && dataStr != null && dataStr.Length > 0)
             {
-                ok = float.TryParse(dataStr, out data);
+                ok = float.TryParse(dataStr, NumberStyles.Float, CultureInfo.InvariantCulture, out data);
             }
 
             return ok;

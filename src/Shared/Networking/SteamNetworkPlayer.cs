@@ -1,3 +1,4 @@
+using System.Globalization;
 using Shared.Inputs;
 
 namespace Shared.Networking
@@ -69,9 +70,9 @@ namespace Shared.Networking
 				// Only owners can modify member data for their players
 				if (lobby.SteamLobbyId.IsValid() && type == NetworkPlayerType.Local)
 				{
-					// float.ToString uses the current culture, and the float getter parses with
-					// the current culture as well.
-					Steamworks.SteamMatchmaking.SetLobbyMemberData(lobby.SteamLobbyId, key, data.ToString());
+					// Written with the invariant culture, as the float getter parses it, so other
+					// clients read the same value whatever their locale.
+					Steamworks.SteamMatchmaking.SetLobbyMemberData(lobby.SteamLobbyId, key, data.ToString(CultureInfo.InvariantCulture));
 					success = true;
 				}
 			}
@@ -129,7 +130,7 @@ namespace Shared.Networking
 					string value = Steamworks.SteamMatchmaking.GetLobbyMemberData(lobby.SteamLobbyId, id, key);
 					if(value != null && value.Length > 0)
 					{
-						success = float.TryParse(value, out data);
+						success = float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out data);
 					}
 				}
 			}
