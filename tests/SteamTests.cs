@@ -227,6 +227,21 @@ public class SteamTests
     }
 
     [Fact]
+    public void FriendsOnlyLobbyStaysOutOfThePublicList()
+    {
+        using (SteamGameRun game = new SteamGameRun())
+        {
+            NetworkManager network = NetworkManager.Instance;
+            Lobby lobby = network.CreateLobby(Lobby.LobbyType.FriendsOnly, 4);
+            SteamGameRun.Frames(2);
+            Assert.Equal(Lobby.State.Active, lobby.LobbyState);
+            Assert.True(network.RefreshAvailableLobbies(Lobby.LobbyType.Public));
+            SteamGameRun.Frames(2);
+            Assert.Empty(network.AvailableLobbies);
+        }
+    }
+
+    [Fact]
     public void FloatLobbyAndPlayerDataReadTheSameInAnotherCulture()
     {
         using (SteamGameRun game = new SteamGameRun())

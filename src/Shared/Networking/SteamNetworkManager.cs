@@ -256,8 +256,8 @@ namespace Shared.Networking
                 lobbyId = new CSteamID(info.m_ulSteamIDLobby);
 
                 state = State.Active;
-                // Sets the lobby to Public after creation, whatever type was requested.
-                SteamMatchmaking.SetLobbyType(lobbyId, ELobbyType.k_ELobbyTypePublic);
+                // Sets the lobby to the type that was requested.
+                SteamMatchmaking.SetLobbyType(lobbyId, lobbyType == LobbyType.FriendsOnly ? ELobbyType.k_ELobbyTypeFriendsOnly : ELobbyType.k_ELobbyTypePublic);
 
                 string myName = SteamFriends.GetPersonaName();
                 // The lobby is named from the local persona name and the game name, and the name
