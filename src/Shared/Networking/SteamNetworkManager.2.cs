@@ -366,6 +366,7 @@ namespace Shared.Networking
 			if (ioFailure)
 			{
 				RegisterLastError("Network error requesting list of lobbies");
+				lobbyRequestState = LobbyRequestState.Invalid;
 			}
 			else
 			{
