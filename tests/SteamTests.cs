@@ -242,7 +242,7 @@ public class SteamTests
     }
 
     [Fact]
-    public void FloatLobbyAndPlayerDataReadTheSameInAnotherCulture()
+    public void NumbersInLobbyAndPlayerDataReadTheSameInAnotherCulture()
     {
         using (SteamGameRun game = new SteamGameRun())
         {
@@ -250,15 +250,19 @@ public class SteamTests
             CultureInfo culture = CultureInfo.CurrentCulture;
             try
             {
-                CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // the writer's decimal separator is ','
+                CultureInfo.CurrentCulture = new CultureInfo("sv-SE");   // the writer's decimal separator is ',', its minus sign U+2212
                 Assert.True(lobby.SetLobbyData("speed", 1.5f));
+                Assert.True(lobby.SetLobbyData("grid", -1));
                 Assert.True(lobby.GetLocalPlayer().SetPlayerData("lap", 61.25f));
-                CultureInfo.CurrentCulture = new CultureInfo("en-US");   // the reader's is '.'
+                Assert.True(lobby.GetLocalPlayer().SetPlayerData("team", -2));
+                CultureInfo.CurrentCulture = new CultureInfo("en-US");   // the reader's are '.' and '-'
                 float speed = 0f, lap = 0f;
+                int grid = 0, team = 0;
                 Assert.True(lobby.GetLobbyData("speed", ref speed));
+                Assert.True(lobby.GetLobbyData("grid", ref grid));
                 Assert.True(lobby.GetLocalPlayer().GetPlayerData("lap", ref lap));
-                Assert.Equal(1.5f, speed);
-                Assert.Equal(61.25f, lap);
+                Assert.True(lobby.GetLocalPlayer().GetPlayerData("team", ref team));
+                Assert.Equal(new object[] { 1.5f, -1, 61.25f, -2 }, new object[] { speed, grid, lap, team });
             }
             finally
             {

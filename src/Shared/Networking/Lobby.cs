@@ -247,7 +247,7 @@ namespace Shared.Networking
 
         public virtual bool SetLobbyData(string key, int data)
         {
-            string msg = data.ToString();
+            string msg = data.ToString(CultureInfo.InvariantCulture);
             return this.SetLobbyData(key, msg);
         }
 
@@ -269,7 +269,7 @@ namespace Shared.Networking
             {
                 // An empty value returns true and leaves data unchanged, so callers should set a
                 // default first; text that fails to parse returns false and sets data to 0.
-                ok = int.TryParse(dataStr, out data);
+                ok = int.TryParse(dataStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out data);
             }
 
             return ok;

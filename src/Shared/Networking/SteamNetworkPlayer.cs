@@ -53,7 +53,7 @@ namespace Shared.Networking
 				{
 					// Steam only lets a client set member data for itself, which is why only the
 					// Local player is allowed to write. Values are stored as strings.
-					Steamworks.SteamMatchmaking.SetLobbyMemberData(lobby.SteamLobbyId, key, data.ToString());
+					Steamworks.SteamMatchmaking.SetLobbyMemberData(lobby.SteamLobbyId, key, data.ToString(CultureInfo.InvariantCulture));
 					success = true;
 				}
 			}
@@ -110,7 +110,7 @@ namespace Shared.Networking
 					if(value != null && value.Length > 0)
 					{
 						// data is overwritten even when parsing fails.
-						success = int.TryParse(value, out data);
+						success = int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out data);
 					}
 				}
 			}
