@@ -280,6 +280,7 @@ namespace Shared.Networking
             // Leave current lobby
             if (lobby != null && lobby.IsValid)
                 lobby.LeaveLobby();
+            lobby = null;
 
             bool bSuccess = false;
             if (lastInvite != null)
