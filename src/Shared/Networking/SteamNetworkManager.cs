@@ -302,15 +302,19 @@ namespace Shared.Networking
 
         private void OnLobbyDataUpdated(LobbyDataUpdate_t info)
         {
-            if (info.m_bSuccess != 0)
+            if (info.m_bSuccess != 0 && info.m_ulSteamIDLobby == lobbyId.m_SteamID)
                 TriggerLobbyDataUpdated();
         }
 
         /// <summary>
-        /// Any join, leave or disconnect rebuilds the player list before listeners are told.
+        /// Any join, leave or disconnect in this lobby rebuilds the player list before listeners are
+        /// told; changes in other lobbies are ignored.
         /// </summary>
         private void OnLobbyMembersChanged(LobbyChatUpdate_t info)
         {
+            if (info.m_ulSteamIDLobby != lobbyId.m_SteamID)
+                return;
+
             Logger.LogFormat(LogChannels.Networking, "OnLobbyMembersChanged - lobbyId = {0}, stateChange = {1}", info.m_ulSteamIDLobby, info.m_rgfChatMemberStateChange);
             RefreshPlayersInLobby();
             TriggerLobbyMembersChanged();
