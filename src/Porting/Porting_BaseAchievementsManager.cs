@@ -105,6 +105,18 @@ namespace Porting
         {
             Logger.LogVerboseFormat(LogChannels.Steam, "OnUserStatsReceived callback. Result = {0}, User Id = {1}", callbackInfo.m_eResult, callbackInfo.m_steamIDUser.m_SteamID);
 
+            // Stats of another user are not ours to sync; a failed request goes back to
+            // NotInitialized so the next InitAchievements requests the stats again.
+            if (callbackInfo.m_steamIDUser != SteamUser.GetSteamID())
+            {
+                return;
+            }
+            if (callbackInfo.m_eResult != EResult.k_EResultOK)
+            {
+                steamState = SteamState.NotInitialized;
+                return;
+            }
+
             steamState = SteamState.Initialized;
 
             BaseUserStats stats = BaseGameSetupInfo.BaseInst.userInfo.BaseUserStats;
