@@ -6,10 +6,10 @@ using System.Runtime.ExceptionServices;
 namespace Steamworks
 {
     /// <summary>
-    /// Hears every event of type T from its construction on; events arrive during
+    /// Hears every event of type T from its construction until Dispose; events arrive during
     /// SteamAPI.RunCallbacks. A game-server listener hears nothing: there is no game server here.
     /// </summary>
-    public sealed class Callback<T> where T : struct
+    public sealed class Callback<T> : IDisposable where T : struct
     {
         public delegate void DispatchDelegate(T param);
 
@@ -22,6 +22,11 @@ namespace Steamworks
             Func = func;
             if (!bGameServer)
                 CallbackQueue.Listen(typeof(T), this);
+        }
+
+        public void Dispose()
+        {
+            CallbackQueue.Unlisten(typeof(T), this);
         }
     }
 
@@ -75,6 +80,13 @@ namespace Steamworks
             if (!listeners.TryGetValue(type, out list))
                 listeners[type] = list = new List<object>();
             list.Add(listener);
+        }
+
+        internal static void Unlisten(Type type, object listener)
+        {
+            List<object> list;
+            if (listeners.TryGetValue(type, out list))
+                list.Remove(listener);
         }
 
         internal static void Bind(ulong handle, object callResult)
