@@ -121,6 +121,9 @@ namespace Shared.Networking
                 SteamMatchmaking.LeaveLobby(lobbyId);
                 lobbyId = CSteamID.Nil;
             }
+            // A left lobby is never entered again, so it stops hearing lobby events.
+            lobbyDataCallback.Dispose();
+            lobbyChatUpdateCallback.Dispose();
             base.LeaveLobby();
         }
 
