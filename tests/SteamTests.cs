@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -223,6 +224,51 @@ public class SteamTests
         SteamGameRun.Frames(2);
         Assert.Equal(Lobby.State.Active, lobby.LobbyState);
         return (SteamLobby)lobby;
+    }
+
+    [Fact]
+    public void FriendsOnlyLobbyStaysOutOfThePublicList()
+    {
+        using (SteamGameRun game = new SteamGameRun())
+        {
+            NetworkManager network = NetworkManager.Instance;
+            Lobby lobby = network.CreateLobby(Lobby.LobbyType.FriendsOnly, 4);
+            SteamGameRun.Frames(2);
+            Assert.Equal(Lobby.State.Active, lobby.LobbyState);
+            Assert.True(network.RefreshAvailableLobbies(Lobby.LobbyType.Public));
+            SteamGameRun.Frames(2);
+            Assert.Empty(network.AvailableLobbies);
+        }
+    }
+
+    [Fact]
+    public void NumbersInLobbyAndPlayerDataReadTheSameInAnotherCulture()
+    {
+        using (SteamGameRun game = new SteamGameRun())
+        {
+            SteamLobby lobby = CreateLobby(NetworkManager.Instance);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("sv-SE");   // the writer's decimal separator is ',', its minus sign U+2212
+                Assert.True(lobby.SetLobbyData("speed", 1.5f));
+                Assert.True(lobby.SetLobbyData("grid", -1));
+                Assert.True(lobby.GetLocalPlayer().SetPlayerData("lap", 61.25f));
+                Assert.True(lobby.GetLocalPlayer().SetPlayerData("team", -2));
+                CultureInfo.CurrentCulture = new CultureInfo("en-US");   // the reader's are '.' and '-'
+                float speed = 0f, lap = 0f;
+                int grid = 0, team = 0;
+                Assert.True(lobby.GetLobbyData("speed", ref speed));
+                Assert.True(lobby.GetLobbyData("grid", ref grid));
+                Assert.True(lobby.GetLocalPlayer().GetPlayerData("lap", ref lap));
+                Assert.True(lobby.GetLocalPlayer().GetPlayerData("team", ref team));
+                Assert.Equal(new object[] { 1.5f, -1, 61.25f, -2 }, new object[] { speed, grid, lap, team });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
     }
 
     [Fact]

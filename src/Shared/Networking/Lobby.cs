@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace Shared.Networking
@@ -246,15 +247,15 @@ namespace Shared.Networking
 
         public virtual bool SetLobbyData(string key, int data)
         {
-            string msg = data.ToString();
+            string msg = data.ToString(CultureInfo.InvariantCulture);
             return this.SetLobbyData(key, msg);
         }
 
         public virtual bool SetLobbyData(string key, float data)
         {
-            // The float is formatted with the current culture; the float overload of GetLobbyData
-            // also parses with the current culture, so both ends must use the same culture.
-            string msg = data.ToString();
+            // The float is formatted with the invariant culture, as the float overload of
+            // GetLobbyData parses it, so players in any locale read the same value.
+            string msg = data.ToString(CultureInfo.InvariantCulture);
             return this.SetLobbyData(key, msg);
         }
 
@@ -268,7 +269,7 @@ namespace Shared.Networking
             {
                 // An empty value returns true and leaves data unchanged, so callers should set a
                 // default first; text that fails to parse returns false and sets data to 0.
-                ok = int.TryParse(dataStr, out data);
+                ok = int.TryParse(dataStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out data);
             }
 
             return ok;
@@ -280,7 +281,7 @@ namespace Shared.Networking
             bool ok = this.GetLobbyData(key, ref dataStr);
             if (ok && dataStr != null && dataStr.Length > 0)
             {
-                ok = float.TryParse(dataStr, out data);
+                ok = float.TryParse(dataStr, NumberStyles.Float, CultureInfo.InvariantCulture, out data);
             }
 
             return ok;

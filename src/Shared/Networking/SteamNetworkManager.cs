@@ -121,6 +121,9 @@ namespace Shared.Networking
                 SteamMatchmaking.LeaveLobby(lobbyId);
                 lobbyId = CSteamID.Nil;
             }
+            // A left lobby is never entered again, so it stops hearing lobby events.
+            lobbyDataCallback.Dispose();
+            lobbyChatUpdateCallback.Dispose();
             base.LeaveLobby();
         }
 
@@ -256,8 +259,8 @@ namespace Shared.Networking
                 lobbyId = new CSteamID(info.m_ulSteamIDLobby);
 
                 state = State.Active;
-                // Sets the lobby to Public after creation, whatever type was requested.
-                SteamMatchmaking.SetLobbyType(lobbyId, ELobbyType.k_ELobbyTypePublic);
+                // Sets the lobby to the type that was requested.
+                SteamMatchmaking.SetLobbyType(lobbyId, lobbyType == LobbyType.FriendsOnly ? ELobbyType.k_ELobbyTypeFriendsOnly : ELobbyType.k_ELobbyTypePublic);
 
                 string myName = SteamFriends.GetPersonaName();
                 // The lobby is named from the local persona name and the game name, and the name
@@ -302,15 +305,19 @@ namespace Shared.Networking
 
         private void OnLobbyDataUpdated(LobbyDataUpdate_t info)
         {
-            if (info.m_bSuccess != 0)
+            if (info.m_bSuccess != 0 && info.m_ulSteamIDLobby == lobbyId.m_SteamID)
                 TriggerLobbyDataUpdated();
         }
 
         /// <summary>
-        /// Any join, leave or disconnect rebuilds the player list before listeners are told.
+        /// Any join, leave or disconnect in this lobby rebuilds the player list before listeners are
+        /// told; changes in other lobbies are ignored.
         /// </summary>
         private void OnLobbyMembersChanged(LobbyChatUpdate_t info)
         {
+            if (info.m_ulSteamIDLobby != lobbyId.m_SteamID)
+                return;
+
             Logger.LogFormat(LogChannels.Networking, "OnLobbyMembersChanged - lobbyId = {0}, stateChange = {1}", info.m_ulSteamIDLobby, info.m_rgfChatMemberStateChange);
             RefreshPlayersInLobby();
             TriggerLobbyMembersChanged();

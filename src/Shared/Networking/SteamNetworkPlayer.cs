@@ -1,3 +1,4 @@
+using System.Globalization;
 using Shared.Inputs;
 
 namespace Shared.Networking
@@ -52,7 +53,7 @@ namespace Shared.Networking
 				{
 					// Steam only lets a client set member data for itself, which is why only the
 					// Local player is allowed to write. Values are stored as strings.
-					Steamworks.SteamMatchmaking.SetLobbyMemberData(lobby.SteamLobbyId, key, data.ToString());
+					Steamworks.SteamMatchmaking.SetLobbyMemberData(lobby.SteamLobbyId, key, data.ToString(CultureInfo.InvariantCulture));
 					success = true;
 				}
 			}
@@ -69,9 +70,9 @@ namespace Shared.Networking
 				// Only owners can modify member data for their players
 				if (lobby.SteamLobbyId.IsValid() && type == NetworkPlayerType.Local)
 				{
-					// float.ToString uses the current culture, and the float getter parses with
-					// the current culture as well.
-					Steamworks.SteamMatchmaking.SetLobbyMemberData(lobby.SteamLobbyId, key, data.ToString());
+					// Written with the invariant culture, as the float getter parses it, so other
+					// clients read the same value whatever their locale.
+					Steamworks.SteamMatchmaking.SetLobbyMemberData(lobby.SteamLobbyId, key, data.ToString(CultureInfo.InvariantCulture));
 					success = true;
 				}
 			}
@@ -109,7 +110,7 @@ namespace Shared.Networking
 					if(value != null && value.Length > 0)
 					{
 						// data is overwritten even when parsing fails.
-						success = int.TryParse(value, out data);
+						success = int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out data);
 					}
 				}
 			}
@@ -129,7 +130,7 @@ namespace Shared.Networking
 					string value = Steamworks.SteamMatchmaking.GetLobbyMemberData(lobby.SteamLobbyId, id, key);
 					if(value != null && value.Length > 0)
 					{
-						success = float.TryParse(value, out data);
+						success = float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out data);
 					}
 				}
 			}
