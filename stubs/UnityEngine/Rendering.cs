@@ -246,6 +246,8 @@ namespace UnityEngine
             get { return meshValue ?? (meshValue = new Mesh()); }
             set { meshValue = value; }
         }
+
+        public Mesh sharedMesh { get { return meshValue; } set { meshValue = value; } }
     }
 
     public class Renderer : Component
