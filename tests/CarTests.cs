@@ -304,6 +304,14 @@ public class CarTests
                 maxSlip = Mathf.Max(maxSlip, Mathf.Abs(car.DriftAngle) * Mathf.Rad2Deg);
         });
 
+        // At rest, holding the handbrake and steering past the force time is no drift.
+        Input.SetState(KeyCode.Return, true);
+        Input.SetState(KeyCode.LeftArrow, true);
+        Run(0.5f);
+        Assert.Empty(events);
+        Input.SetState(KeyCode.Return, false);
+        Input.SetState(KeyCode.LeftArrow, false);
+
         Input.SetState(KeyCode.UpArrow, true);
         Run(10f);
         Input.SetState(KeyCode.Return, true);

@@ -1651,7 +1651,7 @@ namespace Shared.Vehicle
                 timeSinceLastDrift = 0f;
                 triggerDriftStarted = true;
             }
-            else if (!wasDrifting && !drifting && timeApplyingHandbrake > timeHandbrakeToForceDrift)
+            else if (!wasDrifting && !drifting && timeApplyingHandbrake > timeHandbrakeToForceDrift && groundSpeed >= minSpeedToConsiderDrifting && relativeVelocity.z > 0f)
             {
                 // Force a drift with the handbrake
                 drifting = true;
