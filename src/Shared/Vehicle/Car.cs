@@ -1156,7 +1156,7 @@ namespace Shared.Vehicle
             else
             {
                 // Last resort, fallback for airborne stuff, interpolate between up and (0, 1, 0) tentative normal
-                float t = Mathf.Clamp01(10f * timeJumping / timeInAirToIgnorePrevUp);
+                float t = Mathf.Clamp01(timeJumping / timeInAirToIgnorePrevUp);
                 groundNormal = Vector3.Lerp(up, new Vector3(0f, 1f, 0f), t);
                 groundNormal.Normalize();
             }
