@@ -401,4 +401,28 @@ public class CarTests
         Run(0.3f);
         Assert.False(fx.IsPlaying || flash.activeSelf || sparks.isPlaying || glow.enabled);
     }
+
+    [Fact]
+    public void DownFromRestReversesAndAWheelOffTheGroundHasNoHit()
+    {
+        Car car = BuildCar();
+        int inverted = 0;
+        OnFixedStep(() =>
+        {
+            car.engine.GetMinMaxWheelRPM(out float minRpm, out float maxRpm);
+            if (minRpm > maxRpm)
+                inverted++;
+        });
+        Input.SetState(KeyCode.DownArrow, true);
+        Run(3f);
+        Input.SetState(KeyCode.DownArrow, false);
+        Assert.Equal(-1, car.gearbox.CurrentGear);
+        Assert.True(car.RelativeVelocity.z < -1f);
+        Assert.Equal(0, inverted);
+
+        car.transform.position += new Vector3(0f, 3f, 0f);
+        Run(0.02f);
+        foreach (Wheel w in car.Wheels)
+            Assert.False(w.wheelCol.IsGrounded || w.wheelCol.RaycastHitSuccess);
+    }
 }

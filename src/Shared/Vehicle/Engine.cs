@@ -189,9 +189,10 @@ namespace Shared.Vehicle
         /// </summary>
         public void GetMinMaxWheelRPM(out float minRPM, out float maxRPM)
         {
-            // Only positive torque ties the minimum wheel RPM to the engine. Engine braking has
-            // negative torque, so it falls to the locked-wheel branch.
-            if (throttleTorqueApplied > 0f && !gearbox.changingGear && gearbox.currentGear != 0) {
+            // Only engine torque that drives the wheels the gear's way ties the minimum wheel RPM
+            // to the engine. Engine braking has negative torque, so it falls to the locked-wheel
+            // branch.
+            if (throttleTorqueApplied * gearbox.TotalDifferentialRatio > 0f && !gearbox.changingGear && gearbox.currentGear != 0) {
                 // Currently applying torque to the wheels, to accelerate or deccelerate.
                 // Returns the RPM from the engine to the wheels.
                 minRPM = gearbox.ConvertEngineRPMToWheelsRPM(rpm);
@@ -203,6 +204,13 @@ namespace Shared.Vehicle
 
                 // Avoid overreving
                 maxRPM = gearbox.ConvertEngineRPMToWheelsRPM(maxEngineRPM);
+            }
+
+            // In reverse the wheels turn backwards, so the two limits swap to keep min below max.
+            if (gearbox.currentGear < 0) {
+                float engineLimitRPM = minRPM;
+                minRPM = maxRPM;
+                maxRPM = engineLimitRPM;
             }
         }
 

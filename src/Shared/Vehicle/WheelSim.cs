@@ -792,6 +792,7 @@ namespace Shared.Vehicle
                 // Clearing the hit makes GroundPos, GroundCollider and RaycastHitSuccess reflect
                 // no contact while airborne; groundNormal keeps the normal read before the clear.
                 this.raycastHit = default(RaycastHit);
+                raycastHitSuccess = false;
             }
         }
 
