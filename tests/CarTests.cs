@@ -400,6 +400,24 @@ public class CarTests
         Assert.True(flash.transform.localScale.x > 1f);
         Run(0.3f);
         Assert.False(fx.IsPlaying || flash.activeSelf || sparks.isPlaying || glow.enabled);
+
+        // A timed play grows over its fade-in and is full after it.
+        fx.Play(1f, 0.5f, 0f);
+        Run(0.1f);
+        Assert.True(flash.transform.localScale.x < 0.3f);
+        Run(0.5f);
+        Assert.True(flash.transform.localScale.x > 0.85f);
+        Run(0.5f);
+        Assert.False(fx.IsPlaying);
+
+        // An untimed play shrinks away over a fade-out asked for later.
+        fx.Play();
+        Run(0.5f);
+        fx.StartFadeOut(0.5f);
+        Run(0.26f);
+        Assert.True(fx.IsPlaying && flash.transform.localScale.x < 0.6f);
+        Run(0.26f);
+        Assert.False(fx.IsPlaying || flash.activeSelf);
     }
 
     [Fact]

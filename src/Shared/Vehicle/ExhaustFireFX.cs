@@ -71,6 +71,12 @@ namespace Shared.Vehicle
             Init();
         }
 
+        private void OnDestroy()
+        {
+            // The per-instance material copy made in Init belongs to this effect alone.
+            Destroy(flashMaterial);
+        }
+
         // Update is called once per frame
         private void Update()
         {
@@ -155,17 +161,17 @@ namespace Shared.Vehicle
             flashObj.gameObject.SetActive(true);
 
             flashMaterial.color = tintColor;
-            // Sets the shader property by the name "TintColor" as well as the main color.
-            // Materials using either property name therefore get the tint.
-            flashMaterial.SetColor("TintColor", tintColor);
+            // Sets the shader's "_TintColor" property as well as the main color.
+            // Materials using either property therefore get the tint.
+            flashMaterial.SetColor("_TintColor", tintColor);
 
             // Start sprite texture
             int numTexs = textureNumDivsX * textureNumDivsY;
             if (startWithRandomSprite)
             {
-                // The int overload of Random.Range excludes its maximum, so the last frame
-                // (numTexs - 1) is never chosen at random.
-                spriteIndex = Random.Range(0, numTexs - 1);
+                // The int overload of Random.Range excludes its maximum, so numTexs itself is
+                // passed for any frame of the sheet to be chosen.
+                spriteIndex = Random.Range(0, numTexs);
             }
             else
             {
@@ -229,9 +235,9 @@ namespace Shared.Vehicle
 
             this.fadeOutTime = fadeOutTime;
             timerActive = true;
-            // This sets the sine clock, not the timer. The countdown continues from the current
-            // timer value.
-            time = fadeOutTime;
+            // The rest of the play becomes the fade-out: the countdown restarts from its length.
+            timer = totalTime = fadeOutTime;
+            fadeInTime = 0f;
         }
         #endregion
 
@@ -249,17 +255,17 @@ namespace Shared.Vehicle
 
             // Add fade by modifying size
             if (totalTime > 0) {
-                // The fade here is checked against the remaining window near totalTime, and `time`
-                // counts upward from 0. So the size shrinks toward 0 as time approaches totalTime.
-                // For example, with totalTime 2 and fadeInTime 0.5, the size is halved at time
-                // 1.75.
-                if (time > totalTime - fadeInTime) {
-                    float fadeInFactor = Mathf.Clamp01((totalTime - time) / fadeInTime);
+                // The fades follow the countdown, which runs from totalTime down to 0. So the size
+                // grows from 0 over the first fadeInTime and shrinks to 0 over the last
+                // fadeOutTime. For example, with totalTime 2 and fadeInTime 0.5, the size is
+                // halved 0.25 after the start.
+                if (timer > totalTime - fadeInTime) {
+                    float fadeInFactor = Mathf.Clamp01((totalTime - timer) / fadeInTime);
                     size *= fadeInFactor;
-                } else if (time < fadeOutTime) {
-                    // With fadeOutTime 0 this branch never runs because time is never below 0, so
-                    // the division by zero is never reached.
-                    float fadeOutFactor = Mathf.Clamp01(time / fadeOutTime);
+                } else if (timer < fadeOutTime) {
+                    // With fadeOutTime 0 this branch never runs because the countdown stops the
+                    // effect before it is below 0, so the division by zero is never reached.
+                    float fadeOutFactor = Mathf.Clamp01(timer / fadeOutTime);
                     size *= fadeOutFactor;
                 }
             }
