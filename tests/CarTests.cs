@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Shared.Render;
 using Shared.Vehicle;
 using UnityEngine;
@@ -418,6 +419,55 @@ public class CarTests
         Assert.True(fx.IsPlaying && flash.transform.localScale.x < 0.6f);
         Run(0.26f);
         Assert.False(fx.IsPlaying || flash.activeSelf);
+    }
+
+    [Fact]
+    public void WheelsRendererWaitsForItsWheelsAndKeepsAMirroredWheelFacingOut()
+    {
+        PlayerLoop.Reset();
+        Material wheelMat = new Material(Shader.Find("Wheels"));
+        GameObject wheelsRendererObj = new GameObject("Wheels Renderer");
+        wheelsRendererObj.AddComponent<MeshFilter>().mesh = new Mesh();
+        WheelsRenderer wheelsRenderer = wheelsRendererObj.AddComponent<WheelsRenderer>();
+        wheelsRenderer.mat = wheelMat;
+        GameObject body = new GameObject("Car");
+        // A wheel turned round to face outwards, and one drawn by a skinned renderer.
+        WheelVisualInfo turned = AddWheel(body.transform, "RR", 0.8f, -1.3f, wheelMat, false);
+        turned.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+        WheelVisualInfo skinned = AddWheel(body.transform, "RL", -0.8f, -1.3f, wheelMat, false);
+        UnityEngine.Object.DestroyImmediate(skinned.wheel.gameObject);
+        GameObject skin = new GameObject("RL Skin");
+        skin.transform.parent = skinned.transform;
+        skin.AddComponent<SkinnedMeshRenderer>().sharedMaterial = wheelMat;
+
+        TextWriter stderr = Console.Error;
+        var errors = new StringWriter();
+        Console.SetError(errors);
+        try
+        {
+            Run(0.1f);
+            wheelsRenderer.RegisterWheel(new Wheel { wheelGraphic = turned });
+            wheelsRenderer.RegisterWheel(new Wheel { wheelGraphic = skinned });
+            Run(0.1f);
+        }
+        finally
+        {
+            Console.SetError(stderr);
+        }
+        Assert.Equal("", errors.ToString());
+
+        SkinnedMeshRenderer wheelsMesh = wheelsRendererObj.GetComponent<SkinnedMeshRenderer>();
+        Assert.Equal(3, wheelsMesh.bones.Length);
+        Assert.True(skin.GetComponent<Renderer>().enabled);
+        Mesh merged = wheelsMesh.sharedMesh;
+        Assert.Equal(8, merged.vertexCount);
+        // Every face still winds round its outward normal.
+        for (int t = 0; t < merged.triangles.Length; t += 3)
+        {
+            Vector3 a = merged.vertices[merged.triangles[t]];
+            Vector3 face = Vector3.Cross(merged.vertices[merged.triangles[t + 1]] - a, merged.vertices[merged.triangles[t + 2]] - a);
+            Assert.True(Vector3.Dot(face, merged.normals[merged.triangles[t]]) > 0f);
+        }
     }
 
     [Fact]

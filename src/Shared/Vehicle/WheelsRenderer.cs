@@ -49,9 +49,11 @@ namespace Shared.Vehicle
 		void Update () 
 		{
 			// The mesh is built once, on the first frame that has wheels. Wheels registered after
-			// that are not added to it.
+			// that are not added to it, and before it there are no bones to move.
 			if (wheels.Count > 0 && vertices == null)
 				GenerateWheelsMesh ();
+			else if (bones == null)
+				return;
 			
 			// update the wheels transforms
 			for (int i = 0; i < bones.Length - 1; i++)
@@ -84,8 +86,8 @@ namespace Shared.Vehicle
 			// Only wheels already using mat's shader and main texture are merged, because the
 			// combined mesh draws with mat alone.
 			if (wr != null && 
-					wr.material.shader == mat.shader &&
-					wr.material.mainTexture == mat.mainTexture) {
+					wr.sharedMaterial.shader == mat.shader &&
+					wr.sharedMaterial.mainTexture == mat.mainTexture) {
 
 				wheels.Add (w);
 			}
@@ -120,10 +122,10 @@ namespace Shared.Vehicle
 			for (int i = 0; i < wheels.Count; i++)
 			{
 				MeshFilter wmf = wheels [i].wheelGraphic.GetComponentInChildren<MeshFilter>();
-				Transform wt = wmf.transform;
+				Transform wt = wmf != null ? wmf.transform : wheels [i].wheelGraphic.transform;
 				
 				//instantiate bone for this wheel
-				GameObject bone = new GameObject("Bone" + (wheels.Count+1).ToString());
+				GameObject bone = new GameObject("Bone" + (i+1).ToString());
 				bone.transform.parent = transform;
 				bone.transform.position = wt.position;
 				bone.transform.rotation = wt.rotation;
@@ -134,7 +136,7 @@ namespace Shared.Vehicle
 				
 				if (wmf != null)
 				{
-					Mesh wm = wmf.mesh;
+					Mesh wm = wmf.sharedMesh;
 					vertCount += wm.vertices.Length;
 					indicesCount += wm.triangles.Length;
 					wr.enabled = false;
@@ -162,10 +164,11 @@ namespace Shared.Vehicle
 				if (wmf == null)
 					continue;
 				
-				Mesh wm = wmf.mesh;
+				Mesh wm = wmf.sharedMesh;
 				
 				// Scale is baked into the vertices because the bones are created with unit local
-				// scale. Wheels turned 180 degrees about Y are mirrored on Z.
+				// scale. Wheels turned 180 degrees about Y are mirrored on Z, and a mirrored wheel
+				// reads its triangles backwards to keep their winding.
 				Vector3 scale = wt.localScale;
 				if(Mathf.Abs(wt.localEulerAngles.y - 180f) < 0.1f) {//hack to flip backward wheels meshes geometry
 					scale.z = -scale.z;
@@ -207,7 +210,7 @@ namespace Shared.Vehicle
 				{
 					// Each wheel's triangles index its own vertices, so they are shifted by the
 					// count of vertices already written.
-					indices [iacum + tid] = vacum + ts [tid];
+					indices [iacum + tid] = vacum + ts [scale.x * scale.y * scale.z < 0f ? ts.Length - 1 - tid : tid];
 				}
 				
 				vacum += vs.Length;
