@@ -366,6 +366,7 @@ public class CarTests
         Assert.True(AngleBetween(car.transform.rotation * Quaternion.Euler(0f, car.maxVisualTurnAngle, 0f), caliper.rotation) < 0.1f);
 
         Transform shadow = car.GetComponentInChildren<FakeCarShadow>().transform;
+        Assert.Equal(new Vector3(2f, 0f, 4.5f), shadow.GetComponent<MeshFilter>().mesh.bounds.size);
         foreach (Vector3 v in shadow.GetComponent<MeshFilter>().mesh.vertices)
         {
             Vector3 corner = shadow.TransformPoint(v);

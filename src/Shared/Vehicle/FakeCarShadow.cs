@@ -101,9 +101,8 @@ namespace Shared.Vehicle
             mesh.colors = colors;
             mesh.uv = uvs;
             mesh.triangles = indexes;
-            // The box is built from the two opposite corners. Its size is taken from the mesh's
-            // own old bounds, so it is set after the vertices are assigned.
-            mesh.bounds = new Bounds(0.5f * (verts[0] + verts[3]), verts[0] - mesh.bounds.center);
+            // The box is built from the two opposite corners.
+            mesh.bounds = new Bounds(0.5f * (verts[0] + verts[3]), verts[3] - verts[0]);
 
             Material mat = new Material(Shader.Find("Transparent/TextureColor"));
             mat.color = Color.white;
