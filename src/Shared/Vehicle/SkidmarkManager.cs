@@ -128,6 +128,7 @@ namespace Shared.Vehicle
 			meshColors.Clear();
 			meshUVs.Clear();
 			meshTriangles.Clear();
+			dirtyNodes.Clear();
 
 			// UVs are filled for all slots up front and never rewritten later, so each quad maps
 			// 0..1 across the width and along the trail.
@@ -144,6 +145,7 @@ namespace Shared.Vehicle
 			mesh.tangents = meshTangents.array;
 			mesh.colors = meshColors.array;
 			mesh.uv = meshUVs.array;
+			mesh.triangles = meshTriangles.ToArray();
 		}
 
 		/// <summary>
@@ -372,6 +374,11 @@ namespace Shared.Vehicle
 				meshNormals[v + 2] = skidmark.normal;
 				meshNormals[v + 3] = skidmark.normal;
 
+				meshTangents[v + 0] = prevSkidmark.tangent;
+				meshTangents[v + 1] = prevSkidmark.tangent;
+				meshTangents[v + 2] = skidmark.tangent;
+				meshTangents[v + 3] = skidmark.tangent;
+
 				meshColors[v + 0] = new Color(prevSkidmark.color.r, prevSkidmark.color.g, prevSkidmark.color.b, prevSkidmark.intensity);
 				meshColors[v + 1] = new Color(prevSkidmark.color.r, prevSkidmark.color.g, prevSkidmark.color.b, prevSkidmark.intensity);
 
@@ -392,6 +399,7 @@ namespace Shared.Vehicle
 
 			mesh.vertices = meshVerts.InternalArray;
 			mesh.normals = meshNormals.InternalArray;
+			mesh.tangents = meshTangents.InternalArray;
 			mesh.colors = meshColors.InternalArray;
 			if (numNodes < maxSkidmarkNodes)
 				mesh.triangles = meshTriangles.ToArray();
