@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Shared.Render;
 using Shared.Vehicle;
 using UnityEngine;
@@ -304,6 +305,14 @@ public class CarTests
                 maxSlip = Mathf.Max(maxSlip, Mathf.Abs(car.DriftAngle) * Mathf.Rad2Deg);
         });
 
+        // At rest, holding the handbrake and steering past the force time is no drift.
+        Input.SetState(KeyCode.Return, true);
+        Input.SetState(KeyCode.LeftArrow, true);
+        Run(0.5f);
+        Assert.Empty(events);
+        Input.SetState(KeyCode.Return, false);
+        Input.SetState(KeyCode.LeftArrow, false);
+
         Input.SetState(KeyCode.UpArrow, true);
         Run(10f);
         Input.SetState(KeyCode.Return, true);
@@ -357,6 +366,7 @@ public class CarTests
         Assert.True(AngleBetween(car.transform.rotation * Quaternion.Euler(0f, car.maxVisualTurnAngle, 0f), caliper.rotation) < 0.1f);
 
         Transform shadow = car.GetComponentInChildren<FakeCarShadow>().transform;
+        Assert.Equal(new Vector3(2f, 0f, 4.5f), shadow.GetComponent<MeshFilter>().mesh.bounds.size);
         foreach (Vector3 v in shadow.GetComponent<MeshFilter>().mesh.vertices)
         {
             Vector3 corner = shadow.TransformPoint(v);
@@ -392,5 +402,96 @@ public class CarTests
         Assert.True(flash.transform.localScale.x > 1f);
         Run(0.3f);
         Assert.False(fx.IsPlaying || flash.activeSelf || sparks.isPlaying || glow.enabled);
+
+        // A timed play grows over its fade-in and is full after it.
+        fx.Play(1f, 0.5f, 0f);
+        Run(0.1f);
+        Assert.True(flash.transform.localScale.x < 0.3f);
+        Run(0.5f);
+        Assert.True(flash.transform.localScale.x > 0.85f);
+        Run(0.5f);
+        Assert.False(fx.IsPlaying);
+
+        // An untimed play shrinks away over a fade-out asked for later.
+        fx.Play();
+        Run(0.5f);
+        fx.StartFadeOut(0.5f);
+        Run(0.26f);
+        Assert.True(fx.IsPlaying && flash.transform.localScale.x < 0.6f);
+        Run(0.26f);
+        Assert.False(fx.IsPlaying || flash.activeSelf);
+    }
+
+    [Fact]
+    public void WheelsRendererWaitsForItsWheelsAndKeepsAMirroredWheelFacingOut()
+    {
+        PlayerLoop.Reset();
+        Material wheelMat = new Material(Shader.Find("Wheels"));
+        GameObject wheelsRendererObj = new GameObject("Wheels Renderer");
+        wheelsRendererObj.AddComponent<MeshFilter>().mesh = new Mesh();
+        WheelsRenderer wheelsRenderer = wheelsRendererObj.AddComponent<WheelsRenderer>();
+        wheelsRenderer.mat = wheelMat;
+        GameObject body = new GameObject("Car");
+        // A wheel turned round to face outwards, and one drawn by a skinned renderer.
+        WheelVisualInfo turned = AddWheel(body.transform, "RR", 0.8f, -1.3f, wheelMat, false);
+        turned.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+        WheelVisualInfo skinned = AddWheel(body.transform, "RL", -0.8f, -1.3f, wheelMat, false);
+        UnityEngine.Object.DestroyImmediate(skinned.wheel.gameObject);
+        GameObject skin = new GameObject("RL Skin");
+        skin.transform.parent = skinned.transform;
+        skin.AddComponent<SkinnedMeshRenderer>().sharedMaterial = wheelMat;
+
+        TextWriter stderr = Console.Error;
+        var errors = new StringWriter();
+        Console.SetError(errors);
+        try
+        {
+            Run(0.1f);
+            wheelsRenderer.RegisterWheel(new Wheel { wheelGraphic = turned });
+            wheelsRenderer.RegisterWheel(new Wheel { wheelGraphic = skinned });
+            Run(0.1f);
+        }
+        finally
+        {
+            Console.SetError(stderr);
+        }
+        Assert.Equal("", errors.ToString());
+
+        SkinnedMeshRenderer wheelsMesh = wheelsRendererObj.GetComponent<SkinnedMeshRenderer>();
+        Assert.Equal(3, wheelsMesh.bones.Length);
+        Assert.True(skin.GetComponent<Renderer>().enabled);
+        Mesh merged = wheelsMesh.sharedMesh;
+        Assert.Equal(8, merged.vertexCount);
+        // Every face still winds round its outward normal.
+        for (int t = 0; t < merged.triangles.Length; t += 3)
+        {
+            Vector3 a = merged.vertices[merged.triangles[t]];
+            Vector3 face = Vector3.Cross(merged.vertices[merged.triangles[t + 1]] - a, merged.vertices[merged.triangles[t + 2]] - a);
+            Assert.True(Vector3.Dot(face, merged.normals[merged.triangles[t]]) > 0f);
+        }
+    }
+
+    [Fact]
+    public void DownFromRestReversesAndAWheelOffTheGroundHasNoHit()
+    {
+        Car car = BuildCar();
+        int inverted = 0;
+        OnFixedStep(() =>
+        {
+            car.engine.GetMinMaxWheelRPM(out float minRpm, out float maxRpm);
+            if (minRpm > maxRpm)
+                inverted++;
+        });
+        Input.SetState(KeyCode.DownArrow, true);
+        Run(3f);
+        Input.SetState(KeyCode.DownArrow, false);
+        Assert.Equal(-1, car.gearbox.CurrentGear);
+        Assert.True(car.RelativeVelocity.z < -1f);
+        Assert.Equal(0, inverted);
+
+        car.transform.position += new Vector3(0f, 3f, 0f);
+        Run(0.02f);
+        foreach (Wheel w in car.Wheels)
+            Assert.False(w.wheelCol.IsGrounded || w.wheelCol.RaycastHitSuccess);
     }
 }

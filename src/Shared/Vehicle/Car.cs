@@ -1156,7 +1156,7 @@ namespace Shared.Vehicle
             else
             {
                 // Last resort, fallback for airborne stuff, interpolate between up and (0, 1, 0) tentative normal
-                float t = Mathf.Clamp01(10f * timeJumping / timeInAirToIgnorePrevUp);
+                float t = Mathf.Clamp01(timeJumping / timeInAirToIgnorePrevUp);
                 groundNormal = Vector3.Lerp(up, new Vector3(0f, 1f, 0f), t);
                 groundNormal.Normalize();
             }
@@ -1651,7 +1651,7 @@ namespace Shared.Vehicle
                 timeSinceLastDrift = 0f;
                 triggerDriftStarted = true;
             }
-            else if (!wasDrifting && !drifting && timeApplyingHandbrake > timeHandbrakeToForceDrift)
+            else if (!wasDrifting && !drifting && timeApplyingHandbrake > timeHandbrakeToForceDrift && groundSpeed >= minSpeedToConsiderDrifting && relativeVelocity.z > 0f)
             {
                 // Force a drift with the handbrake
                 drifting = true;
