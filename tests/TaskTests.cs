@@ -52,6 +52,21 @@ public class TaskTests
     }
 
     [Fact]
+    public void AFinishCallbackThatThrowsLeavesItsWorkerServing()
+    {
+        PlayerLoop.Reset();
+        var manager = new GameObject("Tasks").AddComponent<MultithreadTaskManager>();
+        manager.numThreads = 1;
+        PlayerLoop.Frame(0.02f);
+        var done = new ManualResetEventSlim();
+
+        manager.ExecuteTask(null, arg => { }, (arg, e) => throw new InvalidOperationException("bad callback"));
+        manager.ExecuteTask(null, arg => { }, (arg, e) => done.Set());
+        Assert.True(done.Wait(5000));
+        PlayerLoop.Reset();
+    }
+
+    [Fact]
     public void SeededRandomRepeatsAndStaysInRange()
     {
         var a = new MultithreadRandom(1234);

@@ -266,8 +266,16 @@ namespace Shared.MultiThread
 						{
 							if(task.finishCallback != null)
 							{
-								// Notify main thread that the task has been done
-								task.finishCallback(task.argumentObj, exception);
+								// Notify main thread that the task has been done. An exception from the callback
+								// is logged, so it does not end this worker.
+								try
+								{
+									task.finishCallback(task.argumentObj, exception);
+								}
+								catch(System.Exception e)
+								{
+									Logger.LogError(LogChannels.GameLogic, "Error in task finish callback: " + e.ToString());
+								}
 							}
 						}
 
