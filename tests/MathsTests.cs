@@ -503,6 +503,15 @@ public class MathsTests
         l.Resize(2);
         l.SetCapacityToSize();
         Assert.Equal(new[] { 2, 3 }, l.InternalArray);
+
+        // An empty list trimmed to its size, or made with capacity 0, still grows.
+        l.Clear();
+        l.SetCapacityToSize();
+        l.Add(7);
+        var empty = new ListArray<int>(0);
+        empty.Insert(0, 8);
+        Assert.Equal(new[] { 7 }, l.ToArray());
+        Assert.Equal(new[] { 8 }, empty.ToArray());
     }
 
     [Fact]

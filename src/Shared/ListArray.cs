@@ -61,10 +61,10 @@ namespace Shared
 		
 		public void Add(T elem)
 		{
-			// Doubles when full, e.g. capacity 8 becomes 16.
+			// Doubles when full, e.g. capacity 8 becomes 16; capacity 0 becomes 1.
 			if (size == Capacity)
 			{
-				ResizeArray(2 * Capacity);
+				ResizeArray(Mathf.Max(1, 2 * Capacity));
 			}
 			
 			array[size] = elem;
@@ -75,7 +75,7 @@ namespace Shared
 		{
 		   if (size == Capacity)
 		   {
-			   ResizeArray(2 * Capacity);
+			   ResizeArray(Mathf.Max(1, 2 * Capacity));
 		   }
 			
 		   // Shifts from the end so each element moves up one slot before its old slot is
