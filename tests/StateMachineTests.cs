@@ -63,5 +63,10 @@ public class StateMachineTests
         machine.ChangeState(5);
         machine.Update(10f);
         Assert.Equal(5, machine.CurrentState);
+
+        // ChangeState then brings it back.
+        machine.ChangeState(1);
+        Assert.Equal(1, machine.CurrentState);
+        Assert.Equal("enter 1", machine.Log[machine.Log.Count - 1]);
     }
 }

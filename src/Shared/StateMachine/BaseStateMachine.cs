@@ -80,14 +80,15 @@ namespace Shared.StateMachine
 		}
 		
 		/// <summary>
-		/// The current state must be valid here. An out-of-range newState leaves no active state,
-		/// and Update then does nothing until ChangeState or Reset.
+		/// An out-of-range current state is not exited. An out-of-range newState leaves no active
+		/// state, and Update then does nothing until ChangeState or Reset.
 		/// </summary>
 		protected virtual void SwapState(int newState)
 		{
 			float t = Time.realtimeSinceStartup;
 			Logger.LogVerbose (LogChannels.GameLogic, "[StateMachine] (" + t.ToString() + ") - Swapping state " + currState.ToString() + " for " + newState.ToString());
-			states[currState].ExitState ();
+			if (currState >= 0 && currState < NumStates)
+				states[currState].ExitState ();
 			currState = newState;
 			
 			if (currState >= 0 && currState < NumStates)
