@@ -94,6 +94,21 @@ public class DebugOverlayTests
     }
 
     [Fact]
+    public void CirclesAreDrawnAroundAnyNormal()
+    {
+        var center = new Vector3(1f, 2f, 3f);
+        foreach (Vector3 normal in new[] { Vector3.right, Vector3.up, Vector3.forward })
+        {
+            int mark = GL.Vertices.Count;
+            DrawHelper.DrawCircle(center, normal, 2f, Color.white);
+            List<Vector3> points = GL.Vertices.Since(mark);
+            Assert.Equal(2 * DrawHelper.NumStepsForCircle, points.Count);
+            Assert.All(points, p => Assert.Equal(2f, Vector3.Distance(center, p), 3));
+            Assert.All(points, p => Assert.Equal(0f, Vector3.Dot(p - center, normal), 3));
+        }
+    }
+
+    [Fact]
     public void J14_FpsCounterLabelShowsTheAverageFrameRate()
     {
         PlayerLoop.Reset();

@@ -364,8 +364,9 @@ namespace Shared
             {
                 Vector3 right;
 
-                // Get any vector whose dot product with normal is less than 1
-                if (Mathf.Abs(normal.x) > 1e-5 || Mathf.Abs(normal.y) > 1e-5)
+                // Get any vector whose dot product with normal is less than 1: x unless the
+                // normal lies along x
+                if (Mathf.Abs(normal.y) > 1e-5 || Mathf.Abs(normal.z) > 1e-5)
                 {
                     right = new Vector3(1, 0, 0);
                 }
