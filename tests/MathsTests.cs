@@ -316,6 +316,16 @@ public class MathsTests
     }
 
     [Fact]
+    public void OrthonormalAxesForAForwardAlongXToFloatPrecision()
+    {
+        // The forward of an object turned 90 degrees to the right: (0.99999994, 0, 6e-8).
+        Vector3 fwd = Quaternion.Euler(0f, 90f, 0f) * Vector3.forward;
+        MathUtils.CalculateOrthoNormalAxiiFwd(fwd, out Vector3 right, out Vector3 up);
+        Near(1f, right.magnitude); Near(1f, up.magnitude);
+        Near(fwd, Vector3.Cross(right, up));
+    }
+
+    [Fact]
     public void TentativeAxesAreMadePerpendicular()
     {
         Vector3 up = V(0, 1, 1);

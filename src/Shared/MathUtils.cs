@@ -103,7 +103,7 @@ namespace Shared
             public static void CalculateOrthoNormalAxiiFwd( Vector3 fwd, out Vector3 right, out Vector3 up )
             {
                 // take left cross product and set the remaining axis
-                if ( Mathf.Abs( 1.0f - Mathf.Abs( fwd.x ) ) > Mathf.Epsilon )
+                if ( Mathf.Abs( 1.0f - Mathf.Abs( fwd.x ) ) > Epsilon )
                     right = new Vector3( 1f, 0, 0 );
                 else
                     right = new Vector3( 0, 0, 1f );
