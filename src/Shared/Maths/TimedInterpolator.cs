@@ -378,11 +378,11 @@ namespace Shared.Maths
 		public static UnityEngine.Color32 Lerp (UnityEngine.Color32 c0, UnityEngine.Color32 c1, float t) 
 		{
 			// The cast truncates. For example, halfway from 0 to 255 gives 127.5, which becomes
-			// 127.
-			byte r = (byte)((1f - t) * c0.r + t * c1.r);
-			byte g = (byte)((1f - t) * c0.g + t * c1.g);
-			byte b = (byte)((1f - t) * c0.b + t * c1.b);
-			byte a = (byte)((1f - t) * c0.a + t * c1.a);
+			// 127. Curves that overshoot are clamped to 0..255 first.
+			byte r = (byte)UnityEngine.Mathf.Clamp((1f - t) * c0.r + t * c1.r, 0f, 255f);
+			byte g = (byte)UnityEngine.Mathf.Clamp((1f - t) * c0.g + t * c1.g, 0f, 255f);
+			byte b = (byte)UnityEngine.Mathf.Clamp((1f - t) * c0.b + t * c1.b, 0f, 255f);
+			byte a = (byte)UnityEngine.Mathf.Clamp((1f - t) * c0.a + t * c1.a, 0f, 255f);
 
 			return new UnityEngine.Color32(r, g, b, a);
 		}
