@@ -210,8 +210,8 @@ namespace Shared.Maths
 					float prev = lengthToTPairs[j - 1].Value;
 					float post = lengthToTPairs[j].Value;
 					
-					// If all control points coincide, post equals prev and the ratio is NaN.
-					float iPrevRatio = (iLength - prev) / (post - prev);					
+					// If all control points coincide, post equals prev and the ratio is taken as 0.
+					float iPrevRatio = post > prev ? (iLength - prev) / (post - prev) : 0f;					
 					
 					float iT = Mathf.Lerp(lengthToTPairs[j - 1].Key, lengthToTPairs[j].Key, iPrevRatio);
 					

@@ -173,8 +173,8 @@ namespace Shared.Maths
                 float prev = distances[tIndex - 1].Value;
                 float next = distances[tIndex].Value;
                 // If two table entries have the same distance, for example when the curve does not
-                // move, next - prev is 0 and frac is not finite.
-                float frac = (dst - prev) / (next - prev);
+                // move, next - prev is 0 and frac is taken as 0.
+                float frac = next > prev ? (dst - prev) / (next - prev) : 0f;
 
                 float newT = Mathf.Lerp(distances[tIndex-1].Key, distances[tIndex].Key, frac);
                 ts[i] = newT;
