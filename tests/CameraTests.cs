@@ -14,7 +14,8 @@ public class CameraTests
         PlayerLoop.Frame(0.1f);
         Assert.Equal(DepthTextureMode.Depth, go.GetComponent<Camera>().depthTextureMode);
 
-        // Right stick right turns by yawFactor degrees a frame; left stick up moves forward.
+        // Right stick right turns by yawFactor degrees a frame; left stick up moves forward at
+        // speedFactor.
         Input.SetState("Joy1Axis4", 1f);
         PlayerLoop.Frame(0.1f);
         Assert.Equal(1f, go.transform.localEulerAngles.y, 3);
@@ -22,16 +23,16 @@ public class CameraTests
         Input.SetState("Joy1Axis2", -1f);
         Vector3 start = go.transform.position;
         PlayerLoop.Frame(0.1f);
-        Assert.Equal(0.1f, Vector3.Distance(start, go.transform.position), 3);
+        Assert.Equal(testCamera.speedFactor * 0.1f, Vector3.Distance(start, go.transform.position), 3);
         Assert.True(Vector3.Dot(go.transform.position - start, go.transform.forward) > 0f);
 
-        // The right trigger speeds it up to fastSpeedFactor; the right shoulder moves it down.
+        // The right trigger speeds it up fastSpeedFactor times; the right shoulder moves it down.
         Input.SetState("Joy1Axis2", 0f);
         Input.SetState("Joy1Axis10", 1f);
         Input.SetState(KeyCode.Joystick1Button5, true);
         start = go.transform.position;
         PlayerLoop.Frame(0.1f);
-        Assert.Equal(-testCamera.fastSpeedFactor * 0.1f, Vector3.Dot(go.transform.position - start, go.transform.up), 3);
+        Assert.Equal(-testCamera.fastSpeedFactor * testCamera.speedFactor * 0.1f, Vector3.Dot(go.transform.position - start, go.transform.up), 3);
     }
 
     [Fact]

@@ -41,15 +41,15 @@ namespace Shared
                 float upDown = 0.0f;
                 float leftRight = 0.0f;
                 float zUpDown = 0.0f;
-                float speedFactorCur = 1.0f;
+                float speedFactorCur = speedFactor;
 
                 inputs.Update(InputType.Controller1);
 
                 yaw = yawFactor * inputs.rightStickHorizontal;
                 pitch = pitchFactor * inputs.rightStickVertical;
 
-                // speedFactorCur is still 1 here; the trigger boost applies only in the final
-                // position step. speedFactor is not used.
+                // speedFactorCur is still speedFactor here; the trigger boost applies only in the
+                // final position step, on top of it.
                 upDown = speedFactorCur * inputs.leftStickVertical;
                 leftRight = speedFactorCur * inputs.leftStickHorizontal;
                 if (inputs.leftShoulder)
