@@ -62,7 +62,8 @@ namespace Shared
 		}
 
 		/// <summary>
-		/// Only destroys instances currently in the pool; ones handed out by Pop are left alone.
+		/// Only destroys instances currently in the pool and the pool's container; ones handed out
+		/// by Pop are left alone.
 		/// </summary>
 		public void DestroyPool()
 		{
@@ -73,6 +74,7 @@ namespace Shared
 				Object.Destroy(lastObj);
 			}
 
+			Object.Destroy(poolParent.gameObject);
 			prefab = null;
 		}
 
