@@ -1007,10 +1007,10 @@ namespace Shared
             }
             finally
             {
-                // The temporary texture is released on every path. The Texture2D is not destroyed
-                // here.
+                // The temporary texture is released and the Texture2D destroyed on every path.
                 if (temp != null)
                     RenderTexture.ReleaseTemporary(temp);
+                UnityEngine.Object.Destroy(texture);
             }
 
             return success;
