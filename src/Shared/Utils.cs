@@ -1231,9 +1231,9 @@ namespace Shared
                 if (bytes != null && bytes.Length > 0)
                 {
                     // Creates missing folders. A bare file name gives an empty dirPath, which
-                    // makes CreateDirectory throw, and the catch turns that into a false return.
+                    // needs no folder.
                     string dirPath = Path.GetDirectoryName(path);
-                    if (!Directory.Exists(dirPath))
+                    if (!string.IsNullOrEmpty(dirPath) && !Directory.Exists(dirPath))
                         Directory.CreateDirectory(dirPath);
                     
                     File.WriteAllBytes(path, bytes);
