@@ -316,6 +316,16 @@ public class MathsTests
     }
 
     [Fact]
+    public void OrthonormalAxesForAForwardAlongXToFloatPrecision()
+    {
+        // The forward of an object turned 90 degrees to the right: (0.99999994, 0, 6e-8).
+        Vector3 fwd = Quaternion.Euler(0f, 90f, 0f) * Vector3.forward;
+        MathUtils.CalculateOrthoNormalAxiiFwd(fwd, out Vector3 right, out Vector3 up);
+        Near(1f, right.magnitude); Near(1f, up.magnitude);
+        Near(fwd, Vector3.Cross(right, up));
+    }
+
+    [Fact]
     public void TentativeAxesAreMadePerpendicular()
     {
         Vector3 up = V(0, 1, 1);
@@ -503,6 +513,15 @@ public class MathsTests
         l.Resize(2);
         l.SetCapacityToSize();
         Assert.Equal(new[] { 2, 3 }, l.InternalArray);
+
+        // An empty list trimmed to its size, or made with capacity 0, still grows.
+        l.Clear();
+        l.SetCapacityToSize();
+        l.Add(7);
+        var empty = new ListArray<int>(0);
+        empty.Insert(0, 8);
+        Assert.Equal(new[] { 7 }, l.ToArray());
+        Assert.Equal(new[] { 8 }, empty.ToArray());
     }
 
     [Fact]

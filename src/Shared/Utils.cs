@@ -1007,10 +1007,10 @@ namespace Shared
             }
             finally
             {
-                // The temporary texture is released on every path. The Texture2D is not destroyed
-                // here.
+                // The temporary texture is released and the Texture2D destroyed on every path.
                 if (temp != null)
                     RenderTexture.ReleaseTemporary(temp);
+                UnityEngine.Object.Destroy(texture);
             }
 
             return success;
@@ -1231,9 +1231,9 @@ namespace Shared
                 if (bytes != null && bytes.Length > 0)
                 {
                     // Creates missing folders. A bare file name gives an empty dirPath, which
-                    // makes CreateDirectory throw, and the catch turns that into a false return.
+                    // needs no folder.
                     string dirPath = Path.GetDirectoryName(path);
-                    if (!Directory.Exists(dirPath))
+                    if (!string.IsNullOrEmpty(dirPath) && !Directory.Exists(dirPath))
                         Directory.CreateDirectory(dirPath);
                     
                     File.WriteAllBytes(path, bytes);
