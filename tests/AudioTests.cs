@@ -308,4 +308,28 @@ public class AudioTests
         Assert.Equal(0.3f, main.volume);
         Assert.Equal(0.3f, cinematic.volume);
     }
+
+    [Fact]
+    public void ResumeAfterAVolumeChangeRestartsOnlyTheThemeThatWasPlaying()
+    {
+        MusicManager music = StartMusic(out AudioSource main, out AudioSource cinematic);
+        music.PlayGameTheme(0);
+        music.StartCutscene(1f);
+        PlayerLoop.Run(1.5f, 0.1f);
+
+        // In the cutscene the game theme stays paused; after it the cutscene theme stays stopped.
+        music.PauseMusic();
+        music.Volume = 0.5f;
+        music.ResumeMusic();
+        Assert.True(cinematic.isPlaying);
+        Assert.False(main.isPlaying);
+
+        music.StopCutscene();
+        PlayerLoop.Run(4.5f, 0.1f);
+        music.PauseMusic();
+        music.Volume = 0.5f;
+        music.ResumeMusic();
+        Assert.True(main.isPlaying);
+        Assert.False(cinematic.isPlaying);
+    }
 }

@@ -247,9 +247,16 @@ namespace Shared.Audio
         {
             paused = false;
 
-            foreach (AudioSource source in audioSources)
+            // The main source stays paused through a cutscene and the cutscene source stopped
+            // outside one, whatever volume the Volume setter gave them.
+            if (state != State.PlayingCinematic)
             {
-                source.Play();
+                audioSources[0].Play();
+            }
+
+            if (state != State.PlayingMusic)
+            {
+                audioSources[1].Play();
             }
         }
 
