@@ -149,6 +149,18 @@ public class AudioTests
     }
 
     [Fact]
+    public void ShorterPlaySoundKeepsTheMixerGroupSetOnTheItems()
+    {
+        SFXManager manager = StartSfx(2);
+        var group = new UnityEngine.Audio.AudioMixerGroup();
+        foreach (SFXItem pooled in manager.GetComponentsInChildren<SFXItem>(true))
+            pooled.OutputMixerGroup = group;
+
+        SFXItem item = manager.PlaySound("door", Clip("door", 0.5f), 1f, Vector3.zero);
+        Assert.Same(group, item.Source.outputAudioMixerGroup);
+    }
+
+    [Fact]
     public void SFXPlaySoundPlaysOnceUntilReset()
     {
         AudioClip door = Clip("door", 0.1f);

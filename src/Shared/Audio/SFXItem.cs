@@ -149,7 +149,8 @@ namespace Shared.Audio
             defaultPitch = pitch;
             this.reverbZoneMix = reverbSoundMix;
             audioSource.clip = clip;
-            audioSource.outputAudioMixerGroup = outputGroup;
+            // No group given (as from the shorter overloads) keeps the item's own OutputMixerGroup.
+            audioSource.outputAudioMixerGroup = outputGroup != null ? outputGroup : outputMixerGroup;
             audioSource.volume = volume;
             audioSource.loop = false;
             audioSource.pitch = pitch;
