@@ -218,6 +218,20 @@ public class AudioTests
         Assert.False(horn.IsPlaying);
     }
 
+    [Fact]
+    public void LoopedSoundDestroyedWhilePausedLeavesTheOthersToResume()
+    {
+        SFXManager manager = StartSfx(1);
+        manager.loopedSounds.Add(new SFXLoopedSoundInfo { name = "Engine", sounds = { Clip("engine", 1f) } });
+        SFXLoopedSound kept = manager.CreateLoopedSound("Engine", new GameObject("Car"));
+        SFXLoopedSound gone = manager.CreateLoopedSound("Engine", new GameObject("Rival"));
+
+        manager.PauseLoopedSounds();
+        manager.DestroySFXLoopedSound(gone);
+        manager.ResumeLoopedSounds();
+        Assert.True(kept.IsPlaying);
+    }
+
     private static MusicManager.MusicThemeInfo Theme(string name, float volume)
     {
         return new MusicManager.MusicThemeInfo { clip = Clip(name, 30f), volume = volume };

@@ -319,11 +319,12 @@ namespace Shared.Audio
         }
 
         /// <summary>
-        /// Removes the sound from tracking before destroying its source.
+        /// Removes the sound from tracking, and from the paused list, before destroying its source.
         /// </summary>
         public void DestroySFXLoopedSound(SFXLoopedSound sound)
         {
             loopedSfx.Remove(sound);
+            pausedLoopedSfx.Remove(sound);
             sound.DestroyLoopedSound();
         }
 
@@ -368,7 +369,8 @@ namespace Shared.Audio
             {
                 int index = pausedLoopedSfx.Count - 1;
                 var loopedSound = pausedLoopedSfx[index];
-                loopedSound.Source.Play();
+                // Play skips a source destroyed with its object while paused.
+                loopedSound.Play();
                 pausedLoopedSfx.RemoveAt(index);
             }
         }
