@@ -260,6 +260,14 @@ public class MenuTests
         Frames(20);
         Assert.Null(scene.manager.CurrScreen);
         Assert.False(scene.options.gameObject.activeSelf);
+
+        // Hiding everything while a screen fades in: it fades out once shown.
+        scene.manager.ChangeScreen(TestScreen.Main);
+        Frames(4);
+        scene.manager.ChangeScreen(TestScreen.None);
+        Frames(40);
+        Assert.Null(scene.manager.CurrScreen);
+        Assert.False(scene.main.gameObject.activeSelf);
     }
 
     private static LocalizationManager CreateLocalization(string csv)

@@ -25,6 +25,7 @@ namespace Shared.Menus
 
 		protected BaseScreen<TemplateScreenType> currScreen;
 		protected BaseScreen<TemplateScreenType> nextScreen;
+		protected bool screenChangePending;	// Set by ChangeScreen until SwapScreens, also when nextScreen is null (hide everything)
 
 		protected EventTrigger eventTrigger;
 
@@ -109,9 +110,9 @@ namespace Shared.Menus
 				}
 				else
 				{
-					if (nextScreen != null)
+					if (screenChangePending)
 					{
-						// There's a screen waiting, so deactivate the current one to get it hidden
+						// There's a screen (or none) waiting, so deactivate the current one to get it hidden
 						// only do it once if we haven't disabled it yet
 						if (currScreen.FadingState == ScreenFadeState.Enabled)
 						{
@@ -135,6 +136,7 @@ namespace Shared.Menus
 				// gives null, which hides everything.
 				nextScreen = screens[nextScreenType.ToInt32(null)];
 			}
+			screenChangePending = true;
 
 			if (currScreen == null)
 			{
@@ -170,6 +172,7 @@ namespace Shared.Menus
 			
 			currScreen = nextScreen;
 			nextScreen = null;
+			screenChangePending = false;
 
 			if (currScreen != null)
 			{
