@@ -270,6 +270,22 @@ public class MenuTests
         Assert.False(scene.main.gameObject.activeSelf);
     }
 
+    [Fact]
+    public void ForceDeactivateFinishesTheFadeOutAtOnce()
+    {
+        PlayerLoop.Reset();
+        var scene = new MenuScene();
+        Frames(30);
+        Assert.Same(scene.buttons[0], scene.Selected);
+        int finished = 0;
+        scene.main.FinishedFadingOut += s => finished++;
+
+        scene.main.ForceDeactivateScreen();
+        Assert.Equal(1, finished);
+        Assert.Null(scene.Selected);
+        Assert.Equal(ScreenFadeState.Disabled, scene.main.FadingState);
+    }
+
     private static LocalizationManager CreateLocalization(string csv)
     {
         LocalizationManager.Create(new TextAsset(csv));

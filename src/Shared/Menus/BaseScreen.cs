@@ -248,12 +248,12 @@ namespace Shared.Menus
 		public virtual void ForceDeactivateScreen()
 		{
 			// DeactivateScreen runs first for its deselection and mouse unhook. Clearing
-			// activeScreen then stops Update before the fade can finish, so FinishFadingOut never
-			// runs here: FinishedFadingOut is not raised and the EventSystem selection is not
-			// cleared.
+			// activeScreen then stops Update from driving the fade, so FinishFadingOut is called
+			// here: it raises FinishedFadingOut and clears the EventSystem selection.
 			DeactivateScreen();
 			activeScreen = false;
 			ForceInstantFadeOut();
+			FinishFadingOut();
 		}
 
 		/// <summary>
