@@ -353,6 +353,11 @@ public class MenuTests
         PlayerLoop.Reset();
         loc = CreateLocalization("LANGUAGES,ENGLISH\nGREETING,\"Hello, friend\";\"x\"\n");
         Assert.Equal("Hello, friend", loc.Localize("GREETING"));
+
+        // Blank lines are skipped and the rows after them still read.
+        PlayerLoop.Reset();
+        loc = CreateLocalization("LANGUAGES,ENGLISH\n\nPLAY,Play\n\n");
+        Assert.Equal("Play", loc.Localize("PLAY"));
     }
 
     /// <summary>The scene's icon sets: keyboard A is 64x32, controller A is 30x12.</summary>

@@ -155,8 +155,10 @@ namespace Shared.Menus
                         line = reader.ReadLine();
                         SplitLine(line, parts);
 
-                        // A blank line yields no parts, so parts[0] throws. The catch below logs
-                        // it, and the remaining rows and the language selection are skipped.
+                        // A blank line yields no parts and is skipped.
+                        if (parts.Count == 0)
+                            continue;
+
                         string key = parts[0];
 
                         // Only the first language is checked. A duplicated key is still stored,
