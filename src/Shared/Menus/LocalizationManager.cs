@@ -208,8 +208,9 @@ namespace Shared.Menus
         {
             // Splits on ',' and ';' outside double quotes, and the quotes themselves are dropped.
             // A backslash escapes the next character: \n becomes a newline, \r is dropped, and
-            // anything else is kept as is. So "a; b",c\,d gives ["a; b", "c,d"]. Empty cells
-            // between separators are kept as "", but a trailing empty cell is not added.
+            // anything else is kept as is; a backslash ending the line is kept itself. So
+            // "a; b",c\,d gives ["a; b", "c,d"]. Empty cells between separators are kept as "",
+            // but a trailing empty cell is not added.
             parts.Clear();
             sb.Clear();
             bool insideQuote = false;
@@ -218,7 +219,7 @@ namespace Shared.Menus
             {
                 char c = line[i];
 
-                if (c == '\\')
+                if (c == '\\' && i + 1 < line.Length)
                 {
                     ++i;
                     c = line[i];
