@@ -239,6 +239,24 @@ public class MenuTests
     }
 
     [Fact]
+    public void AsymmetricElementStartsOnceAtItsFadeInOffset()
+    {
+        PlayerLoop.Reset();
+        var go = new GameObject("Banner", typeof(RectTransform), typeof(Image));
+        go.SetActive(false);
+        var fading = go.AddComponent<UIAsymmetricFading>();
+        fading.fadingInType = FadingType.Offset;
+        fading.fadingInMovementOffset = new Vector3(0f, 50f, 0f);
+        fading.fadeInTime = 0.25f;
+
+        go.SetActive(true);
+        Frames(1);
+        Assert.Equal(new Vector3(0f, 50f, 0f), go.transform.localPosition);
+        Frames(8);
+        Assert.Equal(25f, go.transform.localPosition.y, 3);
+    }
+
+    [Fact]
     public void ChangeScreenDuringFadeInWaitsForItThenFadesOut()
     {
         PlayerLoop.Reset();

@@ -16,6 +16,10 @@ namespace Shared.Menus
 
         override protected void Init()
         {
+            // Start calls Init again after OnEnable did, so the offset is added only once.
+            if (initialized)
+                return;
+
             // base.Init records initPos before the offset is added. initPos therefore stays the
             // rest position, and fadingInMovementOffset marks where the fade in starts.
             base.Init();
