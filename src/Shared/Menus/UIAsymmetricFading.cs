@@ -24,7 +24,7 @@ namespace Shared.Menus
             // rest position, and fadingInMovementOffset marks where the fade in starts.
             base.Init();
 
-            transform.position += fadingInMovementOffset;
+            transform.localPosition += fadingInMovementOffset;
             // Entering WaitingToFadeIn makes the element fade in on its own after
             // timeToStartFadeIn.
             state = State.WaitingToFadeIn;
