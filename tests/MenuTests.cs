@@ -239,7 +239,7 @@ public class MenuTests
     }
 
     [Fact]
-    public void AsymmetricElementStartsOnceAtItsFadeInOffset()
+    public void AsymmetricElementStartsOnceAtItsFadeInOffsetAndForcedOutTakesItsEndPose()
     {
         PlayerLoop.Reset();
         var go = new GameObject("Banner", typeof(RectTransform), typeof(Image));
@@ -254,6 +254,16 @@ public class MenuTests
         Assert.Equal(new Vector3(0f, 50f, 0f), go.transform.localPosition);
         Frames(8);
         Assert.Equal(25f, go.transform.localPosition.y, 3);
+
+        // Shown, then hidden at once along its custom fade-out curve: it takes the curve's end pose.
+        fading.fadingOutType = FadingType.CustomOffsetCurve;
+        fading.fadingOutMovementOffset = new Vector3(-200f, 0f, 0f);
+        fading.animationCurveFadingOut = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f));
+        Frames(16);
+        Assert.Equal(UIBaseFading.State.Enabled, fading.CurrState);
+        fading.ForceInstantFadeOut();
+        Assert.Equal(UIBaseFading.State.Disabled, fading.CurrState);
+        Assert.Equal(new Vector3(-200f, 0f, 0f), go.transform.localPosition);
     }
 
     [Fact]

@@ -191,7 +191,9 @@ namespace Shared.Menus
                 Init();
 
             // Applies the end-of-fade-out pose (t = 1) before marking Disabled, because
-            // FinishedFadingOut changes nothing visible.
+            // FinishedFadingOut changes nothing visible. The state is FadingOut for that update,
+            // as the custom offset curve reads the state.
+            state = State.FadingOut;
             UpdateFading(false, 1.0f);
             FinishedFadingOut();
         }
@@ -318,7 +320,7 @@ namespace Shared.Menus
         protected void UpdateCustomOffsetCurve(float t, Vector3 offset)
         {
             // Branches on state, not on the direction the caller passes. A call made in any other
-            // state, such as ForceInstantFadeOut from Enabled, leaves the position unchanged.
+            // state leaves the position unchanged.
             if (state == State.FadingIn)
             {
                 // Position = initPos + offset * (1 - curve(1 - t)). UIAsymmetricFading already
