@@ -101,6 +101,30 @@ public class RenderTests
         Assert.Same(fade, FadeEffect.Create());
     }
 
+    [Fact]
+    public void SceneEffectObjectFadesWithItsOwnQuadOrABuiltOne()
+    {
+        foreach (bool ownQuad in new[] { false, true })
+        {
+            PlayerLoop.Reset();
+            var go = new GameObject("Fade Effect", typeof(Camera));
+            go.SetActive(false);
+            if (ownQuad)
+                new GameObject("Quad", typeof(MeshFilter), typeof(MeshRenderer)).transform.SetParent(go.transform);
+            FadeEffect fade = go.AddComponent<FadeEffect>();
+            go.SetActive(true);
+            Frames(1);
+
+            int calls = 0;
+            fade.FadeToBlack(0.5f, f => calls++);
+            Frames(2);
+            Assert.Equal(0.5f, fade.GetComponentInChildren<MeshFilter>().mesh.colors[0].a);
+            Frames(2);
+            Assert.Equal(new Color(0, 0, 0, 1), QuadColor(fade));
+            Assert.Equal(1, calls);
+        }
+    }
+
     /// <summary>A 512x64 strip of 32 slices; every texel holds its own image coordinates.</summary>
     private static Texture2D LutStrip()
     {

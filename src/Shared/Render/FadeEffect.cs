@@ -102,7 +102,11 @@ namespace Shared.Render
             // These lookups only find a renderer when the scene object already has a child quad;
             // otherwise CreateFadeEffectObjects builds one.
             quadRenderer = GetComponentInChildren<Renderer>();
-            fadeMat = quadRenderer.material;
+            if (quadRenderer != null)
+            {
+                fadeMat = quadRenderer.material;
+                mesh = quadRenderer.GetComponent<MeshFilter>().mesh;
+            }
             CreateFadeEffectObjects();
         }
 
