@@ -47,7 +47,18 @@ namespace Shared.Render
 			{
 				Logger.LogWarning(LogChannels.Render, "Error building lut texture: " + e.ToString());
 				Logger.LogWarning(LogChannels.Render, "Maybe the texture is not readable?");
+				// Without the LUT on the material the blit would give wrong colours, so cancel the effect
+				this.enabled = false;
 			}
+		}
+
+		/// <summary>
+		/// The material and the 3D texture are made at runtime, so they go with the component.
+		/// </summary>
+		void OnDestroy()
+		{
+			Destroy(this.mat);
+			Destroy(this.lutTexture);
 		}
 
 		void OnRenderImage(RenderTexture source, RenderTexture dest)
