@@ -48,6 +48,14 @@ namespace Shared.Render
 			}
 		}
 
+		/// <summary>
+		/// The material is made in Start, so it goes with the component.
+		/// </summary>
+		void OnDestroy()
+		{
+			Destroy(this.upscaleMat);
+		}
+
 		//----------------------------------------------------------------
 
 		void OnPreRender()
