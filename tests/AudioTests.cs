@@ -149,6 +149,18 @@ public class AudioTests
     }
 
     [Fact]
+    public void ShorterPlaySoundKeepsTheMixerGroupSetOnTheItems()
+    {
+        SFXManager manager = StartSfx(2);
+        var group = new UnityEngine.Audio.AudioMixerGroup();
+        foreach (SFXItem pooled in manager.GetComponentsInChildren<SFXItem>(true))
+            pooled.OutputMixerGroup = group;
+
+        SFXItem item = manager.PlaySound("door", Clip("door", 0.5f), 1f, Vector3.zero);
+        Assert.Same(group, item.Source.outputAudioMixerGroup);
+    }
+
+    [Fact]
     public void SFXPlaySoundPlaysOnceUntilReset()
     {
         AudioClip door = Clip("door", 0.1f);
@@ -204,6 +216,20 @@ public class AudioTests
         Assert.True(engine.IsPlaying);
         Assert.Equal(pausedAt, engine.Source.time);
         Assert.False(horn.IsPlaying);
+    }
+
+    [Fact]
+    public void LoopedSoundDestroyedWhilePausedLeavesTheOthersToResume()
+    {
+        SFXManager manager = StartSfx(1);
+        manager.loopedSounds.Add(new SFXLoopedSoundInfo { name = "Engine", sounds = { Clip("engine", 1f) } });
+        SFXLoopedSound kept = manager.CreateLoopedSound("Engine", new GameObject("Car"));
+        SFXLoopedSound gone = manager.CreateLoopedSound("Engine", new GameObject("Rival"));
+
+        manager.PauseLoopedSounds();
+        manager.DestroySFXLoopedSound(gone);
+        manager.ResumeLoopedSounds();
+        Assert.True(kept.IsPlaying);
     }
 
     private static MusicManager.MusicThemeInfo Theme(string name, float volume)
@@ -307,5 +333,29 @@ public class AudioTests
         music.Volume = 0.3f;
         Assert.Equal(0.3f, main.volume);
         Assert.Equal(0.3f, cinematic.volume);
+    }
+
+    [Fact]
+    public void ResumeAfterAVolumeChangeRestartsOnlyTheThemeThatWasPlaying()
+    {
+        MusicManager music = StartMusic(out AudioSource main, out AudioSource cinematic);
+        music.PlayGameTheme(0);
+        music.StartCutscene(1f);
+        PlayerLoop.Run(1.5f, 0.1f);
+
+        // In the cutscene the game theme stays paused; after it the cutscene theme stays stopped.
+        music.PauseMusic();
+        music.Volume = 0.5f;
+        music.ResumeMusic();
+        Assert.True(cinematic.isPlaying);
+        Assert.False(main.isPlaying);
+
+        music.StopCutscene();
+        PlayerLoop.Run(4.5f, 0.1f);
+        music.PauseMusic();
+        music.Volume = 0.5f;
+        music.ResumeMusic();
+        Assert.True(main.isPlaying);
+        Assert.False(cinematic.isPlaying);
     }
 }

@@ -239,6 +239,34 @@ public class MenuTests
     }
 
     [Fact]
+    public void AsymmetricElementStartsOnceAtItsFadeInOffsetAndForcedOutTakesItsEndPose()
+    {
+        PlayerLoop.Reset();
+        var go = new GameObject("Banner", typeof(RectTransform), typeof(Image));
+        go.SetActive(false);
+        var fading = go.AddComponent<UIAsymmetricFading>();
+        fading.fadingInType = FadingType.Offset;
+        fading.fadingInMovementOffset = new Vector3(0f, 50f, 0f);
+        fading.fadeInTime = 0.25f;
+
+        go.SetActive(true);
+        Frames(1);
+        Assert.Equal(new Vector3(0f, 50f, 0f), go.transform.localPosition);
+        Frames(8);
+        Assert.Equal(25f, go.transform.localPosition.y, 3);
+
+        // Shown, then hidden at once along its custom fade-out curve: it takes the curve's end pose.
+        fading.fadingOutType = FadingType.CustomOffsetCurve;
+        fading.fadingOutMovementOffset = new Vector3(-200f, 0f, 0f);
+        fading.animationCurveFadingOut = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f));
+        Frames(16);
+        Assert.Equal(UIBaseFading.State.Enabled, fading.CurrState);
+        fading.ForceInstantFadeOut();
+        Assert.Equal(UIBaseFading.State.Disabled, fading.CurrState);
+        Assert.Equal(new Vector3(-200f, 0f, 0f), go.transform.localPosition);
+    }
+
+    [Fact]
     public void ChangeScreenDuringFadeInWaitsForItThenFadesOut()
     {
         PlayerLoop.Reset();
@@ -260,6 +288,30 @@ public class MenuTests
         Frames(20);
         Assert.Null(scene.manager.CurrScreen);
         Assert.False(scene.options.gameObject.activeSelf);
+
+        // Hiding everything while a screen fades in: it fades out once shown.
+        scene.manager.ChangeScreen(TestScreen.Main);
+        Frames(4);
+        scene.manager.ChangeScreen(TestScreen.None);
+        Frames(40);
+        Assert.Null(scene.manager.CurrScreen);
+        Assert.False(scene.main.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void ForceDeactivateFinishesTheFadeOutAtOnce()
+    {
+        PlayerLoop.Reset();
+        var scene = new MenuScene();
+        Frames(30);
+        Assert.Same(scene.buttons[0], scene.Selected);
+        int finished = 0;
+        scene.main.FinishedFadingOut += s => finished++;
+
+        scene.main.ForceDeactivateScreen();
+        Assert.Equal(1, finished);
+        Assert.Null(scene.Selected);
+        Assert.Equal(ScreenFadeState.Disabled, scene.main.FadingState);
     }
 
     private static LocalizationManager CreateLocalization(string csv)
@@ -329,6 +381,11 @@ public class MenuTests
         PlayerLoop.Reset();
         loc = CreateLocalization("LANGUAGES,ENGLISH\nGREETING,\"Hello, friend\";\"x\"\n");
         Assert.Equal("Hello, friend", loc.Localize("GREETING"));
+
+        // Blank lines are skipped and the rows after them still read.
+        PlayerLoop.Reset();
+        loc = CreateLocalization("LANGUAGES,ENGLISH\n\nPLAY,Play\n\n");
+        Assert.Equal("Play", loc.Localize("PLAY"));
     }
 
     /// <summary>The scene's icon sets: keyboard A is 64x32, controller A is 30x12.</summary>

@@ -155,8 +155,10 @@ namespace Shared.Menus
                         line = reader.ReadLine();
                         SplitLine(line, parts);
 
-                        // A blank line yields no parts, so parts[0] throws. The catch below logs
-                        // it, and the remaining rows and the language selection are skipped.
+                        // A blank line yields no parts and is skipped.
+                        if (parts.Count == 0)
+                            continue;
+
                         string key = parts[0];
 
                         // Only the first language is checked. A duplicated key is still stored,
@@ -206,8 +208,9 @@ namespace Shared.Menus
         {
             // Splits on ',' and ';' outside double quotes, and the quotes themselves are dropped.
             // A backslash escapes the next character: \n becomes a newline, \r is dropped, and
-            // anything else is kept as is. So "a; b",c\,d gives ["a; b", "c,d"]. Empty cells
-            // between separators are kept as "", but a trailing empty cell is not added.
+            // anything else is kept as is; a backslash ending the line is kept itself. So
+            // "a; b",c\,d gives ["a; b", "c,d"]. Empty cells between separators are kept as "",
+            // but a trailing empty cell is not added.
             parts.Clear();
             sb.Clear();
             bool insideQuote = false;
@@ -216,7 +219,7 @@ namespace Shared.Menus
             {
                 char c = line[i];
 
-                if (c == '\\')
+                if (c == '\\' && i + 1 < line.Length)
                 {
                     ++i;
                     c = line[i];
