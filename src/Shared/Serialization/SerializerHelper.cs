@@ -38,8 +38,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -54,10 +54,10 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
+				string indexedName = name + "[" + i + "]";
 				// Each element goes through the serializer's bool overload, which
 				// PlayerPrefsSerializer stores as 1 or 0.
-				serializer.Serialize(name2, array[i]);
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -72,8 +72,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -88,8 +88,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -104,8 +104,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -120,10 +120,10 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
+				string indexedName = name + "[" + i + "]";
 				// In PlayerPrefsSerializer, elements above int.MaxValue are stored as negative
 				// ints with the same bits.
-				serializer.Serialize(name2, array[i]);
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -138,10 +138,10 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
+				string indexedName = name + "[" + i + "]";
 				// In PlayerPrefsSerializer, each long element takes two keys: "name[i]_low" and
 				// "name[i]_high".
-				serializer.Serialize(name2, array[i]);
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -156,10 +156,10 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
+				string indexedName = name + "[" + i + "]";
 				// This calls the serializer's own ulong overload, not the helper at the top of
 				// this class, so the split into parts is the serializer's.
-				serializer.Serialize(name2, array[i]);
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -174,8 +174,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -190,8 +190,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -206,11 +206,11 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
+				string indexedName = name + "[" + i + "]";
 				// The element name becomes a prefix for the element's own keys. For example, a
 				// Color at index 0 of "tint" goes under "tint[0].r" through "tint[0].a" in
 				// PlayerPrefsSerializer.
-				serializer.Serialize(name2, array[i]);
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -225,8 +225,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -241,8 +241,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -257,8 +257,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -273,8 +273,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -293,8 +293,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -311,8 +311,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -327,8 +327,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -343,8 +343,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -359,8 +359,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -375,8 +375,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -391,8 +391,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -407,8 +407,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -423,8 +423,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -439,8 +439,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -455,8 +455,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -471,8 +471,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -487,8 +487,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -503,8 +503,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -519,8 +519,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -535,8 +535,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 
@@ -551,8 +551,8 @@ namespace Shared.Serialization
 			serializer.Serialize(name + ".count", array_length);
 			for (int i = 0; i < array_length; i++)
 			{
-				string name2 = name + "[" + i + "]";
-				serializer.Serialize(name2, array[i]);
+				string indexedName = name + "[" + i + "]";
+				serializer.Serialize(indexedName, array[i]);
 			}
 		}
 	}
