@@ -69,33 +69,33 @@ namespace Shared.Serialization
 
 		public void Serialize(string name, byte val)
 		{
-			int val2 = (int)val;
-			Serialize(name, val2);
+			int converted = (int)val;
+			Serialize(name, converted);
 		}
 
 		public void Serialize(string name, bool val)
 		{
-			int val2 = (val == true) ? 1 : 0;
-			Serialize(name, val2);
+			int converted = (val == true) ? 1 : 0;
+			Serialize(name, converted);
 		}
 
 		public void Serialize(string name, short val)
 		{
-			int val2 = (int)val;
-			Serialize(name, val2);
+			int converted = (int)val;
+			Serialize(name, converted);
 		}
 
 		public void Serialize(string name, ushort val)
 		{
-			int val2 = (int)val;
-			Serialize(name, val2);
+			int converted = (int)val;
+			Serialize(name, converted);
 		}
 
 		public void Serialize(string name, uint val)
 		{
 			// The unchecked cast keeps the 32 bits, so 4294967295 is stored as -1.
-			int val2 = (int)val;
-			Serialize(name, val2);
+			int converted = (int)val;
+			Serialize(name, converted);
 		}
 
 		public void Serialize(string name, int val)
