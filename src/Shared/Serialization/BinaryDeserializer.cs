@@ -122,10 +122,10 @@ namespace Shared.Serialization
 				// Reads the stream to its end, however many bytes each Read call returns.
 				MemoryStream contents = new MemoryStream();
 				stream.CopyTo(contents);
-				byte[] txt = contents.ToArray();
-				int size = txt.Length;
+				byte[] buffer = contents.ToArray();
+				int size = buffer.Length;
 				
-				BinaryDeserializer deserializer = new BinaryDeserializer(txt, 0, size);
+				BinaryDeserializer deserializer = new BinaryDeserializer(buffer, 0, size);
 				
 				if (deserializer.attributes.Keys.Count > 0) 
 				{
