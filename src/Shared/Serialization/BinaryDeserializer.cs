@@ -364,8 +364,8 @@ namespace Shared.Serialization
 		/// </summary>
 		private string ReadString(int size, ref int index)
 		{
-			char aux = 'A';
-			int wsize = BitConverter.GetBytes(aux).Length;
+			char character = 'A';
+			int wsize = BitConverter.GetBytes(character).Length;
 			
 			int fin = index + size;
 			if(fin > EndIndex)
@@ -374,8 +374,8 @@ namespace Shared.Serialization
 			string val = "";
 			while(index < fin)
 			{
-				aux = BitConverter.ToChar(buffer, index);
-				val += aux.ToString();
+				character = BitConverter.ToChar(buffer, index);
+				val += character.ToString();
 				index += wsize;
 			}
 			return val;
