@@ -108,8 +108,8 @@ namespace Shared.Serialization
 			string fullName = ComposeFullName(name);
 			// Both parts keep the sign of val, and high * 0x7fffffff + low equals val. For
 			// example, 5000000000 gives high 2 and low 705032706.
-			int low = (int)(val % 0x7fffffff);
-			int high = (int)(val / 0x7fffffff);
+			int low = (int)(val % int.MaxValue);
+			int high = (int)(val / int.MaxValue);
 
 			PlayerPrefs.SetInt(fullName + "_low", low);
 			PlayerPrefs.SetInt(fullName + "_high", high);
@@ -121,8 +121,8 @@ namespace Shared.Serialization
 
 			// For example, 4294967296 gives high 1 and low 1. The int casts keep the bits, so
 			// parts above int.MaxValue are stored as negative ints.
-			uint low = (uint)(val % 0xffffffff);
-			uint high = (uint)(val / 0xffffffff);
+			uint low = (uint)(val % uint.MaxValue);
+			uint high = (uint)(val / uint.MaxValue);
 
 			PlayerPrefs.SetInt(fullName + "_low", (int)low);
 			PlayerPrefs.SetInt(fullName + "_high", (int)high);
