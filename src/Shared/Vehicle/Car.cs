@@ -588,7 +588,7 @@ namespace Shared.Vehicle
             float width = right - left;
             float height = bottom - top;
 
-            Color bgColor = drifting ? new Color(0.5f, 0.5f, TimeToApplyLandingBoost) : new Color(0.5f, 0.1f, TimeToApplyLandingBoost);
+            Color bgColor = drifting ? new Color(0.5f, 0.5f, 0.2f) : new Color(0.5f, 0.1f, 0.2f);
             DrawHelper.DrawQuad2D(left, top, right, bottom, bgColor);
 
             float offsetX = 0.1f * width;
@@ -624,7 +624,7 @@ namespace Shared.Vehicle
             }
             else
             {
-                DrawHelper.DrawCircle2D(pos, SidewaysRepelForceConstant, Color.black);
+                DrawHelper.DrawCircle2D(pos, 0.01f, Color.black);
             }
         }
 
@@ -632,7 +632,7 @@ namespace Shared.Vehicle
         {
             for (int i = 0; i < 4; ++i)
             {
-                Vector2 wheelInfo = pos + new Vector2((i % 2) * 0.15f, TimeToApplyLandingBoost - (i / 2) * TimeToApplyLandingBoost);
+                Vector2 wheelInfo = pos + new Vector2((i % 2) * 0.15f, 0.2f - (i / 2) * 0.2f);
                 wheels[i].wheelCol.DrawWheelInfo(wheelInfo);
             }
         }
@@ -1555,10 +1555,9 @@ namespace Shared.Vehicle
             }
 
             angleVelocityXZ = 0.0f;
-            // Below a very small speed, where the squared magnitude is at most
-            // SidewaysRepelForceConstant (0.01, that is 0.1 m/s), the slip angle stays at 0 to
-            // avoid a noisy Atan2 near rest.
-            if (relativeVelocity.sqrMagnitude > SidewaysRepelForceConstant)
+            // Below a very small speed, where the squared magnitude is at most 0.01 (that is 0.1
+            // m/s), the slip angle stays at 0 to avoid a noisy Atan2 near rest.
+            if (relativeVelocity.sqrMagnitude > 0.01f)
             {
                 // Signed angle between the car's forward axis and its velocity in local space.
                 // Positive means the velocity points to the car's right.

@@ -220,7 +220,7 @@ namespace Shared.Vehicle
         public void DebugRender()
         {
             // Draw torque curve
-            torqueFn.DebugRender(0.7f, OverMaxRPMFactorToEngage, OverMaxRPMFactorToEngage, 0.7f, rpm);
+            torqueFn.DebugRender(0.7f, 0.95f, 0.95f, 0.7f, rpm);
 
             // Calculate avg brake torque
             float avgBrakeTorque = 0;
