@@ -247,7 +247,7 @@ namespace Shared.Vehicle
         public Vector3 Up => up;
         public Vector3 Forward => forward;
         public int RaycastMask => raycastMask;
-        public int FaycastNoVehiclesMask => raycastNoVehiclesMask;
+        public int RaycastNoVehiclesMask => raycastNoVehiclesMask;
         public int WheelsLayer => wheelsLayer;
         public int GroundMask => groundMask;
         public int GroundLayer => groundLayer;
