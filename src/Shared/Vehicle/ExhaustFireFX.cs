@@ -297,12 +297,11 @@ namespace Shared.Vehicle
         {
             float divSizeX = 1f / textureNumDivsX;
             float divSizeY = 1f / textureNumDivsY;
-            // The value called row is really the column position along X, and col is the position
-            // along Y. Frames advance left to right, then move up in UV space.
-            int row = spriteIndex % textureNumDivsX;
-            int col = spriteIndex / textureNumDivsX;
-            float texOffsetX = row * divSizeX;
-            float texOffsetY = col * divSizeY;
+            // Frames advance left to right, then move up in UV space.
+            int column = spriteIndex % textureNumDivsX;
+            int row = spriteIndex / textureNumDivsX;
+            float texOffsetX = column * divSizeX;
+            float texOffsetY = row * divSizeY;
             flashMaterial.mainTextureScale = new Vector2(divSizeX, divSizeY);
             flashMaterial.mainTextureOffset = new Vector2(texOffsetX, texOffsetY);
         }
