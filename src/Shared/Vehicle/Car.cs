@@ -651,35 +651,35 @@ namespace Shared.Vehicle
         protected virtual void DebugRenderInputs(Vector2 topLeft)
         {
             Vector2 pos = topLeft;
-            Vector2 pos2 = pos - new Vector2(0.0f, 0.025f);
+            Vector2 barStart = pos - new Vector2(0.0f, 0.025f);
 
-            Vector2 pos3 = pos2 - new Vector2(-0.025f, 0.2f);
+            Vector2 barEnd = barStart - new Vector2(-0.025f, 0.2f);
             DrawHelper.DrawText("throttle", pos);
-            DrawHelper.DrawVerticalFillingBar(pos2, pos3, Throttle, Color.yellow);
+            DrawHelper.DrawVerticalFillingBar(barStart, barEnd, Throttle, Color.yellow);
 
             pos.x += 0.045f;
-            pos2.x += 0.045f;
-            pos3.x += 0.045f;
+            barStart.x += 0.045f;
+            barEnd.x += 0.045f;
             DrawHelper.DrawText("brake", pos);
-            DrawHelper.DrawVerticalFillingBar(pos2, pos3, Brake, Color.yellow);
+            DrawHelper.DrawVerticalFillingBar(barStart, barEnd, Brake, Color.yellow);
 
             pos.x += 0.045f;
-            pos2.x += 0.045f;
-            pos3.x += 0.045f;
+            barStart.x += 0.045f;
+            barEnd.x += 0.045f;
             DrawHelper.DrawText("handbrake", pos);
             float handbraking = Handbrake ? 1f : 0f;
-            DrawHelper.DrawVerticalFillingBar(pos2, pos3, handbraking, Color.yellow);
+            DrawHelper.DrawVerticalFillingBar(barStart, barEnd, handbraking, Color.yellow);
 
             pos.x += 0.045f;
-            pos2.x += 0.045f;
-            pos3.x += 0.045f;
+            barStart.x += 0.045f;
+            barEnd.x += 0.045f;
             DrawHelper.DrawText("steering", pos);
             float steering = 0.5f + 0.5f * Steer;
-            DrawHelper.DrawVerticalFillingBar(pos2, pos3, steering, Color.yellow);
+            DrawHelper.DrawVerticalFillingBar(barStart, barEnd, steering, Color.yellow);
 
             pos.x += 0.045f;
-            pos2.x += 0.045f;
-            pos3.x += 0.045f;
+            barStart.x += 0.045f;
+            barEnd.x += 0.045f;
         }
 
         protected virtual void DebugRenderAccelTimes(Vector2 topLeft)
@@ -928,17 +928,17 @@ namespace Shared.Vehicle
             float gravityZ = Physics.gravity.magnitude;
             float suspensionDistMagnitude = (1f - defaultSuspensionRestPosFactor) * (suspensionMaxPos - suspensionMinPos);
 
-            float spring = frontCarWeight * 0.5f * gravityZ / suspensionDistMagnitude;
-            float spring2 = rearCarWeight * 0.5f * gravityZ / suspensionDistMagnitude; //We're expecting that 50% weight is applied on each suspension (so, front and rear wheels have 50% of the weight)
+            float frontSpring = frontCarWeight * 0.5f * gravityZ / suspensionDistMagnitude;
+            float rearSpring = rearCarWeight * 0.5f * gravityZ / suspensionDistMagnitude; //We're expecting that 50% weight is applied on each suspension (so, front and rear wheels have 50% of the weight)
             SuspensionDesc newSusp = col.suspensionSpring;
             if (isFrontWheel)
             {
-                newSusp.spring = spring;
+                newSusp.spring = frontSpring;
                 newSusp.carMassOnSpring = 0.5f * frontCarWeight;
             }
             else
             {
-                newSusp.spring = spring2;
+                newSusp.spring = rearSpring;
                 newSusp.carMassOnSpring = 0.5f * rearCarWeight;
             }
             newSusp.damper = suspensionDamper;
@@ -1498,13 +1498,13 @@ namespace Shared.Vehicle
 
             // Same in terms of handbrake
             {
-                float finalDriftCoeffMin = driftCoeff * tyreConfig.handbrakeFrictionExtremumMinValue;
-                float finalDriftCoeffMax = driftCoeff * tyreConfig.handbrakeFrictionExtremumMaxValue;
-                float finalDriftCoeffMin2 = driftCoeff * tyreConfig.handbrakeFrictionAsymptoteMinValue;
-                float finalDriftCoeffMax2 = driftCoeff * tyreConfig.handbrakeFrictionAsymptoteMaxValue;
+                float finalDriftCoeffExtremumMin = driftCoeff * tyreConfig.handbrakeFrictionExtremumMinValue;
+                float finalDriftCoeffExtremumMax = driftCoeff * tyreConfig.handbrakeFrictionExtremumMaxValue;
+                float finalDriftCoeffAsymptoteMin = driftCoeff * tyreConfig.handbrakeFrictionAsymptoteMinValue;
+                float finalDriftCoeffAsymptoteMax = driftCoeff * tyreConfig.handbrakeFrictionAsymptoteMaxValue;
 
-                handbrakeWheelFrictionCurve.extremumValue = Mathf.Lerp(finalDriftCoeffMax, finalDriftCoeffMin, frictionHandbrakeT);
-                handbrakeWheelFrictionCurve.asymptoteValue = Mathf.Lerp(finalDriftCoeffMax2, finalDriftCoeffMin2, frictionHandbrakeT);
+                handbrakeWheelFrictionCurve.extremumValue = Mathf.Lerp(finalDriftCoeffExtremumMax, finalDriftCoeffExtremumMin, frictionHandbrakeT);
+                handbrakeWheelFrictionCurve.asymptoteValue = Mathf.Lerp(finalDriftCoeffAsymptoteMax, finalDriftCoeffAsymptoteMin, frictionHandbrakeT);
             }
 
             for (int i = 0; i < wheels.Length; ++i)
@@ -1853,8 +1853,8 @@ namespace Shared.Vehicle
                     float finalAngVel = steerAngularVelForMinDriftAngle;
                     // The minimum yaw fades in quadratically up to the drift start angle. For
                     // example, at 7.5° out of 15° it is 25% of the start rate.
-                    float lerpFactr = BasicInterpolation.Quadratic2(Mathf.Clamp01(absTmpAngularVelZ / minAngleToConsiderDriftingDegs));
-                    float deltaAngularVelZ = Mathf.Sign(tmpAngularVelZ) * lerpFactr * finalAngVel;
+                    float lerpFactor = BasicInterpolation.Quadratic2(Mathf.Clamp01(absTmpAngularVelZ / minAngleToConsiderDriftingDegs));
+                    float deltaAngularVelZ = Mathf.Sign(tmpAngularVelZ) * lerpFactor * finalAngVel;
                     if(deltaAngularVelZ > 0.0f)
                     {
                         newAngularVel.y = Mathf.Max(newAngularVel.y, deltaAngularVelZ);
@@ -1946,9 +1946,9 @@ namespace Shared.Vehicle
 
             float absAngleVelocityXZ = Mathf.Abs(tmpAngVelXZ);
             float signXZ = Mathf.Sign(tmpAngVelXZ);
-            float firstAng = absAngleVelocityXZ * absAngleVelocityXZ;
-            float secondedAng = firstAng * absAngleVelocityXZ;
-            float angVelFactor = -signXZ * (secondedAng + (-2 * firstAng) + (2 * absAngleVelocityXZ)) * driftingLateralForceMassFactor * mass;
+            float absAngleSq = absAngleVelocityXZ * absAngleVelocityXZ;
+            float absAngleCubed = absAngleSq * absAngleVelocityXZ;
+            float angVelFactor = -signXZ * (absAngleCubed + (-2 * absAngleSq) + (2 * absAngleVelocityXZ)) * driftingLateralForceMassFactor * mass;
             return angVelFactor;
         }
 
