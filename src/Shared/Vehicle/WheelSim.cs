@@ -329,10 +329,10 @@ namespace Shared.Vehicle
 
             // Draw the current wheel position
             float wheelPosFactor    = (suspension.displacement - suspensionSpring.upperPos) / (suspensionSpring.lowerPos - suspensionSpring.upperPos);
-            Vector2 pos2            = new Vector2(pos.x, pos.y + car.defaultSuspensionRestPosFactor * -0.1f);
-            DebugInfo.DrawHelper.DrawLine2D(pos2 - 2.0f * borderOffset, pos2 + 2.0f * borderOffset, new Color(1.0f, 1.0f, 0.0f, 0.7f)); // Draw the default suspension position
-            Vector2 pos3            = new Vector2(pos.x, pos.y + wheelPosFactor * -0.1f);
-            DebugInfo.DrawHelper.DrawLine2D(pos3 - 2.0f * borderOffset, pos3 + 2.0f * borderOffset, Color.red);
+            Vector2 restMarkPos     = new Vector2(pos.x, pos.y + car.defaultSuspensionRestPosFactor * -0.1f);
+            DebugInfo.DrawHelper.DrawLine2D(restMarkPos - 2.0f * borderOffset, restMarkPos + 2.0f * borderOffset, new Color(1.0f, 1.0f, 0.0f, 0.7f)); // Draw the default suspension position
+            Vector2 wheelMarkPos    = new Vector2(pos.x, pos.y + wheelPosFactor * -0.1f);
+            DebugInfo.DrawHelper.DrawLine2D(wheelMarkPos - 2.0f * borderOffset, wheelMarkPos + 2.0f * borderOffset, Color.red);
         }
         
         /// <summary>
