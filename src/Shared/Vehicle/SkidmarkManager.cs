@@ -192,9 +192,9 @@ namespace Shared.Vehicle
 
 			if (prevIndex >= 0)
 			{
-				int prevBufferIndex = skidmarkToAdd.prevSkidmarkIndex;
+				int prevLogicalIndex = skidmarkToAdd.prevSkidmarkIndex;
 
-				SkidmarkNode prevSkidmark = skidmarks[prevBufferIndex % maxSkidmarkNodes];
+				SkidmarkNode prevSkidmark = skidmarks[prevLogicalIndex % maxSkidmarkNodes];
 				float size = (prevSkidmark.pos - skidmarkToAdd.pos).sqrMagnitude;
 
 				skidmarkToAdd.finalPos = size >= minDistanceBetweenNodesSq;
@@ -213,7 +213,7 @@ namespace Shared.Vehicle
 					prevSkidmark.tangent = skidmarkToAdd.tangent;
 					prevSkidmark.posLeft = prevSkidmark.pos - 0.5f * skidmarkWidth * cross;
 					prevSkidmark.posRight = prevSkidmark.pos + 0.5f * skidmarkWidth * cross;
-					skidmarks[prevBufferIndex % maxSkidmarkNodes] = prevSkidmark;
+					skidmarks[prevLogicalIndex % maxSkidmarkNodes] = prevSkidmark;
 				}
 			}
 			else
