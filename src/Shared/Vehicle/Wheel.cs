@@ -108,10 +108,10 @@ namespace Shared.Vehicle
 				float visualAngle = Mathf.Clamp(angle * car.visualTurningFactor, -car.maxVisualTurnAngle, car.maxVisualTurnAngle);
 
 
-				Transform parentPos = wheelCol.transform.parent;
-				Vector3 localEulerPhys = parentPos.localEulerAngles;
+				Transform parentPhys = wheelCol.transform.parent;
+				Vector3 localEulerPhys = parentPhys.localEulerAngles;
 				localEulerPhys.y = angle;
-				parentPos.localEulerAngles = localEulerPhys;
+				parentPhys.localEulerAngles = localEulerPhys;
 
 				Transform parentGraph = wheelGraphic.transform.parent;
 				Vector3 localEulerGraph = parentGraph.localEulerAngles;
