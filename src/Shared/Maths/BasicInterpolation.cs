@@ -195,9 +195,9 @@ namespace Shared.Maths
         /// </summary>
         public static float Exp(float x, float n)
         {
-            float num = n * n - 1f;
+            float endValue = n * n - 1f;
             float y = 2f * x;
-            return (UnityEngine.Mathf.Pow(n, y) - 1f) / num;
+            return (UnityEngine.Mathf.Pow(n, y) - 1f) / endValue;
         }
     }
 }

@@ -119,18 +119,18 @@ namespace Shared.Maths
 		public T GetTangent (float t)
 		{
 			t = Mathf.Clamp01(t);
-			float ttt = t * t;
-			float oott = 1f - t;
+			float tt = t * t;
+			float u = 1f - t;
 			
-			float magicNumber0 = oott * oott;
-			float magicNumber1 = 3f * magicNumber0;
-			float magicNumber2 = 3f * magicNumber0 - 6f * t * oott;
-			float magicNumber3 = 6f * t * oott - 3f * ttt;
-			float magicNumber4 = 3f * ttt;
+			float uu = u * u;
+			float weight0 = 3f * uu;
+			float weight1 = 3f * uu - 6f * t * u;
+			float weight2 = 6f * t * u - 3f * tt;
+			float weight3 = 3f * tt;
 			
 			return add(
-				add(product(p0, -magicNumber1), product(p1, magicNumber2)), 
-				add(product(p2,  magicNumber3), product(p3, magicNumber4)));
+				add(product(p0, -weight0), product(p1, weight1)), 
+				add(product(p2,  weight2), product(p3, weight3)));
 		}
 		
 		public float EstimateLength()

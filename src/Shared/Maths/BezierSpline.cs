@@ -112,9 +112,9 @@ namespace Shared.Maths
                 return interpolators[interpolators.Length - 1].Get(1);
 
             int index = (int)t;
-            float tt = (t-index);
+            float localT = (t-index);
 
-            return interpolators[index].Get(tt);
+            return interpolators[index].Get(localT);
         }
 
         /// <summary>
@@ -132,9 +132,9 @@ namespace Shared.Maths
                 return interpolators[interpolators.Length - 1].GetTangent(1);
 
             int index = (int)t;
-            float tt = (t - index);
+            float localT = (t - index);
 
-            return interpolators[index].GetTangent(tt);
+            return interpolators[index].GetTangent(localT);
         }
 
         /// <summary>

@@ -73,14 +73,14 @@ namespace Shared.Maths
             DebugInfo.DrawHelper.DrawLine2D(new Vector2(left, bottom), new Vector2(right, bottom), new Color(0.5f, 0.5f, 0.5f));
 
             float step = 1.0f / ((float)values.Length - 1.0f);
-            float _start = 0;
+            float start = 0;
             for (int i = 0; i < values.Length-1; ++i)
             {
                 float v1 = values[i];
-                float end = _start + step;
+                float end = start + step;
                 float v2 = values[i+1];
 
-                float x1 = Mathf.Lerp(left, right, _start);
+                float x1 = Mathf.Lerp(left, right, start);
                 float x2 = Mathf.Lerp(left, right, end);
 
                 float y1 = Mathf.Lerp(bottom, top, v1);
@@ -88,7 +88,7 @@ namespace Shared.Maths
 
                 DebugInfo.DrawHelper.DrawLine2D(new Vector2(x1, y1), new Vector2(x2, y2), new Color(1,0,0));
 
-                _start = end;
+                start = end;
             }
         }
         public void DebugRender(float left, float right, float top, float bottom, float x)

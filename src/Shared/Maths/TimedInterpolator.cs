@@ -63,8 +63,8 @@ namespace Shared.Maths
 		{
 			get 
 			{ 
-				float dt = InterpolationValue;
-				float t = BasicInterpolation.Interpolate(interpolationType, dt);
+				float normalizedTime = InterpolationValue;
+				float t = BasicInterpolation.Interpolate(interpolationType, normalizedTime);
 				return this.interpolationFunc(start, end, t); 
 			}
 		}
