@@ -107,7 +107,7 @@ namespace Shared.Maths
 
             //0 means parallel lines
             //no solution or infinite solutions (not handled)
-            if (Mathf.Abs(MathUtils.Cross(va, vb)) < 0.00001f)
+            if (Mathf.Abs(MathUtils.Cross(va, vb)) < MathUtils.Epsilon)
             {
                 t = 0;
                 s = 0;
@@ -119,7 +119,7 @@ namespace Shared.Maths
             
             // Solves by the x component of a's direction when possible. Otherwise a is vertical
             // and s comes straight from the x coordinates.
-            if (Mathf.Abs(va.x) > 0.00001f)
+            if (Mathf.Abs(va.x) > MathUtils.Epsilon)
             {
                 float c1 = b.start.y - a.start.y - va.y / va.x * (b.start.x - a.start.x);
                 float c2 = va.y / va.x * vb.x - vb.y;
@@ -144,7 +144,7 @@ namespace Shared.Maths
             Vector2 va = vertical.Dir;
             Vector2 vb = l.Dir;
 
-            if (Mathf.Abs(vb.x) > 0.00001f)
+            if (Mathf.Abs(vb.x) > MathUtils.Epsilon)
             {
                 //explicit case
                 s = (vertical.start.x - l.start.x) / vb.x;
