@@ -149,18 +149,18 @@ namespace Shared.MultiThread
 			else
 			{
 				// We can't do multithread so just to the work synchronously
-				System.Exception e = null;
+				System.Exception exception = null;
 				try
 				{
 					workCallback(argumentObj);
 				}
-				catch(System.Exception e2)
+				catch(System.Exception e)
 				{
-					e = e2;
+					exception = e;
 				}
 
 				// finishCallback is always called and must not be null on this path.
-				finishCallback(argumentObj, e);
+				finishCallback(argumentObj, exception);
 			}
 		}
 
