@@ -444,14 +444,14 @@ namespace Shared.Inputs
 
 		public static bool IsLocalPlayer(InputType type)
 		{
-			int num = (int)type;
-			return num >= 0 && num < 5;
+			int typeValue = (int)type;
+			return typeValue >= 0 && typeValue < 5;
 		}
 		
 		public static bool IsHumanPlayer(InputType type)
 		{
-			int num = (int)type;
-			return num >= 0 && num <= 5;
+			int typeValue = (int)type;
+			return typeValue >= 0 && typeValue <= 5;
 		}
     }
 }
