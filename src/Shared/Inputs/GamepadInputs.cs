@@ -445,13 +445,13 @@ namespace Shared.Inputs
 		public static bool IsLocalPlayer(InputType type)
 		{
 			int typeValue = (int)type;
-			return typeValue >= 0 && typeValue < 5;
+			return typeValue >= (int)InputType.Keyboard && typeValue < (int)InputType.Online;
 		}
 		
 		public static bool IsHumanPlayer(InputType type)
 		{
 			int typeValue = (int)type;
-			return typeValue >= 0 && typeValue <= 5;
+			return typeValue >= (int)InputType.Keyboard && typeValue <= (int)InputType.Online;
 		}
     }
 }
