@@ -602,7 +602,7 @@ namespace Shared
         public static short ConvertNormalizedFloatToShort(float f, float min, float max)
         {
             float centerVal = (max + min) / 2.0f;
-            return (short)Mathf.RoundToInt(Mathf.Clamp((float) (f - centerVal) / (max - centerVal), -1.0f, 1.0f) * 32767.0f);
+            return (short)Mathf.RoundToInt(Mathf.Clamp((f - centerVal) / (max - centerVal), -1.0f, 1.0f) * 32767.0f);
         }
 
         public static float ConvertShortToNormalizedFloat(short s, float min, float max)
