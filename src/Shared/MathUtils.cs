@@ -347,24 +347,23 @@ namespace Shared
 
                 if ( radius > Mathf.Epsilon )
                 {
-                    // The names are swapped (PolarToEuclideanCoords puts cos yaw in x and sin yaw
-                    // in z), but so are the Atan2 arguments: yaw = atan2(z, x), and round trips
-                    // return the same yaw.
-                    float sinYaw = p.x / radius;
+                    // As in PolarToEuclideanCoords, cos yaw is in x and sin yaw in z, so yaw =
+                    // atan2(z, x) and round trips return the same yaw.
+                    float cosYaw = p.x / radius;
                     float sinPitch = p.y / radius;
-                    float cosYaw = p.z / radius;
+                    float sinYaw = p.z / radius;
 
                     pitch = Mathf.Asin( sinPitch );
-                    float noPole = Mathf.Cos( pitch );
+                    float cosPitch = Mathf.Cos( pitch );
 
                     // Dividing by cos(pitch) removes the pitch factor from the horizontal
                     // components. At a pole, cos(pitch) is zero, so yaw has no defined value and 0
                     // is used instead.
-                    if ( Mathf.Abs( noPole ) > 0.0f )
+                    if ( Mathf.Abs( cosPitch ) > 0.0f )
                     {
-                        sinYaw = sinYaw / noPole;
-                        cosYaw = cosYaw / noPole;
-                        yaw = Mathf.Atan2( cosYaw, sinYaw );
+                        cosYaw = cosYaw / cosPitch;
+                        sinYaw = sinYaw / cosPitch;
+                        yaw = Mathf.Atan2( sinYaw, cosYaw );
                     }
                     else
                     {
