@@ -38,31 +38,31 @@ namespace Shared
         {
             // Chroma here is saturation * value, the HSV form. With saturation 0, chroma is 0 and
             // every channel equals value.
-            float c = saturation;    //takes value between 0 and 1
+            float s = saturation;    //takes value between 0 and 1
             float v = value;         //takes value between 0 and 1
             // Hue comes in as 0..1 and is scaled to degrees. Values of 1 or more fall through to
             // the last sector.
             float h = hue * 360.0f;  //takes value between 0 and 360
 
-            float chroma = c * v;
+            float chroma = s * v;
             // This is the secondary component X = C * (1 - |(H/60) mod 2 - 1|). Example: h=90
             // gives 90/60 % 2 = 1.5, so X = C * 0.5.
-            float tempColAngle = chroma * (1.0f - Mathf.Abs( ( (h/60.0f) % 2.0f) - 1.0f));
+            float secondary = chroma * (1.0f - Mathf.Abs( ( (h/60.0f) % 2.0f) - 1.0f));
             float scaleValue = v - chroma;
                 
             Color col;
             if (h < 60)
-                col = new Color(chroma, tempColAngle, 0);
+                col = new Color(chroma, secondary, 0);
             else if (h < 120)
-                col = new Color(tempColAngle, chroma, 0);
+                col = new Color(secondary, chroma, 0);
             else if (h < 180)
-                col = new Color(0, chroma, tempColAngle);
+                col = new Color(0, chroma, secondary);
             else if (h < 240)
-                col = new Color(0, tempColAngle, chroma);
+                col = new Color(0, secondary, chroma);
             else if (h < 300)
-                col = new Color(tempColAngle, 0, chroma);
+                col = new Color(secondary, 0, chroma);
             else
-                col = new Color(chroma, 0, tempColAngle);
+                col = new Color(chroma, 0, secondary);
 
             // Adding m = V - C lifts every channel to the final brightness. Clamp01 only matters
             // for inputs outside 0..1.
@@ -850,11 +850,11 @@ namespace Shared
             byte[] heightsAsBytes = new byte[2 * numHeights];
             for (int i = 0; i < numHeights; i++)
             {
-                // Despite their names, "row" is the x index and "col" is the y index. GetHeights
-                // returns [y, x], so bytes go out row by row with x fastest, as in Raw16.
-                int row = i % tWidth;
-                int col = i / tWidth;
-                float height = heights[col, row];
+                // GetHeights returns [y, x], so bytes go out row by row with x fastest, as in
+                // Raw16.
+                int x = i % tWidth;
+                int y = i / tWidth;
+                float height = heights[y, x];
                 // Heights are 0..1 and scale to full 16-bit. Example: 0.5 gives 32768.
                 // BitConverter gives machine byte order, little-endian on usual targets.
                 byte[] asBytes = BitConverter.GetBytes((ushort)Mathf.RoundToInt(65535.0f*height));
@@ -1124,8 +1124,8 @@ namespace Shared
             Vector3 tangent;
             Vector3 binormal;
 
-            Vector3 vec1 = new Vector3(0.0f, 1.0f, 0.0f);
-            float project = Mathf.Abs(Vector3.Dot(normal, vec1));
+            Vector3 up = new Vector3(0.0f, 1.0f, 0.0f);
+            float project = Mathf.Abs(Vector3.Dot(normal, up));
             // When the normal is nearly parallel to Y the cross product would vanish, so fixed X
             // and Z axes are used. This assumes the normal has unit length.
             if (1.0f - project < Mathf.Epsilon)
@@ -1135,19 +1135,19 @@ namespace Shared
             }
             else
             {
-                tangent = Vector3.Cross(normal, vec1).normalized;
+                tangent = Vector3.Cross(normal, up).normalized;
                 binormal = Vector3.Cross(tangent, normal).normalized;
             }
-            float steps = 0.0f;
+            float angle = 0.0f;
             float stepSize = 2.0f*Mathf.PI / numSteps;
             // Drawing starts at angle 0. After numSteps steps the angle reaches 2π, which closes
             // the circle. numSteps must be positive.
             Vector3 prev = pos + radius*tangent;
             for (int i = 0; i < numSteps; i++)
             {
-                steps += stepSize;
-                float y = radius * Mathf.Sin(steps);
-                float x = radius * Mathf.Cos(steps);
+                angle += stepSize;
+                float y = radius * Mathf.Sin(angle);
+                float x = radius * Mathf.Cos(angle);
                 Vector3 pos3d = pos + x*tangent + y*binormal;
                 Gizmos.DrawLine(prev, pos3d);
 
@@ -1170,16 +1170,16 @@ namespace Shared
 
             Vector3 tangent;
 
-            Vector3 vec1 = new Vector3(0.0f, 0.0f, 1.0f);
+            Vector3 fwd = new Vector3(0.0f, 0.0f, 1.0f);
             // Compares the length with the projection on Z. If they match, dir is along Z and its
             // cross product with Z would be zero.
-            if (mag - Mathf.Abs(Vector3.Dot(dir, vec1)) < Utils.Epsilon)
+            if (mag - Mathf.Abs(Vector3.Dot(dir, fwd)) < Utils.Epsilon)
             {
                 tangent = new Vector3(1.0f, 0.0f, 0.0f);
             }
             else
             {
-                tangent = Vector3.Cross(dir, vec1).normalized;
+                tangent = Vector3.Cross(dir, fwd).normalized;
             }
 
             // arrowSize is a fraction of the arrow length. Example: 0.2 puts the head base at 80%
