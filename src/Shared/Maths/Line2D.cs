@@ -67,9 +67,7 @@ namespace Shared.Maths
 
             //z axis cross product
             //0 means that they are aligned
-            var cp = MathUtils.Cross(d, e);
-
-            return cp;
+            return MathUtils.Cross(d, e);
         }
 
         public float MinDistanceToPoint(Vector2 p, out float t)

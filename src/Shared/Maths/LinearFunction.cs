@@ -59,9 +59,7 @@ namespace Shared.Maths
             float t = Mathf.Clamp01((xi - start) / (end - start));
 
             float v = Mathf.Lerp(values[index], values[index + 1], t); 
-            float y = Mathf.Lerp(minY, maxY, v);
-
-            return y;
+            return Mathf.Lerp(minY, maxY, v);
         }
 
         /// <summary>
