@@ -62,8 +62,8 @@ namespace Shared.Menus
 				Sprite sprite = UUIButtonIconSprites.Instance.GetSpriteForButtonType(keyButtonType, inputType);
 				if (sprite != null)
                 {
-					float currentWidth = (float)sprite.rect.width;
-					float currentHeight = (float)sprite.rect.height;
+					float currentWidth = sprite.rect.width;
+					float currentHeight = sprite.rect.height;
 
 					float combinedWidthScale = maxWidth / currentWidth;
 					float combinedHeightScale = maxHeight / currentHeight;
