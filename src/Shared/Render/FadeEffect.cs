@@ -434,7 +434,7 @@ namespace Shared.Render
         void CreateEffectRenderer(GameObject quadObj, float size)
         {
             MeshFilter filter = quadObj.AddComponent<MeshFilter>();
-            MeshRenderer minis = quadObj.AddComponent<MeshRenderer>();
+            MeshRenderer meshRenderer = quadObj.AddComponent<MeshRenderer>();
 
             // Create mesh to hold the render image
             mesh = new Mesh();
@@ -498,8 +498,8 @@ namespace Shared.Render
             }
 
             fadeMat = new Material(shader);
-            minis.material = fadeMat;
-            this.quadRenderer = minis;
+            meshRenderer.material = fadeMat;
+            this.quadRenderer = meshRenderer;
         }
     }
 }
