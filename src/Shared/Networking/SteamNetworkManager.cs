@@ -371,7 +371,7 @@ namespace Shared.Networking
 			else
 			{
 				// Create a lobby list item for each available lobby
-				for(int i = 0; i < (long)info.m_nLobbiesMatching; ++i)
+				for(int i = 0; i < info.m_nLobbiesMatching; ++i)
 				{
 					Steamworks.CSteamID lobbyId = Steamworks.SteamMatchmaking.GetLobbyByIndex(i);
 
