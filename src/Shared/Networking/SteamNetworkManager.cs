@@ -387,8 +387,8 @@ namespace Shared.Networking
 						}
 					}
 
-					SteamLobbyInfo info2 = new SteamLobbyInfo(lobbyName, lobbyId);
-					availableLobbies.Add(info2);
+					SteamLobbyInfo lobbyInfo = new SteamLobbyInfo(lobbyName, lobbyId);
+					availableLobbies.Add(lobbyInfo);
 				}
 
 				// The event fires before the state returns to Idle, so listeners checking
@@ -418,10 +418,10 @@ namespace Shared.Networking
 					SteamLobbyInfo lobbyInfo = null;
 					for(int i = 0; i < availableLobbies.Count; ++i)
 					{
-						SteamLobbyInfo info2 = availableLobbies[i] as SteamLobbyInfo;
-						if(info2 != null && info2.LobbyId == lobbyId)
+						SteamLobbyInfo listedInfo = availableLobbies[i] as SteamLobbyInfo;
+						if(listedInfo != null && listedInfo.LobbyId == lobbyId)
 						{
-							lobbyInfo = info2;
+							lobbyInfo = listedInfo;
 							break;
 						}
 					}
