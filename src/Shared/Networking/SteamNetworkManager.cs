@@ -1,326 +1,525 @@
-using System.Collections.Generic;
+using System;
+using UnityEngine;
+using UnityEngine.Assertions;
 using Shared.Inputs;
-using Steamworks;
 
 namespace Shared.Networking
 {
-    /// <summary>
-    /// Invite to a Steam lobby. The lobby name comes from the lobby's "name" data and is empty if
-    /// that is absent.
-    /// </summary>
-    public class SteamGameInvite : GameInvite
-    {
-        private CSteamID friendId;
-        public CSteamID FriendId { get { return friendId; } }
+	/// <summary>
+	/// Steam implementation of NetworkManager. Lobby listing, invites and P2P traffic all go
+	/// through Steamworks; base initialization only completes when SteamManager reports Steam is
+	/// up.
+	/// </summary>
+	public class SteamNetworkManager : NetworkManager
+	{
+		public enum LobbyRequestState
+		{
+			Invalid = -1,		// Something went wrong or we simply don't know about the state
+			Idle = 0,			// We got a response and we are not waiting for more data
+			RequestingLobbies,	// We are requesting the list of active lobbies online
+			Count
+		}
 
-        public void Set(CSteamID lobbyId, CSteamID friendId)
-        {
-            this.friendId = friendId;
-            string lobbyName = SteamMatchmaking.GetLobbyData(lobbyId, "name");
-            if (lobbyName == null)
-                lobbyName = "";
-            lobby = new SteamLobbyInfo(lobbyName, lobbyId);
-        }
+		/// <summary>
+		/// One-byte reliable packet sent to open a P2P session. HandleP2PMessage drops any 1-byte
+		/// message equal to 42, so a real game message of exactly that size and value would also be
+		/// discarded.
+		/// </summary>
+		public byte[] EmptyConnectionRequestMsg = new byte[] { 42 };
 
-        public SteamGameInvite()
-        {
+		private Steamworks.CGameID gameId;								// ID of the currently running app.
+		private string localPlayerName = "";							// Local Steam player name. Cache it here since it shouldn't change. Only get it on initialization
+		private Steamworks.CSteamID localPlayerId = Steamworks.CSteamID.Nil;	// Local player Steam ID
 
-        }
-        public SteamGameInvite(CSteamID lobbyId, CSteamID friendId)
-        {
-            Set(lobbyId, friendId);
-        }
-    }
+		private LobbyRequestState lobbyRequestState;					// State of the current lobby request
 
-    public class SteamLobbyInfo : LobbyInfo
-    {
-        private string name;
-        public override string Name
-        {
-            get { return name; }
-        }
+		private Steamworks.CallResult<Steamworks.LobbyMatchList_t> lobbyRequestCallback;				// Delegate that will trigger when we asynchronously get the lobby list
+		private Steamworks.Callback<Steamworks.LobbyDataUpdate_t> lobbyDataRequestCallback;				// Delegate that will trigger when we asynchronously get the data of a lobby
+		private Steamworks.Callback<Steamworks.GameLobbyJoinRequested_t> gameLobbyJoinRequestedCallback;	// Delegate that will trigger when a friend of the player invites them to a game
+		private Steamworks.Callback<Steamworks.P2PSessionRequest_t> p2pSessionRequestCallback;				// Delegate that will trigger when a player tries to open a P2P connection
+		private Steamworks.Callback<Steamworks.P2PSessionConnectFail_t> p2pSessionConnectionFailedCallback;	// Delegate that will trigger when a P2P connection has failed
 
-        private CSteamID lobbyId;
-        public CSteamID LobbyId { get { return lobbyId; } }
+		public override bool Connected { get { return initialized; } }	// Only connection method needed is Steam being initialized. But we need to open P2P connections to players before sending them messages
+		public string LocalPlayerName { get { return localPlayerName; } }
+		public override bool IsWaitingForListOfLobbies { get { return lobbyRequestState == LobbyRequestState.RequestingLobbies; } }
+		public LobbyRequestState RequestLobbyState { get { return lobbyRequestState; } }
 
-        public void Set(string name, CSteamID id)
-        {
-            this.name = name;
-            this.lobbyId = id;
-        }
+		/// <summary>
+		/// Player name, ID and callbacks are set up even when Steam is not initialized, but
+		/// base.Init only runs if it is, so the guarded methods below report errors instead of
+		/// calling into Steam.
+		/// </summary>
+		protected override void Init()
+		{
+			bool steamInitialized = SteamManager.Initialized;
 
-        public SteamLobbyInfo()
-        {
+			gameId = new Steamworks.CGameID(Steamworks.SteamUtils.GetAppID());
 
-        }
-        public SteamLobbyInfo(string name, CSteamID id)
-        {
-            Set(name, id);
-        }
-    }
+			localPlayerName = Steamworks.SteamFriends.GetPersonaName();
+			localPlayerId = Steamworks.SteamUser.GetSteamID();
 
-    public class SteamLobby : Lobby
-    {
-        // Callbacks
-        private CallResult<LobbyCreated_t> lobbyCreationCallback;
-        private CallResult<LobbyEnter_t> lobbyEnterCallback;
-        private Callback<LobbyDataUpdate_t> lobbyDataCallback;
-        private Callback<LobbyChatUpdate_t> lobbyChatUpdateCallback;
+			// Setup all callbacks
 
-        // Properties & private members
-        private CSteamID lobbyId = CSteamID.Nil;
-        public CSteamID SteamLobbyId
-        {
-            get { return lobbyId; }
-        }
+			lobbyRequestCallback = Steamworks.CallResult<Steamworks.LobbyMatchList_t>.Create(OnReceivedLobbyList);
+			// The false argument registers these as client callbacks rather than game-server ones.
+			lobbyDataRequestCallback = new Steamworks.Callback<Steamworks.LobbyDataUpdate_t>(OnLobbyDataReceived, false);
+			gameLobbyJoinRequestedCallback = new Steamworks.Callback<Steamworks.GameLobbyJoinRequested_t>(OnGameLobbyJoinRequested, false);
+			p2pSessionRequestCallback = new Steamworks.Callback<Steamworks.P2PSessionRequest_t>(OnP2PSessionRequest, false);
+			p2pSessionConnectionFailedCallback = new Steamworks.Callback<Steamworks.P2PSessionConnectFail_t>(OnP2PSessionConnectFailed, false);
 
-        private string name = "";
+			if(steamInitialized)
+			{
+				base.Init();
+			}
+		}
 
-        /// <summary>
-        /// Used only by EnterLobby, which sets the state and id after construction. Callbacks are
-        /// registered here so results can reach this object.
-        /// </summary>
-        private SteamLobby()
-            : base(LobbyType.Public, 0)
-        {
-            state = State.Invalid;
+		/// <summary>
+		/// Returns the existing lobby instead of creating a second one while it is still valid.
+		/// </summary>
+		public override Lobby CreateLobby(Lobby.LobbyType type, int maxMembers)
+		{
+			// Methods are in here so we can register errors in case of improper initialization
 
-            lobbyCreationCallback = CallResult<LobbyCreated_t>.Create(new CallResult<LobbyCreated_t>.APIDispatchDelegate(OnLobbyCreated));
-            lobbyEnterCallback = CallResult<LobbyEnter_t>.Create(new CallResult<LobbyEnter_t>.APIDispatchDelegate(OnLobbyEntered));
-            lobbyDataCallback = Callback<LobbyDataUpdate_t>.Create(OnLobbyDataUpdated);
-            lobbyChatUpdateCallback = Callback<LobbyChatUpdate_t>.Create(OnLobbyMembersChanged);
-        }
-        /// <summary>
-        /// Starts asynchronous creation. The lobby stays PendingCreation until OnLobbyCreated runs
-        /// with the result.
-        /// </summary>
-        public SteamLobby(LobbyType lobbyType, int maxMembers)
-            : base(lobbyType, maxMembers)
-        {
-            state = State.PendingCreation;
+			if(initialized == false)
+			{
+				RegisterLastError("Error! Trying to create a lobby but the network manager is not properly initialized!");
+				lobby = null;
+				return null;
+			}
 
-            lobbyCreationCallback = CallResult<LobbyCreated_t>.Create(new CallResult<LobbyCreated_t>.APIDispatchDelegate(OnLobbyCreated));
-            lobbyEnterCallback = CallResult<LobbyEnter_t>.Create(new CallResult<LobbyEnter_t>.APIDispatchDelegate(OnLobbyEntered));
-            lobbyDataCallback = Callback<LobbyDataUpdate_t>.Create(OnLobbyDataUpdated);
-            lobbyChatUpdateCallback = Callback<LobbyChatUpdate_t>.Create(OnLobbyMembersChanged);
+			if(lobby != null && lobby.IsValid)
+			{
+				Logger.LogWarning(LogChannels.Networking, "Trying to create a new lobby when there's one valid already!");
+				return lobby;
+			}
 
-            // CreateLobby is Async
-            ELobbyType elobbyType = lobbyType == LobbyType.FriendsOnly ? ELobbyType.k_ELobbyTypeFriendsOnly : ELobbyType.k_ELobbyTypePublic;
-            SteamAPICall_t hCreateLobby = SteamMatchmaking.CreateLobby(elobbyType, maxMembers);
-            lobbyCreationCallback.Set(hCreateLobby);
-            Logger.LogFormat(LogChannels.Networking, "Called CreateLobby with type {0} and max members {1}", elobbyType, maxMembers);
-        }
+			lobby = new SteamLobby(type, maxMembers);
+			return lobby;
+		}
 
-        public override void LeaveLobby()
-        {
-            // Skips the Steam call when the lobby was never created or joined, or when Steam is no
-            // longer initialized.
-            if (lobbyId != CSteamID.Nil && SteamManager.Instance != null && SteamManager.Initialized)
-            {
-                Logger.LogFormat(LogChannels.Networking, "Leaving Steam lobby {0}", lobbyId.m_SteamID);
-                SteamMatchmaking.LeaveLobby(lobbyId);
-                lobbyId = CSteamID.Nil;
-            }
-            // A left lobby is never entered again, so it stops hearing lobby events.
-            lobbyDataCallback.Dispose();
-            lobbyChatUpdateCallback.Dispose();
-            base.LeaveLobby();
-        }
+		public override Lobby JoinLobby(LobbyInfo lobbyInfo)
+		{
+			if(initialized == false)
+			{
+				RegisterLastError("Error! Trying to join a lobby but the network manager is not properly initialized!");
+				lobby = null;
+				return null;
+			}
 
-        /// <summary>
-        /// Syncs players with Steam's member list: removes players who left, then adds new members
-        /// as Remote players. Without a valid id the list is emptied.
-        /// </summary>
-        public override void RefreshPlayersInLobby()
-        {
-            if (!lobbyId.IsValid())
-            {
-                players.Clear();
-                return;
-            }
+			// Leaves the current lobby first so the player is never in two lobbies at once.
+			if(lobby != null && lobby.InLobby)
+			{
+				lobby.LeaveLobby(); // Leave current lobby
+			}
 
-            int numMembers = SteamMatchmaking.GetNumLobbyMembers(lobbyId);
-            List<CSteamID> inMemberList = new List<CSteamID>(numMembers);
-            for (int i = 0; i < numMembers; ++i)
-            {
-                CSteamID id = SteamMatchmaking.GetLobbyMemberByIndex(lobbyId, i);
-                inMemberList.Add(id);
-            }
+			// A LobbyInfo that isn't a SteamLobbyInfo becomes null here and is passed to
+			// EnterLobby as null.
+			SteamLobbyInfo info = lobbyInfo as SteamLobbyInfo;
+			lobby = SteamLobby.EnterLobby(info);
+			return lobby;
+		}
 
-            // Remove members that are not in the list
-            for (int i = players.Count - 1; i >= 0; --i)
-            {
-                // Assumes every player is a SteamNetworkPlayer; any other type gives null here and
-                // throws.
-                CSteamID id = (players[i] as SteamNetworkPlayer).SteamID;
-                bool found = false;
-                for (int j = 0; j < numMembers && !found; ++j)
-                {
-                    found = id == inMemberList[j];
-                }
-                if (!found)
-                {
-                    players.RemoveAt(i);
-                }
-            }
+		/// <summary>
+		/// Clears the list before checking initialization, so a failed refresh always leaves it
+		/// empty. Public lists arrive asynchronously through OnReceivedLobbyList; other types scan
+		/// friends synchronously and raise the update event before returning.
+		/// </summary>
+		public override bool RefreshAvailableLobbies(Lobby.LobbyType type)
+		{
+			lastLobbyListRequest = Time.realtimeSinceStartup;
 
-            // Add new remote players
-            for (int i = 0; i < numMembers; ++i)
-            {
-                bool found = false;
-                CSteamID id = inMemberList[i];
-                for (int j = 0; j < players.Count && !found; ++j)
-                {
-                    found = (players[j] as SteamNetworkPlayer).SteamID == id;
-                }
-                if (!found)
-                {
-                    SteamNetworkPlayer remotePlayer = new SteamNetworkPlayer(SteamFriends.GetFriendPersonaName(id), NetworkPlayerType.Remote, InputType.Online, id, this);
-                    players.Add(remotePlayer);
-                }
-            }
+			availableLobbies.Clear();
 
-            // Print to log
-            string debugString = string.Format("Lobby [{0}] has {1} members ({2} players):", lobbyId, numMembers, players.Count);
-            for (int i = 0; i < players.Count; ++i)
-            {
-                SteamNetworkPlayer p = players[i] as SteamNetworkPlayer;
-                debugString += string.Format("\n - {0} - {1} ({2})", p.ID, p.Name, p.Type);
-            }
-            Logger.Log(LogChannels.Networking, debugString);
-        }
+			if (initialized == false || SteamManager.Instance == null || SteamManager.Initialized == false)
+			{
+				RegisterLastError("Error! Trying to request the list of lobbies but the network manager is not properly initialized!");
+				lobbyRequestState = LobbyRequestState.Invalid;
+				return false;
+			}
 
-        public override bool SetLobbyData(string key, string data)
-        {
-            bool bSuccess = false;
-            if (lobbyId.IsValid())
-                bSuccess = SteamMatchmaking.SetLobbyData(lobbyId, key, data);
-            return bSuccess;
-        }
-        /// <summary>
-        /// An empty value counts as a failure, the same as a missing key. On success data holds
-        /// Steam's value.
-        /// </summary>
-        public override bool GetLobbyData(string key, ref string data)
-        {
-            bool bSuccess = false;
-            if (lobbyId.IsValid())
-            {
-                data = SteamMatchmaking.GetLobbyData(lobbyId, key);
-                bSuccess = !string.IsNullOrEmpty(data);
-            }
-            return bSuccess;
-        }
+			if (type == Lobby.LobbyType.Public)
+			{
+				// The all of them at once trick doesn't use RequestLobbyData so we need to keep track of the state ourselves
+				lobbyRequestState = LobbyRequestState.RequestingLobbies;
 
-        public SteamNetworkPlayer FindPlayerById(CSteamID id)
-        {
-            SteamNetworkPlayer player = null;
+				// Public means all of them
+				Steamworks.SteamAPICall_t result = Steamworks.SteamMatchmaking.RequestLobbyList();
+				// Binds the call handle so OnReceivedLobbyList fires once the request completes.
+				lobbyRequestCallback.Set(result);
+			}
+			else
+			{
+				// This avoids the request-them-all-at-once trick that can confuse users
 
-            int playerCount = players.Count;
-            for (int i = 0; i < playerCount && player == null; ++i)
-            {
-                SteamNetworkPlayer p = players[i] as SteamNetworkPlayer;
-                if (p.SteamID == id)
-                    player = p;                
-            }
-            return player;
-        }
+				lobbyRequestState = LobbyRequestState.RequestingLobbies;
 
-        /// <summary>
-        /// Returns a lobby in PendingJoining at once; OnLobbyEntered decides whether it becomes
-        /// Active. Returns null for a null or Nil id.
-        /// </summary>
-        public static SteamLobby EnterLobby(SteamLobbyInfo lobbyInfo)
-        {
-            if (lobbyInfo == null || lobbyInfo.LobbyId == CSteamID.Nil)
-            {
-                Logger.LogWarning(LogChannels.Networking, "Error joining lobby! The passed lobby is not valid (is either null or has an invalid Id)");
-                return null;
-            }
+				// Only immediate friends who are running this same app and are inside a valid
+				// lobby contribute a lobby.
+				int numFriends = Steamworks.SteamFriends.GetFriendCount(Steamworks.EFriendFlags.k_EFriendFlagImmediate);
 
-            SteamLobby lobby = new SteamLobby();
-            lobby.state = State.PendingJoining;
-            lobby.name = lobbyInfo.Name;
-            lobby.lobbyId = lobbyInfo.LobbyId;
+				Steamworks.FriendGameInfo_t friendInfo;
+				for (int i = 0; i < numFriends; ++i)
+				{
+					// Check if friend is in the same game
+					if(Steamworks.SteamFriends.GetFriendGamePlayed(Steamworks.SteamFriends.GetFriendByIndex(i, Steamworks.EFriendFlags.k_EFriendFlagImmediate), out friendInfo) &&
+						friendInfo.m_gameID.m_GameID == gameId.m_GameID && 
+						friendInfo.m_steamIDLobby.IsValid())
+					{
+						Steamworks.CSteamID lobbyId = friendInfo.m_steamIDLobby;
 
-            SteamAPICall_t hLobbyEnter = SteamMatchmaking.JoinLobby(lobbyInfo.LobbyId);
-            lobby.lobbyEnterCallback.Set(hLobbyEnter);
-            Logger.LogFormat(LogChannels.Networking, "Called JoinLobby with id = {0}", lobbyInfo.LobbyId);
+						string lobbyName = Steamworks.SteamMatchmaking.GetLobbyData(lobbyId, "name");
+						// A missing name means the lobby data is not cached yet. A placeholder
+						// such as "Lobby 109775241000000000" is shown until OnLobbyDataReceived
+						// fills in the real name.
+						if(lobbyName == null || lobbyName.Length == 0)
+						{
+							lobbyName = String.Format("Lobby {0}", lobbyId.m_SteamID);
 
-            return lobby;
-        }
+							// Get it asynchronously
+							if (Steamworks.SteamMatchmaking.RequestLobbyData(lobbyId) == false)
+							{
+								Logger.LogWarningFormat(LogChannels.Networking, "Error trying to retrieve data from lobby (ID: {0}). RequestLobbyData returned false", lobbyId.m_SteamID);
+							}
+						}
 
-        private void OnLobbyCreated(LobbyCreated_t info, bool ioFailure)
-        {
-            Logger.LogFormat(LogChannels.Networking, "OnLobbyCreated - ioFailure = {0}, result = {1}, LobbyId = {2}", ioFailure, info.m_eResult, info.m_ulSteamIDLobby);
-            // A zero lobby id is treated as a failure even when Steam reports OK.
-            if (!ioFailure && info.m_eResult == EResult.k_EResultOK && info.m_ulSteamIDLobby > 0)
-            {
-                lobbyId = new CSteamID(info.m_ulSteamIDLobby);
+						SteamLobbyInfo info = new SteamLobbyInfo(lobbyName, lobbyId);
+						availableLobbies.Add(info);
+					}
+				}
 
-                state = State.Active;
-                // Sets the lobby to the type that was requested.
-                SteamMatchmaking.SetLobbyType(lobbyId, lobbyType == LobbyType.FriendsOnly ? ELobbyType.k_ELobbyTypeFriendsOnly : ELobbyType.k_ELobbyTypePublic);
+				// The friend scan is synchronous, so the request is complete here even if
+				// RequestLobbyData calls are still pending.
+				lobbyRequestState = LobbyRequestState.Idle;
 
-                string myName = SteamFriends.GetPersonaName();
-                // The lobby is named from the local persona name and the game name, and the name
-                // is stored in the "name" lobby data that invites and lobby lists read.
-                name = string.Format("{0}'s {1} Lobby", myName, GameConstants.GameName);
-                SteamMatchmaking.SetLobbyData(lobbyId, "name", name);
+				TriggerAvailableLobbyListUpdatedEvent();
+			}
 
-                AddLocalPlayer();
-            }
-            else
-            {
-                networkMgr.RegisterLastError("Error creating the lobby!");
-                lobbyId = CSteamID.Nil;
-                state = State.Invalid;
-            }
-            // Raised on both success and failure; IsValid tells listeners which.
-            TriggerLobbyCreationFinished(IsValid);
-        }
-        private void OnLobbyEntered(LobbyEnter_t info, bool ioFailure)
-        {
-            EChatRoomEnterResponse response = (EChatRoomEnterResponse)info.m_EChatRoomEnterResponse;
-            Logger.LogFormat(LogChannels.Networking, "OnLobbyEntered - ioFailure = {0}, result = {1}, LobbyId = {2}", ioFailure, response, info.m_ulSteamIDLobby);
-            bool bLobbyJoined = !ioFailure && response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
-            if (bLobbyJoined)
-            {
-                lobbyId = new CSteamID(info.m_ulSteamIDLobby);
-                name = SteamMatchmaking.GetLobbyData(lobbyId, "name");
+			return true;
+		}
 
-                state = State.Active;
-                AddLocalPlayer();
-                // Members already in the lobby raise no LobbyChatUpdate_t for the one who joins.
-                RefreshPlayersInLobby();
-            }
-            else
-            {
-                networkMgr.RegisterLastError(string.Format("Failed to enter the lobby! Response = {0}", response));
-                state = State.Invalid;
-                lobbyId = CSteamID.Nil;
-            }
-            TriggerLobbyEntered(bLobbyJoined);
-        }
+		public override bool ShowInviteHUD()
+		{
+			bool success = false;
+			SteamLobby steamLobby = lobby as SteamLobby;
+			if (initialized)
+			{
+				if (steamLobby != null && steamLobby.IsValid)
+				{
+					// Show the dialog asynchronously
+					Steamworks.SteamFriends.ActivateGameOverlayInviteDialog(steamLobby.SteamLobbyId);
+					success = true;
+				}
+			}
 
-        private void OnLobbyDataUpdated(LobbyDataUpdate_t info)
-        {
-            if (info.m_bSuccess != 0 && info.m_ulSteamIDLobby == lobbyId.m_SteamID)
-                TriggerLobbyDataUpdated();
-        }
+			return success;
+		}
 
-        /// <summary>
-        /// Any join, leave or disconnect in this lobby rebuilds the player list before listeners are
-        /// told; changes in other lobbies are ignored.
-        /// </summary>
-        private void OnLobbyMembersChanged(LobbyChatUpdate_t info)
-        {
-            if (info.m_ulSteamIDLobby != lobbyId.m_SteamID)
-                return;
+		public override NetworkPlayer GetLocalPlayer(Lobby lobby)
+		{
+			SteamLobby steamLobby = lobby as SteamLobby;
+			// The local player is recreated on every call. Equality is by Steam ID, so the
+			// separate instances still compare equal.
+			return new SteamNetworkPlayer(localPlayerName, NetworkPlayerType.Local, BaseGameSetupInfo.BaseInst.DefaultInputType, localPlayerId, steamLobby);
+		}
 
-            Logger.LogFormat(LogChannels.Networking, "OnLobbyMembersChanged - lobbyId = {0}, stateChange = {1}", info.m_ulSteamIDLobby, info.m_rgfChatMemberStateChange);
-            RefreshPlayersInLobby();
-            TriggerLobbyMembersChanged();
-        }
-    }
+		public void CreateInviteToLobby(Steamworks.CSteamID lobbyId)
+		{
+			// A Nil friend ID marks an invite created locally rather than received from a friend.
+			lastInvite = new SteamGameInvite(lobbyId, Steamworks.CSteamID.Nil);
+		}
+
+		public override bool RequestP2PConnection(NetworkPlayer other)
+		{
+			bool success = false;
+
+			SteamNetworkPlayer steamPlayer = other as SteamNetworkPlayer;
+			if(steamPlayer != null)
+			{
+				if(steamPlayer.SteamID.IsValid())
+				{
+					// The connection-request packet has to be reliable so the remote side gets a
+					// P2PSessionRequest. The player is flagged open even when the send fails.
+					success = Steamworks.SteamNetworking.SendP2PPacket(steamPlayer.SteamID, EmptyConnectionRequestMsg, 1, Steamworks.EP2PSend.k_EP2PSendReliable);
+					other.P2PConnectionOpen = true;
+				}
+			}
+
+			return success;
+		}
+
+		public override bool AcceptP2PConnection(NetworkPlayer other)
+		{
+			bool success = false;
+
+			SteamNetworkPlayer steamPlayer = other as SteamNetworkPlayer;
+			if(steamPlayer != null)
+			{
+				// The player is flagged open whatever Steam returns.
+				success = Steamworks.SteamNetworking.AcceptP2PSessionWithUser(steamPlayer.SteamID);
+				other.P2PConnectionOpen = true;
+			}
+
+			return success;
+		}
+
+		public override bool CloseP2PConnection(NetworkPlayer other)
+		{
+			bool success = false;
+
+			SteamNetworkPlayer steamPlayer = other as SteamNetworkPlayer;
+			// Steam is not touched once it has shut down, which can happen when players are
+			// cleaned up during application exit.
+			if(steamPlayer != null && SteamManager.IsShutDown == false && SteamManager.Initialized)
+			{
+				success = Steamworks.SteamNetworking.CloseP2PSessionWithUser(steamPlayer.SteamID);
+			}
+
+			return success;
+		}
+
+		public override bool SendP2PMessage(NetworkPlayer to, byte[] msg, uint msgSize)
+		{
+			bool success = false;
+
+			SteamNetworkPlayer steamPlayer = to as SteamNetworkPlayer;
+			if(steamPlayer != null)
+			{
+				// Game messages are unreliable: they can be lost or arrive out of order.
+				success = Steamworks.SteamNetworking.SendP2PPacket(steamPlayer.SteamID, msg, msgSize, Steamworks.EP2PSend.k_EP2PSendUnreliable);
+			}
+
+			return success;
+		}
+
+		public override bool BroadcastP2PMessage(byte[] msg, uint msgSize)
+		{
+			bool success = true;
+
+			if (lobby != null)
+			{
+				// Send it to all players in the lobby
+				for (int i = 0; i < lobby.Players.Count; ++i)
+				{
+					NetworkPlayer player = lobby.Players[i];
+					if(player.Type != NetworkPlayerType.Local)
+					{
+						// The send comes first so one failure does not skip the remaining players;
+						// the result is true only if every send succeeded.
+						success = SendP2PMessage(player, msg, msgSize) && success;
+					}
+				}
+			}
+			else
+			{
+				Logger.LogWarning(LogChannels.Networking, "Trying to broadcast a P2P message but the lobby is null?! If you're not in a lobby who are we suppose to send the message to?");
+				success = false;
+			}
+
+			return success;
+		}
+		
+		public override bool IsP2PMessageAvailable()
+		{
+			uint msgSize = 0;
+			return Steamworks.SteamNetworking.IsP2PPacketAvailable(out msgSize);
+		}
+
+		protected override bool GetNextP2PAvailableMessage(byte[] msg, out uint msgSize, out NetworkPlayer from)
+		{
+			msgSize = 0;
+			from = null;
+
+			Steamworks.CSteamID fromId;
+
+			// msg must be large enough for the pending packet. from stays null for senders outside
+			// the current lobby, and the message is still reported as read.
+			bool success = Steamworks.SteamNetworking.ReadP2PPacket(msg, (uint)msg.Length, out msgSize, out fromId);
+			if (success)
+			{
+				// Find player from Steam ID
+				SteamLobby steamLobby = lobby as SteamLobby;
+				if (steamLobby != null)
+				{
+					from = steamLobby.FindPlayerById(fromId);
+				}
+			}
+
+			return success;
+		}
+
+		protected override void HandleP2PMessage(NetworkPlayer from, byte[] msg, uint msgSize)
+		{
+			// Matches EmptyConnectionRequestMsg.
+			if(msgSize == 1 && msg[0] == 42)
+			{
+				// Empty message for initializing a P2P connection, discard it
+				Logger.LogVerbose(LogChannels.Networking, "Received connection message. Discarding it");
+				return;
+			}
+
+			TriggerP2PMessageReceivedEvent(from, msg, msgSize);
+		}
+
+		private void OnReceivedLobbyList(Steamworks.LobbyMatchList_t info, bool ioFailure)
+		{
+			Logger.LogFormat(LogChannels.Networking, "OnReceivedLobbyList called with ioFailure = {0} and lobbyList count = {1}", ioFailure, info.m_nLobbiesMatching);
+			if (ioFailure)
+			{
+				RegisterLastError("Network error requesting list of lobbies");
+				lobbyRequestState = LobbyRequestState.Invalid;
+			}
+			else
+			{
+				// Create a lobby list item for each available lobby
+				for(int i = 0; i < info.m_nLobbiesMatching; ++i)
+				{
+					Steamworks.CSteamID lobbyId = Steamworks.SteamMatchmaking.GetLobbyByIndex(i);
+
+					string lobbyName = Steamworks.SteamMatchmaking.GetLobbyData(lobbyId, "name");
+					if (lobbyName == null || lobbyName.Length == 0)
+					{
+						lobbyName = String.Format("Lobby {0}", lobbyId.m_SteamID);
+
+						// Get it asynchronously
+						if (Steamworks.SteamMatchmaking.RequestLobbyData(lobbyId) == false)
+						{
+							Logger.LogWarningFormat(LogChannels.Networking, "Error trying to retrieve data from lobby (ID: {0}). RequestLobbyData returned false", lobbyId.m_SteamID);
+						}
+					}
+
+					SteamLobbyInfo lobbyInfo = new SteamLobbyInfo(lobbyName, lobbyId);
+					availableLobbies.Add(lobbyInfo);
+				}
+
+				// The event fires before the state returns to Idle, so listeners checking
+				// IsWaitingForListOfLobbies during the event still see a request in progress.
+				TriggerAvailableLobbyListUpdatedEvent();
+				lobbyRequestState = LobbyRequestState.Idle;
+			}
+		}
+
+		/// <summary>
+		/// Handles replies to RequestLobbyData. Data for a lobby missing from the list is appended,
+		/// so late replies after a refresh can add entries.
+		/// </summary>
+		private void OnLobbyDataReceived(Steamworks.LobbyDataUpdate_t info)
+		{
+			if(info.m_bSuccess != 0)
+			{
+				Steamworks.CSteamID lobbyId = new Steamworks.CSteamID(info.m_ulSteamIDLobby);
+				string lobbyName = Steamworks.SteamMatchmaking.GetLobbyData(lobbyId, "name");
+				if (lobbyName == null || lobbyName.Length == 0)
+				{
+					Logger.LogWarningFormat(LogChannels.Networking, "Error retrieving lobby info from lobby (ID: {0} we just got data!?", lobbyId.m_SteamID);
+				}
+				else
+				{
+					// Find which available lobbies need to get its data updated
+					SteamLobbyInfo lobbyInfo = null;
+					for(int i = 0; i < availableLobbies.Count; ++i)
+					{
+						SteamLobbyInfo listedInfo = availableLobbies[i] as SteamLobbyInfo;
+						if(listedInfo != null && listedInfo.LobbyId == lobbyId)
+						{
+							lobbyInfo = listedInfo;
+							break;
+						}
+					}
+
+					if(lobbyInfo == null)
+					{
+						Logger.LogWarningFormat(LogChannels.Networking, "Received lobby data from a lobby (ID: {0}) that's not in the list?!", lobbyId.m_SteamID);
+
+						// Add it to the list anyway
+						lobbyInfo = new SteamLobbyInfo(lobbyName, lobbyId);
+						availableLobbies.Add(lobbyInfo);
+					}
+					else
+					{
+						lobbyInfo.Set(lobbyName, lobbyId);
+					}
+				}
+
+				// This also runs when the name is still empty, and it resets the state to Idle
+				// even if a public list request is still pending.
+				TriggerAvailableLobbyListUpdatedEvent();
+				lobbyRequestState = LobbyRequestState.Idle;
+			}
+		}
+
+		private void OnGameLobbyJoinRequested(Steamworks.GameLobbyJoinRequested_t info)
+		{
+			Logger.LogFormat(LogChannels.Networking, "OnGameLobbyJoinRequested called with info: lobbyId = {0}, friendId = {1}", info.m_steamIDLobby, info.m_steamIDFriend);
+			// Stored before raising the event so handlers can read lastInvite.
+			lastInvite = new SteamGameInvite(info.m_steamIDLobby, info.m_steamIDFriend);
+			TriggerGameInviteReceived();
+		}
+
+		/// <summary>
+		/// Requests from Steam IDs outside the current lobby, or arriving while there is no lobby,
+		/// are neither accepted nor reported.
+		/// </summary>
+		private void OnP2PSessionRequest(Steamworks.P2PSessionRequest_t info)
+		{
+			Logger.LogFormat(LogChannels.Networking, "OnP2PSessionRequest called from player id = {0}.", info.m_steamIDRemote);
+
+			if(lobby != null)
+			{
+				// Find player in the lobby
+				SteamNetworkPlayer player = null;
+				var lobbyPlayers = lobby.Players;
+				for(int i = 0; i < lobbyPlayers.Count && player == null; ++i)
+				{
+					SteamNetworkPlayer steamPlayer = lobbyPlayers[i] as SteamNetworkPlayer;
+					if(steamPlayer != null && steamPlayer.SteamID == info.m_steamIDRemote)
+					{
+						player = steamPlayer;
+					}
+				}
+
+				if (player != null)
+				{
+					if (lobby.AutoAcceptP2PConnections == false)
+					{
+						// Trigger an event to handle the request manually
+						TriggerP2PConnectionRequestEvent(player);
+					}
+					else
+					{
+						// Automatically accept the connection
+						AcceptP2PConnection(player);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Failures from players outside the lobby are only logged.
+		/// </summary>
+		private void OnP2PSessionConnectFailed(Steamworks.P2PSessionConnectFail_t info)
+		{
+			Logger.LogFormat(LogChannels.Networking, "OnP2PSessionConnectFailed called from player id = {0}. Error: {1}]", info.m_steamIDRemote, info.m_eP2PSessionError);
+
+			if(lobby != null)
+			{
+				// Find player in the lobby
+				SteamNetworkPlayer player = null;
+				var lobbyPlayers = lobby.Players;
+				for(int i = 0; i < lobbyPlayers.Count && player == null; ++i)
+				{
+					SteamNetworkPlayer steamPlayer = lobbyPlayers[i] as SteamNetworkPlayer;
+					if(steamPlayer != null && steamPlayer.SteamID == info.m_steamIDRemote)
+					{
+						player = steamPlayer;
+					}
+				}
+
+				if(player != null)
+				{
+					player.P2PConnectionOpen = false;
+					TriggerP2PConnectionFailed(player);
+				}
+			}
+		}
+	}
 }
