@@ -129,7 +129,6 @@ public class SteamAppManager : MonoBehaviour
         // Rewired player; the general event fires for any joystick.
         if (userInfo.RewiredPlayer != null && args.controllerType == ControllerType.Joystick)
         {
-            var player = userInfo.RewiredPlayer;
             var joystick = userInfo.RewiredPlayer.controllers.GetController<Joystick>(args.controllerId);
             if (joystick != null)
             {
