@@ -82,11 +82,11 @@ public class GenericUserManager : MonoBehaviour
         this.inputType = inputType;
         this.userSignedInCallback = userSignedInCallback;
 
-        GenericUserManagerDelegate temp = userSignedInCallback;
+        GenericUserManagerDelegate callback = userSignedInCallback;
         // Only the parameter is cleared; the stored field keeps the callback.
         userSignedInCallback = null;
-        if (temp != null)
-            temp(true, this);
+        if (callback != null)
+            callback(true, this);
 
         return result;
     }
